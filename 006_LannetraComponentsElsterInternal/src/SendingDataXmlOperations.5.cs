@@ -1,0 +1,6 @@
+namespace Lannetra.Components.ElsterInternals
+{
+    public static partial class SendingDataXmlOperations
+    {
+    }
+}

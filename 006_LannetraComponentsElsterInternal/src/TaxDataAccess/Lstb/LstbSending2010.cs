@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+
+namespace Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb
+{
+    /// <summary>
+    /// Reader for tax year 2010. Only certificates are read; cancellations are not part of this
+    /// layout.
+    /// </summary>
+    internal class LstbSending2010 : ILstbSending
+    {
+        private readonly LstbSendingDataProviderV2009 _dataProvider;
+
+        internal LstbSending2010(string lstbSending)
+        {
+            // The namespace must match the submitted document exactly, year segment included.
+            this._dataProvider = new LstbSendingDataProviderV2009(lstbSending, "http://www.elsterlohn.de/2010-01/XMLSchema");
+        }
+
+        public IEnumerable<LstbEmployee> Employees 
+        { 
+            get
+            {
+                return this._dataProvider.Employees;
+            }
+        }
+
+        public string TransferTicket
+        {
+            get
+            {
+                return this._dataProvider.TransferTicket;
+            }
+        }
+    }
+}

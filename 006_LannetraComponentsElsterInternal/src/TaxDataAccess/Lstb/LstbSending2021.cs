@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb
+{
+    /// <summary>
+    /// Reader for tax year 2021. Certificates and cancellations are read from the same document.
+    /// </summary>
+    internal class LstbSending2021 : ILstbSending
+    {
+        private readonly LstbSendingDataProviderV2016 _dataProvider;
+
+        private readonly LstbStornoDataProviderV2016 _dataProviderStorno;
+
+        internal LstbSending2021(string lstbSending)
+        {
+            this._dataProvider = new LstbSendingDataProviderV2016(lstbSending, "http://www.elsterlohn.de/2021-01/XMLSchema");
+            // The cancellation namespace is the same as in 2016.
+            _dataProviderStorno = new LstbStornoDataProviderV2016(lstbSending, "http://www.elsterlohn.de/LStBStornoV1/XMLSchema");
+        }
+
+        public IEnumerable<LstbEmployee> Employees 
+        { 
+            get
+            {
+                // Certificates come first, then cancellations. The result is lazily concatenated.
+                return this._dataProvider.Employees.Concat(this._dataProviderStorno.Employees);
+            }
+        }
+
+        public string TransferTicket
+        {
+            get
+            {
+                return this._dataProvider.TransferTicket;
+            }
+        }
+    }
+}

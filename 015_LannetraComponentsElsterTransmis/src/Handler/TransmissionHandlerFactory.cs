@@ -1,0 +1,76 @@
+using System;
+using Lannetra.Components.Elster.Transmission.SendCase;
+using Lannetra.Components.Elster.TransmissionInterfaces;
+
+namespace Lannetra.Components.Elster.Transmission.Handler
+{
+    /// <summary>
+    /// This factory class is responsible for creating transmission handler instances.
+    /// </summary>
+    public static class TransmissionHandlerFactory
+    {
+        /// <summary>
+        /// The factory method to create new transmission handler instances.
+        /// </summary>
+        /// <param name="processor">The payload processor</param>
+        /// <param name="sendCase">The send case</param>
+        /// <param name="certificate">The payload certificate</param>
+        /// <returns>A transmission handler</returns>
+        public static ITransmissionHandler Create(IPayloadProcessor processor, ISendCase sendCase,
+            ICertificate certificate)
+        {
+            var sendCaseType = sendCase.Type;
+
+            switch (sendCaseType)
+            {
+                // Both UST types share one handler.
+                case SendCaseType.UST:
+                case SendCaseType.UST_ZP:
+                    return new TransmissionHandlerUstvaDfv(processor, certificate);
+                case SendCaseType.LST_ASYNC:
+                    return new TransmissionHandlerLsta(processor, certificate);
+                case SendCaseType.LSTB_ASYNC:
+                    return new TransmissionHandlerLstb(processor, certificate);
+                case SendCaseType.LSTB_PROTOCOL:
+                {
+                    // Only the two handlers that fetch data in a second step get a data retrieval
+                    // provider, built from the product name, product version and data provider on
+                    // the send case.
+                    var sendCaseLstbProtocol = sendCase as ISendCaseLstbProtocol;
+                    var dataRetrieval = new DataRetrievalProvider(sendCaseLstbProtocol.ProductName,
+                        sendCaseLstbProtocol.ProductVersion, sendCaseLstbProtocol.DataProvider);
+                    return new TransmissionHandlerLstbProtocol(processor, certificate, dataRetrieval);
+                }
+                case SendCaseType.USTE_ASYNC:
+                    return new TransmissionHandlerUste(processor, certificate);
+                case SendCaseType.ZM:
+                    return new TransmissionHandlerZm(processor, certificate);
+                case SendCaseType.EBALANCE:
+                    return new TransmissionHandlerEbalance(processor, certificate);
+                case SendCaseType.EUER:
+                    return new TransmissionHandlerEuer(processor, certificate);
+                case SendCaseType.ELSTAM_AN:
+                    return new TransmissionHandlerElstamAn(processor, certificate);
+                case SendCaseType.ELSTAM_AB:
+                    return new TransmissionHandlerElstamAb(processor, certificate);
+                case SendCaseType.ELSTAM_UM:
+                    return new TransmissionHandlerElstamUm(processor, certificate);
+                case SendCaseType.ELSTAM_AEND_ABH_ABKINDER:
+                {
+                    var sendCaseElstamAeandListAbh = sendCase as ISendCaseElstamAendListAbh;
+                    var dataRetrieval = new DataRetrievalProvider(sendCaseElstamAeandListAbh.ProductName,
+                        sendCaseElstamAeandListAbh.ProductVersion, sendCaseElstamAeandListAbh.DataProvider);
+                    return new TransmissionHandlerElstamAendListAbh(processor, certificate, dataRetrieval);
+                }
+                // The confirmation type gets no data retrieval provider; it only sends the
+                // confirmation payload.
+                case SendCaseType.ELSTAM_AEND_ABH_ABKINDER_CONFIRMATION:
+                    return new TransmissionHandlerElstamAendListAbhConfirmation(processor, certificate);
+                default:
+                    // Any type not listed here throws; every new send case type needs its own
+                    // case.
+                    throw new ArgumentOutOfRangeException();
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Lannetra.Components.Elster.Transmission.SendCase
+{
+    /// <summary>
+    /// Submission kind that adds only the taxable period to ISendCase.
+    /// </summary>
+    public interface ISendCaseLsta : ISendCase
+    {
+        int TaxablePeriod { get; }
+    }
+}

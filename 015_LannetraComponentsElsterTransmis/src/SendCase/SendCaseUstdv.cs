@@ -1,0 +1,44 @@
+using System;
+using Lannetra.Components.Elster.TransmissionInterfaces;
+using SendCaseType = Lannetra.Components.Elster.TransmissionInterfaces.SendCaseType;
+
+namespace Lannetra.Components.Elster.Transmission.SendCase
+{
+    /// <summary>
+    /// VAT filing whose producer code depends only on whether the application is federal-state or
+    /// federal. Both the send and the full-query variants share a code.
+    /// </summary>
+    public class SendCaseUstdv : SendCaseBase, ISendCaseUstvaDfv
+    {
+        public SendCaseUstdv(int taxablePeriod, bool isTestCase, string dataPath) : base(isTestCase, dataPath)
+        {
+            TaxablePeriod = taxablePeriod;
+        }
+
+        public override SendCaseType Type
+        {
+            get { return SendCaseType.Ustdv; }
+        }
+
+        public int TaxablePeriod { get; private set; }
+
+        public override string ProducerId
+        {
+            get
+            {
+                // Ids outside these four throw, so ApplicationId must be set first.
+                switch (ApplicationId)
+                {
+                    case ApplicationId.UebermittlungBundesstaatlich:
+                    case ApplicationId.VollabfrageBundesstaatlich:
+                        return "00215";
+                    case ApplicationId.UebermittlungFoederal:
+                    case ApplicationId.VollabfrageFoederal:
+                        return "00263";
+                    default:
+                        throw new ArgumentOutOfRangeException("Application", "The given application id not valid at this point");
+                }
+            }
+        }
+    }
+}
