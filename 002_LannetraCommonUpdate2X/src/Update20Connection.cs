@@ -11,7 +11,7 @@ namespace Lannetra.Common.Update2X
     using System.Reflection;
     using System.Text.RegularExpressions;
 
-    using HMG.Core.Diagnostics.LoggingV4;
+    using VALVAVEL.Core.Diagnostics.LoggingV4;
     using HMG.Core.Diagnostics.TrackingV4;
 
     using Lannetra.Common.Update2X.Extensions;

@@ -2,7 +2,7 @@ namespace Lannetra.Common.Update2X
 {
     using Lannetra.Common.Update2X.Extensions;
     using Microsoft.Win32;
-    using HMG.Core.Diagnostics.LoggingV4;
+    using VALVAVEL.Core.Diagnostics.LoggingV4;
     using Lannetra.Common.Update2X.Serial;
 
     /// <summary>

@@ -1,5 +1,5 @@
 using System;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using Microsoft.Win32;
 
 namespace Lannetra.Components.DruckNT.PDFOptionDialogLib.Data

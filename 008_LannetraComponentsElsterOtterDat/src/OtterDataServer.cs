@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Xml;
 using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.Elster.DbUtilities;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using Hmg.Core.Persistence;
 using Hmg.Core.Persistence.Runtime;
 using Lannetra.Components.ElsterUtilities;

@@ -1,5 +1,5 @@
 using Lannetra.Components.Elster.DbUtilities;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using Hmg.Core.Persistence;
 using Hmg.Core.Persistence.SqlQuery;
 using System;

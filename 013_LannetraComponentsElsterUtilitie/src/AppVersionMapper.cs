@@ -118,17 +118,17 @@ namespace Lannetra.Components.ElsterUtilities
         {
             switch (appId)
             {
-                case sTransmission.ApplicationId.Default:
+                case sTransmission.ApplicationId.LogePro:
                     return string.Empty;
-                case sTransmission.ApplicationId.fsw:
+                case sTransmission.ApplicationId.BuhaPro:
                     return string.Empty;
-                case sTransmission.ApplicationId.lsw:
+                case sTransmission.ApplicationId.LogeStd:
                     return "lg";
-                case sTransmission.ApplicationId.ksw:
+                case sTransmission.ApplicationId.BuhaStd:
                     return "bh";
-                case sTransmission.ApplicationId.esw:
+                case sTransmission.ApplicationId.BueroEasy:
                     return "qb";
-                case sTransmission.ApplicationId.vsw:
+                case sTransmission.ApplicationId.Finanzmanager:
                     return "qw";
                 default:
                     throw new ArgumentOutOfRangeException("appId", appId, null);

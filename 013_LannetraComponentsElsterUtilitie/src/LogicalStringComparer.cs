@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using HMG.Core.Diagnostics;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 
 namespace Lannetra.Components.ElsterUtilities
 {

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using Microsoft.Win32;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 
 namespace Lannetra.Components.ElsterUtilities
 {

@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Reflection;
 using System.Text;
 
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 
 namespace Lannetra.Components.ElsterUtilities
 {

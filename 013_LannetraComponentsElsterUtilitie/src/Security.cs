@@ -1,5 +1,5 @@
 using System.Net;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 

@@ -3,8 +3,9 @@ using System.Linq;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using Lannetra.Components.Elster.TransmissionInterfaces;
+using ApplicationId = Lannetra.Components.Elster.TransmissionInterfaces.ApplicationId;
 
 namespace Lannetra.Components.ElsterUtilities
 {
@@ -281,11 +282,11 @@ namespace Lannetra.Components.ElsterUtilities
 			// setters.
 			_registryGroup.RegisterItem("TotalTaxEntityCount", -1);
 			_registryGroup.RegisterItem("TaxEntityCountOneYearAgo", -1);
-			_registryGroup.RegisterCollectionItem("LoadingTimeInitElsterDb", new LongCollectionConverter());
-			_registryGroup.RegisterCollectionItem("LoadingTimeSdbContentForOutbox", new LongCollectionConverter());
-			_registryGroup.RegisterCollectionItem("LoadingTimeSdbContentForHistory", new LongCollectionConverter());
-			_registryGroup.RegisterCollectionItem("LoadingTimeUiForOutbox", new LongCollectionConverter());
-			_registryGroup.RegisterCollectionItem("LoadingTimeUiForHistory", new LongCollectionConverter());
+			_registryGroup.RegisterCollectionItem<long>("LoadingTimeInitElsterDb", new LongCollectionConverter());
+			_registryGroup.RegisterCollectionItem<long>("LoadingTimeSdbContentForOutbox", new LongCollectionConverter());
+			_registryGroup.RegisterCollectionItem<long>("LoadingTimeSdbContentForHistory", new LongCollectionConverter());
+			_registryGroup.RegisterCollectionItem<long>("LoadingTimeUiForOutbox", new LongCollectionConverter());
+			_registryGroup.RegisterCollectionItem<long>("LoadingTimeUiForHistory", new LongCollectionConverter());
 			// Null marks statistics that have never been sent; SendingNecessary depends on this.
 			_registryGroup.RegisterItem("LastSending", (DateTime?)null, new DateTimeConverter());
 			_registryGroup.RegisterItem("AppId", (ApplicationId?)null, new ApplicationIdConverter());

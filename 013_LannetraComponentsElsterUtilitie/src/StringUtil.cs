@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Text;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 
 namespace Lannetra.Components.ElsterUtilities
 {
@@ -61,9 +61,7 @@ namespace Lannetra.Components.ElsterUtilities
             catch (OutOfMemoryException)
             {
                 string message = string.Format("OutOfMem: {0}", MethodBase.GetCurrentMethod().Name.ToString());
-                // The message is at least 30 characters long whatever the method name, so
-                // Substring cannot throw here.
-                Log.Trace(message.Substring(0, 30));
+                Log.Trace(message.Substring(0, Math.Min(30, message.Length)));
             }
             // After an out-of-memory error the result is the empty string, not the input.
             return ret;
@@ -230,7 +228,7 @@ namespace Lannetra.Components.ElsterUtilities
 			catch (OutOfMemoryException)
 			{
 				string message = string.Format("OutOfMem: {0}", MethodBase.GetCurrentMethod().Name.ToString());
-				Log.Trace(message.Substring(0, 30));
+				Log.Trace(message.Substring(0, Math.Min(30, message.Length)));
 			}
 			return ret;
 		}

@@ -2,8 +2,6 @@ using System;
 using System.Globalization;
 using System.Xml;
 using System.Xml.Linq;
-using Lannetra.Components.Elster.SupportingFunctions;
-using Lannetra.Components.Elster.SupportingFunctions.AccessLayer;
 using Lannetra.Components.ElsterInterfaces.V2;
 
 namespace Lannetra.Components.ElsterUtilities

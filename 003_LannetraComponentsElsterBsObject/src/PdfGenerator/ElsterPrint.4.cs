@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Windows.Forms;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using System.Xml;
 using System.Xml.XPath;
 using Lannetra.Components.ElsterInterfaces.V2;

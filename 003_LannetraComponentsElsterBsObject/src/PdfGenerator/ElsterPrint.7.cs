@@ -2,7 +2,7 @@ using System;
 using System.Xml;
 using System.Windows.Forms;
 
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using Lannetra.Components.Elster.DataServer;
 
 namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator

@@ -10,7 +10,7 @@ using System.Xml;
 using Lannetra.Components.Elster.DataServer;
 using Lannetra.Components.Elster.DbDeclarations;
 
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 
 namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 {

@@ -18,7 +18,7 @@ using Lannetra.Components.ElsterDataServerUtilities;
 using Lannetra.Components.ElsterInternals;
 using Lannetra.Components.ElsterUiLibrary;
 using Lannetra.Components.ElsterUtilities;
-using HMG.Core.Diagnostics.LoggingV4;
+using VALVAVEL.Core.Diagnostics.LoggingV4;
 using Hmg.Components.ElsterControl20;
 using Lexware.WizardFramework;
 
