@@ -58,6 +58,12 @@ namespace Elster.Tests
         }
 
         [Fact]
+        public void DataDirectoryIsReadFromTheInstallSettings()
+        {
+            Assert.Equal(TestEnvironment.DataDir, Options.ElsterDataDir);
+        }
+
+        [Fact]
         public void LogicalComparerOrdersNumbersByValue()
         {
             var comparer = new LogicalStringComparer(false);

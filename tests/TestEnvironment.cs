@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+
+namespace Elster.Tests
+{
+    /// <summary>
+    /// Sets the install settings an installer would write (Mono keeps the registry in files) to
+    /// fresh folders on this machine, once per test run.
+    /// </summary>
+    public static class TestEnvironment
+    {
+        public const string ElsterKey = @"SOFTWARE\Tallatix\Elektronische Steueranmeldung";
+
+        private static readonly Lazy<string> RootFolder = new Lazy<string>(Install);
+
+        public static string Root { get { return RootFolder.Value; } }
+
+        public static string ProgDir { get { return Path.Combine(Root, "Prog"); } }
+
+        public static string DataDir { get { return Path.Combine(Root, "Daten"); } }
+
+        /// <summary>A new empty folder below the test root.</summary>
+        public static string NewFolder(string name)
+        {
+            var path = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        private static string Install()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "elster-tests-" + Guid.NewGuid().ToString("N"));
+            using (var key = Registry.LocalMachine.CreateSubKey(ElsterKey + @"\Verzeichnisse"))
+            {
+                foreach (var name in new[] { "Prog", "Daten", "Formulare", "Hilfe" })
+                {
+                    var folder = Path.Combine(root, name);
+                    Directory.CreateDirectory(folder);
+                    key.SetValue(name, folder);
+                }
+            }
+            return root;
+        }
+    }
+}
