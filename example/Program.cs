@@ -1,0 +1,28 @@
+using System;
+using System.Linq;
+
+namespace Elster.Example
+{
+    /// <summary>
+    /// A short host: each command builds the host's inputs from files or the command line, calls
+    /// one entry point of the components and prints what comes back.
+    /// </summary>
+    public static partial class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("usage: Example.exe <command> [arguments]");
+                return 2;
+            }
+            var rest = args.Skip(1).ToArray();
+            switch (args[0])
+            {
+                default:
+                    Console.WriteLine("unknown command " + args[0]);
+                    return 2;
+            }
+        }
+    }
+}
