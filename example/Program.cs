@@ -19,6 +19,9 @@ namespace Elster.Example
             var rest = args.Skip(1).ToArray();
             switch (args[0])
             {
+                case "serials": return Serials(rest);
+                case "install-serial": return InstallSerial(rest);
+                case "update-info": return UpdateInfo(rest);
                 default:
                     Console.WriteLine("unknown command " + args[0]);
                     return 2;

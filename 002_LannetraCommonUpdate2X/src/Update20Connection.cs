@@ -23,7 +23,7 @@ namespace Lannetra.Common.Update2X
     internal class Update20Connection
     {
         [ImportMany(typeof(IUpdatePersister))]
-        private IUpdatePersister[] _persistertImpls;
+        private IUpdatePersister[] _persistertImpls = new IUpdatePersister[0];
 
         private static readonly Logger HmgLogger = LogManager.GetCurrentClassLogger();
         private static readonly int MinimumFutureUpdateGarantee = 7;
@@ -576,12 +576,12 @@ namespace Lannetra.Common.Update2X
                 if ((serial.GuaranteeActivationDate.AddDays(366) > DateTime.Now.AddDays(MinimumFutureUpdateGarantee))
                     && (serial.GuaranteeActivationDate < DateTime.Now.AddDays(1)))
                 {
-                    // The activation date, not its end, is stored, which later lets a serial pass
-                    // only if that date is over seven days ahead.
+                    // The end date is kept, so a later serial past its own window still passes
+                    // while this guarantee reaches over seven days ahead.
                     if (serial.GuaranteeActivationDate.AddDays(366) > GaranteeEndDate)
                     {
                         // since one and zero year products mix
-                        GaranteeEndDate = serial.GuaranteeActivationDate;
+                        GaranteeEndDate = serial.GuaranteeActivationDate.AddDays(366);
                     }
 
                     HmgLogger.Debug("Update20: 'Einmalkauf' Garantee valid for '" + serial.Serial.SafeSubstring(0, 6) + "...'");

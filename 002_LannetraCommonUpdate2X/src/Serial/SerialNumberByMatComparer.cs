@@ -20,10 +20,9 @@ namespace Lannetra.Common.Update2X.Serial
         {
             if (product is null) return 0;
 
-            int hashProductName = product.MaterialNumber == null ? 0 : product.MaterialNumber.GetHashCode();
             int hashProductMat = product.MaterialNumber == null ? 0 : product.MaterialNumber.GetHashCode();
 
-            return hashProductName ^ hashProductMat;
+            return hashProductMat;
         }
     }
 }
