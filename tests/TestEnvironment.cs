@@ -40,6 +40,12 @@ namespace Elster.Tests
                     key.SetValue(name, folder);
                 }
             }
+            // The database templates the installer puts into the data folder: empty SQLite files
+            // (the tables are created on open) and a key file with an empty password.
+            foreach (var template in new[] { "MagpieTemplate.sdb", "OtterTemplate.sdb", "ElsTemplate.dd" })
+            {
+                File.WriteAllText(Path.Combine(root, "Daten", template), string.Empty);
+            }
             return root;
         }
     }

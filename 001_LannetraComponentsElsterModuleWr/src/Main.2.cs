@@ -44,9 +44,9 @@ namespace Lannetra.Components.ElsterModuleWrapper
             using (IDataServer dataServer = GetInitializedDataServer(application))
             {
                 dataServer.GetStatus(taxCase.ToString(), out dbStatus, out status);
-                // Only STAT_REGISTERED counts as registered. Every other status yields false,
+                // Only Successful counts as registered. Every other status yields false,
                 // while the ticket and protocol are still returned.
-                if (dbStatus == ElsterDbDeclarations.StatusIDs.STAT_REGISTERED)
+                if (dbStatus == ElsterDbDeclarations.StatusIDs.Successful)
                 {
                     isRegistered = true;
                 }
@@ -394,19 +394,19 @@ namespace Lannetra.Components.ElsterModuleWrapper
                 string guids = string.Empty;
                 IEnumerable<Guid> guidsEnumerator = null;
                 int count = 0;
-                // Guid.Empty selects STAT_BEANTRAGT cases of all companies; any other value
+                // Guid.Empty selects WaitingForProtocol cases of all companies; any other value
                 // narrows the list to that company.
                 if (company == Guid.Empty)
                 {
-                    dataServer.GetGuidListWithStatus(ElsterDbDeclarations.StatusIDs.STAT_BEANTRAGT, out guids, out count);
+                    dataServer.GetGuidListWithStatus(ElsterDbDeclarations.StatusIDs.WaitingForProtocol, out guids, out count);
                 }
                 else
                 {
-                    dataServer.GetGuidListWithStatusAndCompanyGuid(ElsterDbDeclarations.StatusIDs.STAT_BEANTRAGT, company, out guids, out count);
+                    dataServer.GetGuidListWithStatusAndCompanyGuid(ElsterDbDeclarations.StatusIDs.WaitingForProtocol, company, out guids, out count);
                 }
                 guids = Casts.GetCommaSeparatedSendCaseString(guids);
                 guidsEnumerator = Casts.GetGuidEnumeratorFromCommaSeparatedList(guids);
-                // Fetch is handed only the guids of STAT_BEANTRAGT cases, after the same
+                // Fetch is handed only the guids of WaitingForProtocol cases, after the same
                 // conversion as in the send-case lookup.
                 return this.Fetch(application, guidsEnumerator, elsterNamespaceVersion);
             }

@@ -124,9 +124,7 @@ namespace Lannetra.Components.Elster.OtterDataServer
         }
 
         /// <summary>
-        /// Returns a new entity with every column copied from the loaded row, or null when nothing
-        /// matches. A column added to OtterfilesEntity must also be copied here or it comes back
-        /// unset.
+        /// Returns the entity loaded with every column of the row, or null when nothing matches.
         /// </summary>
         internal OtterfilesEntity ExecGetSingleOtterfile(Guid taxCaseGuid, String fileNameWithExtension)
         {
@@ -144,9 +142,9 @@ namespace Lannetra.Components.Elster.OtterDataServer
                     OtterfilesEntity otterfilesEntity;
                     if (connection.TryLoadEntity(otterfilesEntityQuery, out otterfilesEntity))
                     {
-                        // Byte-array columns are copied by reference, so the returned entity
-                        // shares the arrays of the loaded one.
-                        otterfilesEntityToReturn = new OtterfilesEntity();
+                        // The loaded entity is a new object of its own, so it is the one returned;
+                        // the copies below leave its values as loaded.
+                        otterfilesEntityToReturn = otterfilesEntity;
                         otterfilesEntityToReturn.ColumnGuid = otterfilesEntity.ColumnGuid;
                         otterfilesEntityToReturn.TaxCaseGuid = otterfilesEntity.TaxCaseGuid;
                         otterfilesEntityToReturn.FileNameWithExtension = otterfilesEntity.FileNameWithExtension;
@@ -277,7 +275,7 @@ namespace Lannetra.Components.Elster.OtterDataServer
                 // A null result from the loader counts as zero files.
                 if (anzahlOtterfilesExistierenBereitsEntities != null)
                 {
-                    anzTupelItems = anzahlOtterfilesExistierenBereitsEntities.Count;
+                    anzTupelItems = anzahlOtterfilesExistierenBereitsEntities.Count > 0 ? anzahlOtterfilesExistierenBereitsEntities[0].Otterfiles : 0;
                 }
             }
             return anzTupelItems;

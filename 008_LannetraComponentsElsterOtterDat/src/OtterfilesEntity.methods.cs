@@ -2,7 +2,6 @@ using Hmg.Core.Persistence.Runtime;
 using System;
 using System.Collections.Generic;
 using Hmg.Core.Persistence;
-using Hmg.Core.Diagnostics;
 
 #pragma warning disable 1591
 namespace Lannetra.Components.Elster.OtterDataServer

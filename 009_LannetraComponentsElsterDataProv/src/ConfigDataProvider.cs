@@ -304,7 +304,7 @@ namespace Lannetra.Components.Elster.DataProvider
                 var activeCertificateType = ActiveCertificateType;
                 yield return EngelHelper.CreateForCertificateType(activeCertificateType);
 
-                if (activeCertificateType == CertificateType.HttpsMedia)
+                if (activeCertificateType == CertificateType.Stick)
                 {
                     // The stick name is only compared for media certificates and may be null when
                     // StickName is empty.

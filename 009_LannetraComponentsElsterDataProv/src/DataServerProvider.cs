@@ -69,7 +69,7 @@ namespace Lannetra.Components.Elster.DataProvider
                     }
                 }
 
-                if (!dataServer.Initialize2())
+                if (!dataServer.Initialize())
                 {
                     return null;
                 }
@@ -152,7 +152,7 @@ namespace Lannetra.Components.Elster.DataProvider
             var result = string.Empty;
             // Whatever the server writes into result is returned unchanged; no error code is read,
             // so a missing field cannot be told apart from an empty one by this method.
-            dataServer.GetField(guid.ToString(), fieldName, ref result);
+            dataServer.GetField(guid.ToString(), fieldName, out result);
 
             return result;
         }
@@ -167,7 +167,7 @@ namespace Lannetra.Components.Elster.DataProvider
             ElsterDbDeclarations.StatusIDs result = default(ElsterDbDeclarations.StatusIDs);
             string error = string.Empty;
             // Errors are not checked, so a failed lookup gives the enum's default value.
-            dataServer.GetStatus(guid.ToString(), ref result, ref error);
+            dataServer.GetStatus(guid.ToString(), out result, out error);
 
             return result;
         }
@@ -407,11 +407,11 @@ namespace Lannetra.Components.Elster.DataProvider
             var email = string.Empty;
             // Each field is read straight from the server, so a field it does not set stays an
             // empty string; unlike the config version, no phone number is read.
-            dataServer.GetField(guid.ToString(), "DatLiefName", ref name);
-            dataServer.GetField(guid.ToString(), "DatLiefStrasse", ref street);
-            dataServer.GetField(guid.ToString(), "DatLiefPlz", ref zip);
-            dataServer.GetField(guid.ToString(), "DatLiefOrt", ref city);
-            dataServer.GetField(guid.ToString(), "DatLiefEmail", ref email);
+            dataServer.GetField(guid.ToString(), "DatLiefName", out name);
+            dataServer.GetField(guid.ToString(), "DatLiefStrasse", out street);
+            dataServer.GetField(guid.ToString(), "DatLiefPlz", out zip);
+            dataServer.GetField(guid.ToString(), "DatLiefOrt", out city);
+            dataServer.GetField(guid.ToString(), "DatLiefEmail", out email);
 
             return new ProviderInfo
             {
@@ -432,10 +432,10 @@ namespace Lannetra.Components.Elster.DataProvider
         {
             var unusedValue = string.Empty;
             var tmpData = string.Empty;
-            // Only the tax data output is used; the first ref value is ignored, and the V11
+            // Only the tax data output is used; the first out value is ignored, and the V11
             // namespace version is requested explicitly.
-            dataServer.GetData(ElsterDbDeclarations.DataProviderActionType.PROVIDE_TAXDATA, guid.ToString(), ref unusedValue,
-                              string.Empty, ref tmpData, ElsterDbDeclarations.ElsterNamespaceVersion.V11);
+            dataServer.GetData(ElsterDbDeclarations.DataProviderActionType.PROVIDE_TAXDATA, guid.ToString(), out unusedValue,
+                              string.Empty, out tmpData, ElsterDbDeclarations.ElsterNamespaceVersion.V11);
 
             return tmpData;
         }
@@ -464,7 +464,7 @@ namespace Lannetra.Components.Elster.DataProvider
 
             // Config data is not tied to a case, so the case and extra arguments are passed as
             // empty strings.
-            dataServer.GetData(ElsterDbDeclarations.DataProviderActionType.PROVIDE_CONFIG, "", ref unusedValue, "", ref data);
+            dataServer.GetData(ElsterDbDeclarations.DataProviderActionType.PROVIDE_CONFIG, "", out unusedValue, "", out data);
 
             return data;
         }
@@ -534,14 +534,14 @@ namespace Lannetra.Components.Elster.DataProvider
         public static string GetDefinedDataPath(IDataServer dataServer)
         {
             var path = string.Empty;
-            dataServer.GetParam(ElsterDbDeclarations.ParamIdentifier.PARAM_DataPath, null, ref path);
+            dataServer.GetParam(ElsterDbDeclarations.ParamIdentifier.PARAM_DataPath, null, out path);
             return path;
         }
         
         private static string ReadCertificateInfoFromTaxCase(IDataServer dataServer, Guid taxCaseGuid)
         {
             var value = string.Empty;
-            dataServer.GetField(taxCaseGuid.ToString(), "SendCaseCertificateCharacteristics", ref value);
+            dataServer.GetField(taxCaseGuid.ToString(), "SendCaseCertificateCharacteristics", out value);
 
             // An empty field gives null, which CertificateProperties.Create then receives for a
             // case stored without certificate data.

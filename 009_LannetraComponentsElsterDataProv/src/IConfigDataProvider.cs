@@ -3,7 +3,7 @@ using System.Xml.Linq;
 
 using Lannetra.Components.Elster.DataServer;
 using Lannetra.Components.Elster.TransmissionInterfaces;
-using Lannetra.Components.ElsterUtilities.EngelHelper;
+using static Lannetra.Components.ElsterUtilities.EngelHelper;
 
 namespace Lannetra.Components.Elster.DataProvider
 {

@@ -294,7 +294,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                     if (errCode == ElsterDbDeclarations.ErrorCode.Success)
                     {
                         ElsterDataServer.GetField(taxCaseGuid, "DateDelivered", out var deliveredDate);
-                        ElsterDataServer.SetStatus(taxCaseGuid, ElsterDbDeclarations.StatusIDs.Success, deliveredDate, ref errCode,
+                        ElsterDataServer.SetStatus(taxCaseGuid, ElsterDbDeclarations.StatusIDs.Successful, deliveredDate, ref errCode,
                             ref errText);
                         ElsterDataServer.SetListOfSendCases(taxCaseGuid);
 

@@ -668,12 +668,12 @@ namespace Lannetra.Components.ElsterAppAdaptor
                 if (_elsterDataServer == null)
                 {
                     _elsterDataServer = new MagpieDataServer();
-                    ElsterDbDeclarations.ErrorCode errorCode;
-                    string errorText;
+                    ElsterDbDeclarations.ErrorCode errorCode = default(ElsterDbDeclarations.ErrorCode);
+                    string errorText = null;
                     // The error outputs of SetParam are overwritten by the second call and never
                     // checked.
-                    _elsterDataServer.SetParam(ElsterDbDeclarations.ParamIdentifier.AppId, this.AppId, out errorCode, out errorText);
-                    _elsterDataServer.SetParam(ElsterDbDeclarations.ParamIdentifier.DataPath, DataPath, out errorCode, out errorText);
+                    _elsterDataServer.SetParam(ElsterDbDeclarations.ParamIdentifier.AppId, this.AppId, ref errorCode, ref errorText);
+                    _elsterDataServer.SetParam(ElsterDbDeclarations.ParamIdentifier.DataPath, DataPath, ref errorCode, ref errorText);
                     _elsterDataServer.Initialize();
                 }
                 return _elsterDataServer;

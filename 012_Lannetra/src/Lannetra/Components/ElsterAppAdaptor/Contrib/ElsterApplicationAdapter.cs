@@ -648,7 +648,7 @@ namespace Lannetra.Components.ElsterAppAdaptor.Contrib
 				if (!_dataServer.IsAlive)
 					throw new ObjectDisposedException("_dataServer");
 				var ds = (Lannetra.Components.Elster.DataServer.IDataServer)_dataServer.Target;
-				ds.GetStatus(GlobalId.ToString(), ref statusId, ref statusText);
+				ds.GetStatus(GlobalId.ToString(), out statusId, out statusText);
 				return statusId;
 			}
 		}
