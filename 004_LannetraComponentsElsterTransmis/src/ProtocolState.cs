@@ -24,6 +24,7 @@ namespace Lannetra.Components.Elster.TransmissionInterfaces
         /// <summary>
         /// For send cases still waiting for their protocol.
         /// </summary>
-        WaitingForProtocol
+        WaitingForProtocol,
+        Pending = WaitingForProtocol
     }
 }

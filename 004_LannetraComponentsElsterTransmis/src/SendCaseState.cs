@@ -14,6 +14,15 @@ namespace Lannetra.Components.Elster.TransmissionInterfaces
         WaitingForProtocol,
         Accepted,
         Rejected,
-        PartiallyAccepted
+        PartiallyAccepted,
+        Delayed,
+        Cancelled,
+        Successful,
+        Error,
+        TargetSvcNotAvailable,
+        /// <summary>
+        /// A protocol retrieval to repeat later: the case still waits for its protocol.
+        /// </summary>
+        RepeatableSendingError = WaitingForProtocol
     }
 }

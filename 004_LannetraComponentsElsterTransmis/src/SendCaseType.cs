@@ -31,6 +31,24 @@ namespace Lannetra.Components.Elster.TransmissionInterfaces
         ElstamAb = 1024,
         ElstamUm = 2048,
         ElstamAenListAbh = 4096,
-        ElstamAenListAbhConfirmation = 8192
+        ElstamAenListAbhConfirmation = 8192,
+
+        // The spellings the transmission part uses for the same types.
+        Ustva = UstVa,
+        Lsta = LstA,
+        Lstb = LstB,
+        LSTB_PROTOCOL = LstBProtocol,
+        Ustdv = UstDv,
+        Euer = EueR,
+        ElStAMAntragsliste = ElstamAenListAbh,
+        ElStAMAntragslisteBestaetigung = ElstamAenListAbhConfirmation,
+
+        // Types of another product line that the transmission part tests for; no send case has
+        // them.
+        StolCrypt = 16384,
+        StolPreReg = 32768,
+        StolDeclBalance = 65536,
+        StolDeductionCert = 131072,
+        OneTimeRetrievalWithCertificate = 262144
     }
 }

@@ -11,6 +11,10 @@ namespace Lannetra.Components.Elster.TransmissionInterfaces
         Quartal = 2,
         Year = 3,
         Period = 4,
-        Lstb = 5
+        Lstb = 5,
+        Monthly = Month,
+        Quartly = Quartal,
+        Yearly = Year,
+        Adhoc = Period
     }
 }

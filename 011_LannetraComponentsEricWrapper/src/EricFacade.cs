@@ -16,7 +16,6 @@ namespace Lannetra.Components.EricWrapper
 	using Lannetra.Components.Elster.TransmissionInterfaces;
 	using Lannetra.Components.Elster.TransmissionInterfaces.Exceptions;
 	using Lannetra.Components.ElsterInterfaces.V2;
-	using Lannetra.Components.ElsterObjects;
 	using Lannetra.Components.ElsterUtilities;
 	using Properties;
 	using PlausibilityRepairer = Lannetra.Components.ElsterUtilities.PlausibilityRepairer;

@@ -51,7 +51,7 @@ namespace Lannetra.Components.EricWrapper
                     Regex regex = new Regex(string.Format("('value ')(.*?)(')"));
                     // Only text inside 'value '...' is masked; the lazy match stops at the first
                     // closing quote, so a value containing a quote is only partly masked.
-                    string replaced = regex.Replace(line, m => m.Groups[1].Value + m.Groups[2].Value.Anonymize() + m.Groups[3].Value);
+                    string replaced = regex.Replace(line, m => m.Groups[1].Value + StringUtil.Anonymize(m.Groups[2].Value) + m.Groups[3].Value);
                     strb.Append(replaced);
                 }
 
@@ -62,7 +62,7 @@ namespace Lannetra.Components.EricWrapper
                 const String mess = "OutOfMem: {0}";
                 String localmess = string.Format(mess, MethodBase.GetCurrentMethod().Name);
                 // On out-of-memory the method returns an empty string rather than throwing.
-                Log.Trace(localmess.Substring(0, 30));
+                Log.Trace(localmess.Substring(0, Math.Min(30, localmess.Length)));
             }
             return result;
         }

@@ -11,7 +11,7 @@ using Lannetra.Components.EricWrapper.EricTypes.EricBearbeiteVorgang;
 using Lannetra.Components.EricWrapper.EricTypes.EricGetErrormessagesFromXMLAnswer;
 using Lannetra.Components.EricWrapper.NativeBindings;
 using Lannetra.Components.EricWrapper.NativeBindings.EricTypes;
-using Lannetra.Components.ElsterObjects;
+using Lannetra.Components.ElsterUtilities;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
 
 namespace Lannetra.Components.EricWrapper

@@ -4,7 +4,6 @@ using Lannetra.Components.EricWrapper.EricTypes;
 using Lannetra.Components.EricWrapper.NativeBindings.EricTypes;
 using Lannetra.Components.Elster.TransmissionInterfaces;
 using Lannetra.Components.Elster.TransmissionInterfaces.Exceptions;
-using Lannetra.Components.ElsterObjects;
 using Lannetra.Components.ElsterUtilities;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
 
@@ -124,7 +123,7 @@ namespace Lannetra.Components.EricWrapper
             String publicKey = null;
             // The USB token is detected by library name and skips the PIN check; other key stores
             // need a non-null Pin here, otherwise the call throws.
-            var pinIsValid = _certificate.KeyStore.Equals(ElsterUsbToken) || _ericFacade.IsCertificatePinValid(_certificate.KeyStore, _certificate.Pin.SecureStringToString());
+            var pinIsValid = _certificate.KeyStore.Equals(ElsterUsbToken) || _ericFacade.IsCertificatePinValid(_certificate.KeyStore, StringUtil.SecureStringToString(_certificate.Pin));
             try
             {
                 var ericCertificate = (EricVerschluesselungsParameter)this;

@@ -11,7 +11,6 @@ namespace Lannetra.Components.EricWrapper
 	using Lannetra.Components.Elster.TransmissionInterfaces;
 	using Lannetra.Components.Elster.TransmissionInterfaces.Exceptions;
 	using Lannetra.Components.ElsterInterfaces.V2;
-	using Lannetra.Components.ElsterObjects;
 	using Lannetra.Components.ElsterUtilities;
 	using Lannetra.Components.OttoWrapper;
 
@@ -665,7 +664,7 @@ namespace Lannetra.Components.EricWrapper
 			try
 			{
 				ottoStatus = ottoFacade.InstanzErzeugen(ElsterUtilities.Helper.GetElsterLogPath(), null, IntPtr.Zero,
-					ref instanzHandle);
+					out instanzHandle);
 				if (ottoStatus != OttoStatusCodeWrapper.OTTO_OK)
 				{
 					throw new Exception(nameof(ottoFacade.InstanzErzeugen));
@@ -696,7 +695,7 @@ namespace Lannetra.Components.EricWrapper
 				foreach (var referenceId in referenceIds)
 				{
 					var bereitstellungId = bereitstellungIds.ElementAt(i);
-					var docReferenceId = referenceId.GetValidEricString();
+					var docReferenceId = StringUtil.GetValidEricString(referenceId);
 					//Empfang beginnen
 					ottoStatus = ottoFacade.OttoEmpfangBeginnen(instanzHandle, docReferenceId, zertifikatHandle,
 						settings.ProducerId,
@@ -715,20 +714,18 @@ namespace Lannetra.Components.EricWrapper
 
 					//Empfang durchführen
 					var pathCompressedStream = Path.Combine(Helper.GetElsterTmpPath(), $"{docReferenceId}.txt");
-					// FileMode.Append adds to an existing file of the same reference id rather
-					// than replacing it, so leftovers from an earlier run stay in front of the new
-					// data.
-					var compressedStream = File.Open(pathCompressedStream, FileMode.Append, FileAccess.Write,
+					// FileMode.Create replaces a file of the same reference id left from an earlier
+					// run, so only the new data is read back.
+					var compressedStream = File.Open(pathCompressedStream, FileMode.Create, FileAccess.Write,
 						FileShare.None);
 
 					// Pulls the download in blocks until Otto reports a non-OK status or an empty
 					// buffer; each block is appended to the temporary file.
 					while (true)
 					{
-						// The status of this call is not stored, so ottoStatus below still holds
-						// the result of OttoRueckgabepufferErzeugen, not of the last continue
-						// call.
-						if (ottoFacade.OttoEmpfangFortsetzen(ottoEmpfangHandle, rueckgabepufferHandle) != OttoStatusCodeWrapper.OTTO_OK)
+						// The status of this call is kept, so a failed download is reported below
+						// instead of the data read so far.
+						if ((ottoStatus = ottoFacade.OttoEmpfangFortsetzen(ottoEmpfangHandle, rueckgabepufferHandle)) != OttoStatusCodeWrapper.OTTO_OK)
 						{
 							break;
 						}
@@ -760,6 +757,7 @@ namespace Lannetra.Components.EricWrapper
 					if (ottoStatus != OttoStatusCodeWrapper.OTTO_OK)
 					{
 						File.Delete(pathCompressedStream);
+						throw new Exception(nameof(ottoFacade.OttoEmpfangFortsetzen));
 					}
 
 					ottoStatus = ottoFacade.OttoEmpfangBeenden(ottoEmpfangHandle);
@@ -816,7 +814,7 @@ namespace Lannetra.Components.EricWrapper
 				}
 
 				var ottoError = ottoFacade.OttoHoleFehlertext(ottoStatus);
-				var assembledErrorMessage = $"{function}{(ottoError != IntPtr.Zero ? ottoError.ToString() : OttoStatuscodeMappingWrapper.GetOttoErrortextFromReturncode(ottoStatus))}";
+				var assembledErrorMessage = $"{function}{(ottoError != IntPtr.Zero ? Marshal.PtrToStringAnsi(ottoError) : OttoStatuscodeMappingWrapper.GetOttoErrortextFromReturncode(ottoStatus))}";
 				//clean up resources
 				if (instanzHandle != IntPtr.Zero)
 				{

@@ -48,7 +48,7 @@ namespace Lannetra.Components.EricWrapper
 		/// </summary>
 		internal void ReportEnd()
 		{
-			_onProgress( TransmissionStep.Finish );
+			_onProgress( TransmissionStep.Finished );
 		}
 
 		/// <summary>
@@ -88,10 +88,10 @@ namespace Lannetra.Components.EricWrapper
 			switch ( id )
 			{
 				case EricProgressStep.EricSendeDaten:
-					_onProgress( TransmissionStep.Send );
+					_onProgress( TransmissionStep.Transmission );
 					break;
 				case EricProgressStep.EricVerarbeiteAntwort:
-					_onProgress( TransmissionStep.Receive );
+					_onProgress( TransmissionStep.Transmission );
 					break;
 				case EricProgressStep.EricSchritteStarten:
 				case EricProgressStep.PreProcessing:

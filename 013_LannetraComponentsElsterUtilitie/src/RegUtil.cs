@@ -382,7 +382,8 @@ namespace Lannetra.Components.ElsterUtilities
 				{
 					return false;
 				}
-				bool exists = key.Handle != null;
+				// An opened key exists; its native handle is not available under Mono.
+				bool exists = true;
 				key.Close();
 				return exists;
 			}

@@ -16,5 +16,93 @@ namespace Lannetra.Components.ElsterUtilities
             var child = node == null ? null : node.SelectSingleNode(xpath);
             return child == null ? string.Empty : child.InnerText;
         }
+
+        /// <summary>
+        /// True when the text is a well-formed XML document.
+        /// </summary>
+        public static bool IsXml(string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return false;
+            }
+
+            try
+            {
+                System.Xml.Linq.XDocument.Parse(text);
+                return true;
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Puts the declaration &lt;?xml version="1.0" encoding="UTF-8"?&gt; in front of the XML text,
+        /// in place of any declaration it has; the rest of the text stays as it is.
+        /// </summary>
+        public static string SetUtf8Declaration(string xml)
+        {
+            var rest = System.Text.RegularExpressions.Regex.Replace(xml.TrimStart('\uFEFF'), @"^\s*<\?xml[^>]*\?>\s*", string.Empty);
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + rest;
+        }
+
+        /// <summary>
+        /// Value of an attribute of the first element with the given name in the XML text;
+        /// string.Empty when there is none.
+        /// </summary>
+        public static string GetAttributeStringFromFirstChildNode(this string xml, string nodeName, string attributeName, System.Xml.Linq.XNamespace ns)
+        {
+            var node = System.Linq.Enumerable.FirstOrDefault(System.Xml.Linq.XDocument.Parse(xml).Descendants(ns + nodeName));
+            return (string)node?.Attribute(attributeName) ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Text of the first element with the given name in the XML text; string.Empty when there
+        /// is none.
+        /// </summary>
+        public static string GetStringFromFirstChildNode(this string xml, string nodeName, System.Xml.Linq.XNamespace ns)
+        {
+            var node = System.Linq.Enumerable.FirstOrDefault(System.Xml.Linq.XDocument.Parse(xml).Descendants(ns + nodeName));
+            return node?.Value ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Text of the first element named grandChildName below the first element named childName
+        /// in the XML text; string.Empty when there is none.
+        /// </summary>
+        public static string GetStringFromGrandChildNodeOfChildNode(this string xml, string childName, string grandChildName, System.Xml.Linq.XNamespace ns)
+        {
+            var child = System.Linq.Enumerable.FirstOrDefault(System.Xml.Linq.XDocument.Parse(xml).Descendants(ns + childName));
+            var node = child == null ? null : System.Linq.Enumerable.FirstOrDefault(child.Descendants(ns + grandChildName));
+            return node?.Value ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Creates an element in the given namespace with the value as its text and puts it before
+        /// the other children of the parent node.
+        /// </summary>
+        public static void CreatePrependChildNode(XmlDocument doc, ref XmlNode parentNode, string name, string value, string namespaceUri)
+        {
+            var node = doc.CreateNode(XmlNodeType.Element, name, namespaceUri);
+            node.InnerText = value;
+            parentNode.PrependChild(node);
+        }
+
+        /// <summary>
+        /// Writes the number in the child element prefix + name with two decimals ("1234.5" gives
+        /// "1234.50"); a missing element or a text that is no number stays as it is.
+        /// </summary>
+        public static void SetInnerStringToTwoDecimals(XmlNode node, string name, string prefix, XmlNamespaceManager nsmgr)
+        {
+            var child = node.SelectSingleNode(prefix + name, nsmgr);
+            decimal value;
+            if (child != null && decimal.TryParse(child.InnerText, System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.InvariantCulture, out value))
+            {
+                child.InnerText = value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
     }
 }

@@ -19,7 +19,7 @@ public class OttoPayloadProcessor : IOttoPayloadProcessor
     private bool _disposed;
     private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
-    public OttoPayloadProcessor() : this(null)
+    public OttoPayloadProcessor() : this((IProxySettings)null)
     {
     }
 
@@ -105,10 +105,9 @@ public class OttoPayloadProcessor : IOttoPayloadProcessor
             // uAG send (user defined Response)
             if (settings.ElsterTaxType.Equals(ElsterTaxType.LOHN) && settings.Verfahren == "ElsterDatenabholung")
             {
-                // This hard cast throws InvalidCastException inside the catch when the exception
-                // is not a TransmissionException, for example
-                // OnlyValidationNoTransmissionException, and that escapes the method.
-                if (ErrorHandling.IsRepeatable((TransmissionException) exception) == false)
+                // Only a TransmissionException is asked whether it is repeatable; any other
+                // exception counts as not repeatable.
+                if (!(exception is TransmissionException) || ErrorHandling.IsRepeatable((TransmissionException) exception) == false)
                 {
                     // transmissionException has ErrorCode of 0
                     if (payload.Contains("<Anfrage") ||
