@@ -16,12 +16,16 @@ namespace Elster.Example
                 Console.WriteLine("usage: Example.exe <command> [arguments]");
                 return 2;
             }
+            Install();
             var rest = args.Skip(1).ToArray();
             switch (args[0])
             {
                 case "serials": return Serials(rest);
                 case "install-serial": return InstallSerial(rest);
                 case "update-info": return UpdateInfo(rest);
+                case "check-lock": return CheckLock(rest);
+                case "dasi": return Dasi(rest);
+                case "dasi-certificate": return DasiCertificate(rest);
                 default:
                     Console.WriteLine("unknown command " + args[0]);
                     return 2;

@@ -42,7 +42,7 @@ namespace Elster.Tests
             }
             // The database templates the installer puts into the data folder: empty SQLite files
             // (the tables are created on open) and a key file with an empty password.
-            foreach (var template in new[] { "MagpieTemplate.sdb", "OtterTemplate.sdb", "ElsTemplate.dd" })
+            foreach (var template in new[] { "MagpieTemplate.sdb", "OtterTemplate.sdb", "FalconTemplate.sdb", "ElsTemplate.dd" })
             {
                 File.WriteAllText(Path.Combine(root, "Daten", template), string.Empty);
             }

@@ -404,19 +404,19 @@ namespace Lannetra.Components.ElsterInternals
             switch (rawCertificateType)
             {
                 case "Unbekannt":
-                    return CertificateRegisterType.Unknown;
+                    return CertificateRegisterType.Unbekannt;
                 case "Person":
                     return CertificateRegisterType.Person;
                 case "Organisation":
                     return CertificateRegisterType.Organisation;
                 case "Rechteverwalter":
-                    return CertificateRegisterType.Certificate;
+                    return CertificateRegisterType.Rechteverwalter;
                 case "BZStInland":
-                    return CertificateRegisterType.BzStInland;
+                    return CertificateRegisterType.BZStInland;
                 case "BZStAusland":
-                    return CertificateRegisterType.BzStAusland;
+                    return CertificateRegisterType.BZStAusland;
                 case "BZStKevizz":
-                    return CertificateRegisterType.BzStKevizz;
+                    return CertificateRegisterType.BZStKevizz;
                 default:
                     // An unknown or missing type text, including null when no element is found,
                     // makes Create fail.

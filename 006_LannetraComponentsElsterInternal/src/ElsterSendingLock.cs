@@ -58,13 +58,13 @@ namespace Lannetra.Components.ElsterInternals
               case LockResult.FutureSending:
                 message = string.Format(CultureInfo.InvariantCulture,
               "Der ELSTER-Datenversand ist für den Veranlagungszeitraum {0} erst ab dem 01.01.{0} möglich.",
-              sendingLock.AssessmentPeriodMatchingAppVersion);
+              sendingLock._assessmentPeriod);
                 return LockResult.FutureSending;
 
               case LockResult.NewEricRequired:
                 message = string.Format(CultureInfo.InvariantCulture,
               "Der ELSTER-Datenversand ist für den Veranlagungszeitraum {0} mit der aktuell installierten ELSTER-Version nicht möglich. Die aktuelle ELSTER-Version für ihr Programm wird in den nächsten Tagen verfügbar sein bzw. automatisch installiert.",
-              sendingLock.AssessmentPeriodMatchingAppVersion);
+              sendingLock._assessmentPeriod);
                 return LockResult.NewEricRequired;
 
               default:

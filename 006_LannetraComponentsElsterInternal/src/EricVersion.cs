@@ -33,7 +33,7 @@ namespace Lannetra.Components.ElsterInternals
         public static string GetEricFileVersion()
         {
             var eric = new EricFacade();
-            return eric.Version.ToString();
+            return eric.FileVersion.ToString();
         }
 
         public static string GetEricFileVersionInMajorMinorFormat()

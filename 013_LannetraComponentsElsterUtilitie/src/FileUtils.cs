@@ -57,5 +57,18 @@ namespace Lannetra.Components.ElsterUtilities
             File.SetAttributes(target, File.GetAttributes(target) & ~FileAttributes.ReadOnly);
             return true;
         }
+
+        /// <summary>
+        /// Writes the text into the file of that name in the log folder, UTF-8 encoded, when the
+        /// user option Utf8 is set; otherwise nothing is written.
+        /// </summary>
+        public static void WriteStringAsTextFileWithGivenEncodingIfUtf8RegKeyIsSet(string fileName, string text)
+        {
+            if (!Options.IsUtf8RegKeySet)
+                return;
+
+            Directory.CreateDirectory(Options.ElsterLogDir);
+            File.WriteAllText(Path.Combine(Options.ElsterLogDir, fileName), text, System.Text.Encoding.UTF8);
+        }
     }
 }

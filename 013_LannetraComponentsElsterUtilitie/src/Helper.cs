@@ -29,6 +29,17 @@ namespace Lannetra.Components.ElsterUtilities
         }
 
         /// <summary>
+        /// Makes sure the data path, where the protocols of its filings are written, exists.
+        /// </summary>
+        public static void EnsureValidProtocolPath(string dataPath)
+        {
+            if (!string.IsNullOrEmpty(dataPath) && !Directory.Exists(dataPath))
+            {
+                Directory.CreateDirectory(dataPath);
+            }
+        }
+
+        /// <summary>
         /// Folder for temporary files below the data folder; created when missing.
         /// </summary>
         public static string GetElsterTmpPath()

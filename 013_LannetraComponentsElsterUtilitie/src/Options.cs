@@ -118,6 +118,17 @@ namespace Lannetra.Components.ElsterUtilities
         public static bool UserDidAcceptTemporaryCertificateStoringNote
         {
             get { return RegUtil.GetRegValue(UserOptionsRegKey + @"\TemporaryCertificateStoringNoteAccepted", false); }
+            set { RegUtil.SetRegLong(UserOptionsRegKey + @"\TemporaryCertificateStoringNoteAccepted", value ? 1 : 0); }
+        }
+
+        /// <summary>
+        /// The user took note of the data protection information of the ERiC library; asked once
+        /// before the first transmission.
+        /// </summary>
+        public static bool UserDidReadEricDataProtectionNote
+        {
+            get { return RegUtil.GetRegValue(UserOptionsRegKey + @"\EricDataProtectionNoteRead", false); }
+            set { RegUtil.SetRegLong(UserOptionsRegKey + @"\EricDataProtectionNoteRead", value ? 1 : 0); }
         }
 
         /// <summary>
@@ -210,5 +221,44 @@ namespace Lannetra.Components.ElsterUtilities
         public static string CertificateMatches { get; set; }
 
         public static string CertificateMatchesGivenTaxCase { get; set; }
+
+        /// <summary>
+        /// Support switch: the user rights of the host program are not checked before a filing.
+        /// </summary>
+        public static bool IsSkipRightsCheckRegKeySet
+        {
+            get { return RegUtil.GetRegValue(UserOptionsRegKey + @"\SkipRightsCheck", false); }
+        }
+
+        /// <summary>
+        /// The ELStAM change lists are taken as confirmed without asking the user.
+        /// </summary>
+        public static bool IsElstamModificationListConfirmationSupressed
+        {
+            get { return RegUtil.GetRegValue(UserOptionsRegKey + @"\ElstamModificationListConfirmationSupressed", false); }
+        }
+
+        /// <summary>
+        /// Files written for the logging are UTF-8 encoded copies (see FileUtils).
+        /// </summary>
+        public static bool IsUtf8RegKeySet
+        {
+            get { return RegUtil.GetRegValue(UserOptionsRegKey + @"\Utf8", false); }
+        }
+
+        /// <summary>
+        /// While set, no database update is offered in this process (set by the host for the
+        /// calls that must not show the update dialog).
+        /// </summary>
+        public static bool IsUpdateDialogLocked { get; set; }
+
+        /// <summary>
+        /// Data folder of the professional products, used when a filing names neither data path
+        /// nor application id.
+        /// </summary>
+        public static string TallatixProProductsDataPath
+        {
+            get { return RegUtil.GetRegString(@"HKEY_LOCAL_MACHINE\SOFTWARE\Tallatix\Tallatix professional\Verzeichnisse\Daten"); }
+        }
     }
 }

@@ -58,6 +58,23 @@ namespace Lannetra.Components.ElsterUtilities
         }
 
         /// <summary>
+        /// Writes the transmitter into every TransferHeader whose DatenLieferant is empty (Name,
+        /// Strasse, PLZ, Ort, Email, in the namespace of the header).
+        /// </summary>
+        public void RepairDataTransmitter(IProviderInfo transmitter)
+        {
+            foreach (var sender in Elements("TransferHeader").Elements().Where(e => e.Name.LocalName == "DatenLieferant" && e.Value.Trim().Length == 0).ToList())
+            {
+                var ns = sender.Name.Namespace;
+                sender.RemoveNodes();
+                sender.Add(new XElement(ns + "Name", transmitter.Name), new XElement(ns + "Strasse", transmitter.Street),
+                    new XElement(ns + "PLZ", transmitter.ZipCode), new XElement(ns + "Ort", transmitter.City),
+                    new XElement(ns + "Email", transmitter.Email));
+                _changed = true;
+            }
+        }
+
+        /// <summary>
         /// The repaired payload; the original text when nothing was repaired.
         /// </summary>
         public string GetInnerPayload()
@@ -68,6 +85,12 @@ namespace Lannetra.Components.ElsterUtilities
             }
 
             return (_document.Declaration == null ? string.Empty : _document.Declaration.ToString()) + _document.ToString(SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>The repaired payload, as <see cref="GetInnerPayload"/>.</summary>
+        public override string ToString()
+        {
+            return GetInnerPayload();
         }
 
         private void TrimValues(string parentName)

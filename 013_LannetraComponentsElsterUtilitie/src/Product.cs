@@ -67,11 +67,9 @@ namespace Lannetra.Components.ElsterUtilities
 		#endregion
 
 		/// <summary>
-		/// Static, so the first non-Finanzmanager product to enumerate Applications fills this list
-		/// for every other product; later products get those cached entries rather than running
-		/// their own getters.
+		/// Filled on the first enumeration of this product's Applications.
 		/// </summary>
-		private static IList<Application> _applications;
+		private IList<Application> _applications;
 
 		private readonly ApplicationGetter[] _applicationGetters;
 		/// <summary>

@@ -49,6 +49,36 @@ namespace Lannetra.Components.ElsterUtilities
         }
 
         /// <summary>
+        /// Removes the child element of the given name (with the schema prefix, e.g. "elsterV11:")
+        /// when the node has one; nothing happens otherwise.
+        /// </summary>
+        public static void RemoveChildSafely(ref XmlNode parentNode, string childName, string prefix, XmlNamespaceManager nsmgr)
+        {
+            var child = parentNode == null ? null : parentNode.SelectSingleNode(prefix + childName, nsmgr);
+            if (child != null)
+            {
+                parentNode.RemoveChild(child);
+            }
+        }
+
+        /// <summary>
+        /// Builds a list document from comma-separated values: "a,b" with "GUID" and "GuidList"
+        /// gives &lt;GuidList&gt;&lt;GUID&gt;a&lt;/GUID&gt;&lt;GUID&gt;b&lt;/GUID&gt;&lt;/GuidList&gt;. Empty entries are skipped.
+        /// </summary>
+        public static string BuildXmlStringFromCsList(string csList, string itemName, string listName)
+        {
+            var list = new System.Xml.Linq.XElement(listName);
+            foreach (var item in (csList ?? string.Empty).Split(','))
+            {
+                if (item.Trim().Length > 0)
+                {
+                    list.Add(new System.Xml.Linq.XElement(itemName, item.Trim()));
+                }
+            }
+            return list.ToString(System.Xml.Linq.SaveOptions.DisableFormatting);
+        }
+
+        /// <summary>
         /// Value of an attribute of the first element with the given name in the XML text;
         /// string.Empty when there is none.
         /// </summary>

@@ -20,8 +20,9 @@ namespace Lannetra.Components.Elster.Transmission
 	/// </summary>
 	public class InfoId : IInfoId
 	{
-		private const string InfoIdHttpsUrlStaging = @"https://staging.infoid.example/statselster.php";
-		private const string InfoIdHttpsUrl = @"https://infoid.example/statselster.php";
+		// The addresses are settings; without one the upload fails to start and nothing is posted.
+		private static string InfoIdHttpsUrlStaging => Options.InfoIdUrlStaging;
+		private static string InfoIdHttpsUrl => Options.InfoIdUrl;
 
 		#region implementation of IInfoId
 
@@ -494,15 +495,15 @@ namespace Lannetra.Components.Elster.Transmission
 					return "LStA";
 				case SendCaseType.Lstb:
 					return "LStB";
-				case SendCaseType.ElsterData:
+				case SendCaseType.LstBProtocol:
 					return "ElsterLohnDaten";
 				case SendCaseType.Ustdv:
 					return "UStDV";
-				case SendCaseType.USt:
+				case SendCaseType.UstE:
 					return "USt";
-				case SendCaseType.Zmdo:
+				case SendCaseType.Zm:
 					return "ZMDO";
-				case SendCaseType.Balance:
+				case SendCaseType.Ebalance:
 					return "Bilanz";
 				case SendCaseType.Euer:
 					return "EUER";
@@ -512,10 +513,10 @@ namespace Lannetra.Components.Elster.Transmission
 					return "ElstamAb";
 				case SendCaseType.ElstamUm:
 					return "ElstamUm";
-				case SendCaseType.ElstamAenListAbf:
-					// ElstamAenListAbf and ZmdoAbgabe both send the same string.
+				case SendCaseType.ElstamAenListAbh:
+					// The change list and its confirmation both send the same string.
 					return "ElstamAenListAbh";
-				case SendCaseType.ZmdoAbgabe:
+				case SendCaseType.ElstamAenListAbhConfirmation:
 					return "ElstamAenListAbh";
 				default:
 					throw new ArgumentOutOfRangeException("sendCaseType", sendCaseType, null);

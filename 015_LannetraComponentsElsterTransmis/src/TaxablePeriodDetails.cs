@@ -124,7 +124,7 @@ namespace Lannetra.Components.Elster.Transmission
 		{
 			switch (type)
 			{
-				case TaxablePeriodType.Unknown:
+				case TaxablePeriodType.Default:
 					return string.Empty;
 				case TaxablePeriodType.Monthly:
 					// With a value of -1 the month comes from the end date, so periods without a
@@ -142,7 +142,7 @@ namespace Lannetra.Components.Elster.Transmission
 						_year);
 				// A range from January to December prints as the year alone; any other range
 				// prints as the name of the end month.
-				case TaxablePeriodType.YearlyLstb:
+				case TaxablePeriodType.Lstb:
 					return _from.Month == 1 && _to.Month == 12
 						? ToString(TaxablePeriodType.Yearly)
 						: ToString(TaxablePeriodType.Monthly);

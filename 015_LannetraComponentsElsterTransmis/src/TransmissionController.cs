@@ -162,7 +162,7 @@ namespace Lannetra.Components.Elster.Transmission
 
     private void AddMissingInfoIdEntries(IInfoId infoId, ICertificate certificate, ISendCase sendCase)
     {
-      infoId.TransmissionType = _deliveredByOutbox ? TransmissionType.AsZip : TransmissionType.AsSingleFile;
+      infoId.TransmissionType = _deliveredByOutbox ? TransmissionType.Outbox : TransmissionType.Direct;
       // The payload is the validity date, then a newline, then at most the first 40 key
       // characters. For example, "20251231\nMIIB…" is cut at 40 characters.
       var pubKeyData = certificate.ValidityDate.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
@@ -261,7 +261,7 @@ namespace Lannetra.Components.Elster.Transmission
       string returnCode = Options.TestReturnCode;
       if (string.IsNullOrEmpty(returnCode))
         return null;
-      return TransmissionFailure.Create(returnCode, Options.TestSubcode, "Sie haben den Testmodus der dynamischen Fehlermeldungen aktiviert!");
+      return TransmissionFailure.Create(returnCode, Options.TestSubcode, "Sie haben den Testmodus der dynamischen Fehlermeldungen aktiviert!", null);
     }
 
     private static bool CanSendUserData
@@ -284,7 +284,7 @@ namespace Lannetra.Components.Elster.Transmission
       {
         switch (softwareCertificate.Properties.RegisterType)
         {
-          case CertificateRegisterType.Unknown:
+          case CertificateRegisterType.Unbekannt:
             certificateRegisterType = "Unbekannt";
             break;
           case CertificateRegisterType.Person:
@@ -293,16 +293,16 @@ namespace Lannetra.Components.Elster.Transmission
           case CertificateRegisterType.Organisation:
             certificateRegisterType = "Organisation";
             break;
-          case CertificateRegisterType.HierarchyAdministration:
+          case CertificateRegisterType.Rechteverwalter:
             certificateRegisterType = "Rechteverwalter";
             break;
-          case CertificateRegisterType.BzstInland:
+          case CertificateRegisterType.BZStInland:
             certificateRegisterType = "BZStInland";
             break;
-          case CertificateRegisterType.BzstAusland:
+          case CertificateRegisterType.BZStAusland:
             certificateRegisterType = "BZStAusland";
             break;
-          case CertificateRegisterType.Kevizz:
+          case CertificateRegisterType.BZStKevizz:
             certificateRegisterType = "BZStKevizz";
             break;
           default:

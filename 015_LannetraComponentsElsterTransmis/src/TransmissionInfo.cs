@@ -1,5 +1,6 @@
 using System;
 using Lannetra.Components.Elster.TransmissionInterfaces;
+using ApplicationId = Lannetra.Components.Elster.TransmissionInterfaces.ApplicationId;
 
 namespace Lannetra.Components.Elster.Transmission
 {

@@ -17,7 +17,7 @@ using Lannetra.Components.ElsterInterfaces.V2;
 using Lannetra.Components.ElsterUtilities;
 using Lannetra.Components.Elster.OtterDataServer;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
-using Valvavel.Core.Persistence;
+using Hmg.Core.Persistence;
 
 namespace Lannetra.Components.Elster.Transmission.Handler
 {
@@ -34,7 +34,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
         protected readonly ICertificate Certificate;
 
         /// <summary>
-        /// The active certificate type is read once after sending; Cardreader stays as the default
+        /// The active certificate type is read once after sending; Stick stays as the default
         /// when no data server or configuration can be opened.
         /// </summary>
         protected ICertificate StoredSendingCertificate;
@@ -151,7 +151,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
             IResponse response = Processor.Transmit(sendCasePayload, null, null, settings, Certificate, transferTickets, null, sendCase.PdfProtocol, progressCallback, false);
 
 			// Store certificate of the tax case in the FalconDataServer
-			var activeCertificateType = CertificateType.Cardreader; // Stays unchanged if no data server exists
+			var activeCertificateType = CertificateType.Stick; // Stays unchanged if no data server exists
 			using (IDataServer dataServer = DataServerProvider.GetInitializedDataServer(sendCase.DataPath))
 			{
 				if (dataServer != null)
@@ -165,11 +165,11 @@ namespace Lannetra.Components.Elster.Transmission.Handler
 			}
 
 			// The certificate is stored temporarily only for LStB when the user accepted the
-			// storing note and a file certificate, not a card reader, is active. It is removed
+			// storing note and a file certificate, not a stick, is active. It is removed
 			// again after a successful StolCrypt transmission.
 			if ((settings.ElsterTaxType == ElsterTaxType.LStB)
 				&& Options.UserDidAcceptTemporaryCertificateStoringNote 
-				&& activeCertificateType == CertificateType.Certificate)
+				&& activeCertificateType == CertificateType.Software)
 			{
 				using (IFalconDataServer falconDataServer = FalconDataServerProvider.GetInitializedDataServer(sendCase.DataPath))
 				{

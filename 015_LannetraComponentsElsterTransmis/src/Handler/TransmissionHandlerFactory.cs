@@ -24,12 +24,12 @@ namespace Lannetra.Components.Elster.Transmission.Handler
             switch (sendCaseType)
             {
                 // Both UST types share one handler.
-                case SendCaseType.UST:
-                case SendCaseType.UST_ZP:
+                case SendCaseType.UstVa:
+                case SendCaseType.UstDv:
                     return new TransmissionHandlerUstvaDfv(processor, certificate);
-                case SendCaseType.LST_ASYNC:
+                case SendCaseType.LstA:
                     return new TransmissionHandlerLsta(processor, certificate);
-                case SendCaseType.LSTB_ASYNC:
+                case SendCaseType.LstB:
                     return new TransmissionHandlerLstb(processor, certificate);
                 case SendCaseType.LSTB_PROTOCOL:
                 {
@@ -41,21 +41,21 @@ namespace Lannetra.Components.Elster.Transmission.Handler
                         sendCaseLstbProtocol.ProductVersion, sendCaseLstbProtocol.DataProvider);
                     return new TransmissionHandlerLstbProtocol(processor, certificate, dataRetrieval);
                 }
-                case SendCaseType.USTE_ASYNC:
+                case SendCaseType.UstE:
                     return new TransmissionHandlerUste(processor, certificate);
-                case SendCaseType.ZM:
+                case SendCaseType.Zm:
                     return new TransmissionHandlerZm(processor, certificate);
-                case SendCaseType.EBALANCE:
+                case SendCaseType.Ebalance:
                     return new TransmissionHandlerEbalance(processor, certificate);
-                case SendCaseType.EUER:
+                case SendCaseType.EueR:
                     return new TransmissionHandlerEuer(processor, certificate);
-                case SendCaseType.ELSTAM_AN:
+                case SendCaseType.ElstamAn:
                     return new TransmissionHandlerElstamAn(processor, certificate);
-                case SendCaseType.ELSTAM_AB:
+                case SendCaseType.ElstamAb:
                     return new TransmissionHandlerElstamAb(processor, certificate);
-                case SendCaseType.ELSTAM_UM:
+                case SendCaseType.ElstamUm:
                     return new TransmissionHandlerElstamUm(processor, certificate);
-                case SendCaseType.ELSTAM_AEND_ABH_ABKINDER:
+                case SendCaseType.ElstamAenListAbh:
                 {
                     var sendCaseElstamAeandListAbh = sendCase as ISendCaseElstamAendListAbh;
                     var dataRetrieval = new DataRetrievalProvider(sendCaseElstamAeandListAbh.ProductName,
@@ -64,7 +64,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
                 }
                 // The confirmation type gets no data retrieval provider; it only sends the
                 // confirmation payload.
-                case SendCaseType.ELSTAM_AEND_ABH_ABKINDER_CONFIRMATION:
+                case SendCaseType.ElstamAenListAbhConfirmation:
                     return new TransmissionHandlerElstamAendListAbhConfirmation(processor, certificate);
                 default:
                     // Any type not listed here throws; every new send case type needs its own

@@ -41,7 +41,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
             // the send case as it was before this step.
             var result = base.HandleSuccessfulTransmission(sendCase, response);
 
-            (sendCase as ISendCaseLstb).State = SendCaseState.TRANSFERRED;
+            (sendCase as ISendCaseLstb).State = SendCaseState.WaitingForProtocol;
             (sendCase as ISendCaseLstb).TransmittedPayload = response.TransmittedPayload;
             // The send case is marked transferred and keeps the payload that was actually sent. A
             // send case that is not an LSTB case gives null in the casts above and throws.

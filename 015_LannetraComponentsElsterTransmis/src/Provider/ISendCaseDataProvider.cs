@@ -2,6 +2,7 @@ using System;
 
 using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.ElsterUtilities;
+using Lannetra.Components.ElsterInterfaces.V2;
 
 namespace Lannetra.Components.Elster.Transmission.Provider
 {

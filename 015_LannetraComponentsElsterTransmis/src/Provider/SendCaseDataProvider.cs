@@ -6,6 +6,8 @@ using System.Xml.Linq;
 using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.Elster.Transmission;
 using Lannetra.Components.Elster.TransmissionInterfaces;
+using ApplicationId = Lannetra.Components.Elster.TransmissionInterfaces.ApplicationId;
+using Lannetra.Components.ElsterInterfaces.V2;
 using Lannetra.Components.ElsterUtilities;
 using Options = Lannetra.Components.ElsterUtilities.Options;
 using TaxType = Lannetra.Components.Elster.DbDeclarations.ElsterDbDeclarations.TaxType;
@@ -335,7 +337,7 @@ namespace Lannetra.Components.Elster.Transmission.Provider
         /// <summary>
         /// <see cref="ISendCaseDataProvider" />
         /// </summary>
-        public bool IsElstamMonthlyRetrieval => TaxType == TaxType.Elstam && GetIsElstamMonthlyRetrieval(_sendCase);
+        public bool IsElstamMonthlyRetrieval => TaxType == TaxType.ElstamAenListAbh && GetIsElstamMonthlyRetrieval(_sendCase);
 
         public ICertificateProperties CertificateProperties => _repository.GetCertificateProperties(Guid);
 
@@ -351,12 +353,14 @@ namespace Lannetra.Components.Elster.Transmission.Provider
         {
             switch (state)
             {
+                // A confirmation the user gave that still has to be sent.
+                case "ConfirmError":
                 case "Ready":
                     return SendCaseState.Ready;
 
                 case "Delayed":
                 // Delayed and WaitingForProtocol are folded into one state. A Wage case in either
-                // raw state is classed as StandardLSTGA by GetSendingType.
+                // raw state is classed as LstBProtocol by GetSendingType.
                 case "WaitingForProtocol":
                     return SendCaseState.WaitingForProtocol;
 
@@ -447,44 +451,63 @@ namespace Lannetra.Components.Elster.Transmission.Provider
             switch (taxType)
             {
                 case TaxType.VatAdvance:
-                    return SendCaseType.StandardUVA;
+                    return SendCaseType.UstVa;
+
+                case TaxType.Ustdv:
+                    return SendCaseType.UstDv;
 
                 case TaxType.Salespitched:
-                    return SendCaseType.StandardZM;
+                    return SendCaseType.Zm;
+
+                case TaxType.Lsta:
+                    return SendCaseType.LstA;
 
                 case TaxType.Wage:
                     return isLstbProtocol()
-                        ? SendCaseType.StandardLSTGA
-                        : SendCaseType.StandardLSTGI;
+                        ? SendCaseType.LstBProtocol
+                        : SendCaseType.LstB;
 
                 case TaxType.VatReturn:
-                    return SendCaseType.StandardUSTA;
+                    return SendCaseType.UstE;
 
+                // Tax types that no send case transmits give no send case type.
                 case TaxType.Corporate:
-                    return SendCaseType.StandardKSTA;
+                    return SendCaseType.Default;
 
                 case TaxType.Trading:
-                    return SendCaseType.StandardGWSA;
+                    return SendCaseType.Default;
 
                 case TaxType.EALValuation:
-                    return SendCaseType.StandardEAW;
+                    return SendCaseType.Default;
 
                 case TaxType.EStAnlageVorsorgeaufwand:
-                    return SendCaseType.StandardESTA;
+                    return SendCaseType.Default;
 
                 case TaxType.EBilanz:
-                    return SendCaseType.StandardEBilanz;
+                    return SendCaseType.Ebalance;
+
+                case TaxType.Eueronline:
+                    return SendCaseType.EueR;
 
                 case TaxType.CapitalYieldTax:
-                    return SendCaseType.StandardKAPESTA;
+                    return SendCaseType.Default;
 
-                case TaxType.Elstam:
+                case TaxType.ElstamAn:
+                    return SendCaseType.ElstamAn;
+
+                case TaxType.ElstamAb:
+                    return SendCaseType.ElstamAb;
+
+                case TaxType.ElstamUm:
+                    return SendCaseType.ElstamUm;
+
+                case TaxType.ElstamAenListAbh:
                     return isElstamConformation()
-                        ? SendCaseType.StandardElstamConformation
-                        : SendCaseType.StandardElstamGda;
+                        ? SendCaseType.ElstamAenListAbhConfirmation
+                        : SendCaseType.ElstamAenListAbh;
 
                 case TaxType.Other:
-                    return SendCaseType.StandardZOd;
+                    return SendCaseType.Default;
 
                 default:
                     throw new ArgumentOutOfRangeException(nameof(taxType), "Invalid TaxType");

@@ -67,10 +67,10 @@ namespace Lannetra.Components.Elster.Transmission.Provider
 
         public ElsterDbDeclarations.TaxType GetTaxType(Guid guid)
         {
-            ElsterDbDeclarations.TaxType type;
-            string xml;
+            ElsterDbDeclarations.TaxType type = default(ElsterDbDeclarations.TaxType);
+            string xml = null;
             // The XML returned alongside the tax type is not used here.
-            _dataServer.GetTaxType(guid.ToString(), out type, out xml);
+            _dataServer.GetTaxType(guid.ToString(), ref type, ref xml);
             return type;
         }
 
@@ -187,8 +187,9 @@ namespace Lannetra.Components.Elster.Transmission.Provider
         }
 
         /// <summary>
-        /// Only the six states the application uses can be stored; any other value throws instead
-        /// of writing an unknown status.
+        /// Only the states the application uses can be stored; any other value throws instead of
+        /// writing an unknown status. A case still waiting for its protocol keeps the status
+        /// WaitingForProtocol.
         /// </summary>
         private static ElsterDbDeclarations.StatusIDs ToStatusIDs(SendCaseState state)
         {
@@ -206,6 +207,12 @@ namespace Lannetra.Components.Elster.Transmission.Provider
                     return ElsterDbDeclarations.StatusIDs.Error;
                 case SendCaseState.TargetSvcNotAvailable:
                     return ElsterDbDeclarations.StatusIDs.TargetSvcNotAvailable;
+                case SendCaseState.WaitingForProtocol:
+                    return ElsterDbDeclarations.StatusIDs.WaitingForProtocol;
+                case SendCaseState.Rejected:
+                    return ElsterDbDeclarations.StatusIDs.Rejected;
+                case SendCaseState.PartiallyAccepted:
+                    return ElsterDbDeclarations.StatusIDs.PartiallyAccepted;
                 default:
                     throw new ArgumentOutOfRangeException("state", state, null);
             }
@@ -213,8 +220,9 @@ namespace Lannetra.Components.Elster.Transmission.Provider
 
         /// <summary>
         /// Several stored statuses fold into fewer states: TargetSvcBusy counts as Successful,
-        /// TargetSvcError as Error and Wfe as Delayed, so writing a state back does not restore the
-        /// original status. An unknown status throws, which also stops SendCaseGuids enumeration.
+        /// TargetSvcError as Error, and Wfe and WaitingForProtocol as Delayed, so the protocol of a
+        /// waiting case is fetched with the cases to send. An unknown status throws, which also
+        /// stops SendCaseGuids enumeration.
         /// </summary>
         private static SendCaseState ToSendCaseState(ElsterDbDeclarations.StatusIDs state)
         {
@@ -223,6 +231,7 @@ namespace Lannetra.Components.Elster.Transmission.Provider
                 case ElsterDbDeclarations.StatusIDs.Cancelled:
                     return SendCaseState.Cancelled;
                 case ElsterDbDeclarations.StatusIDs.Ready:
+                case ElsterDbDeclarations.StatusIDs.ConfirmError:
                     return SendCaseState.Ready;
                 case ElsterDbDeclarations.StatusIDs.Delayed:
                     return SendCaseState.Delayed;
@@ -233,7 +242,12 @@ namespace Lannetra.Components.Elster.Transmission.Provider
                 case ElsterDbDeclarations.StatusIDs.TargetSvcError:
                     return SendCaseState.Error;
                 case ElsterDbDeclarations.StatusIDs.Wfe:
+                case ElsterDbDeclarations.StatusIDs.WaitingForProtocol:
                     return SendCaseState.Delayed;
+                case ElsterDbDeclarations.StatusIDs.Rejected:
+                    return SendCaseState.Rejected;
+                case ElsterDbDeclarations.StatusIDs.PartiallyAccepted:
+                    return SendCaseState.PartiallyAccepted;
                 case ElsterDbDeclarations.StatusIDs.TargetSvcNotAvailable:
                     return SendCaseState.TargetSvcNotAvailable;
                 default:

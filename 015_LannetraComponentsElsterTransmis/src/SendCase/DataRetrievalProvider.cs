@@ -212,14 +212,16 @@ namespace Lannetra.Components.Elster.Transmission.SendCase {
         }
 
         /// <summary>
-        /// Despite the payloadType argument, the body is always a PostfachBestaetigung listing
-        /// every id, so both the retrieval and the confirmation request share this shape.
+        /// A PostfachBestaetigung lists every id in one block; any other payload type, such as
+        /// the retrieval ("Abholung"), gets one block per id.
         /// </summary>
         private XDocument GeneratePayload(string payloadType, IEnumerable<string> ids) {
             var payloadDoc = new XDocument(
                 new XElement(ElsterNs + "Elster",
                     new XElement(ElsterNs + "DatenTeil",
-                        GenerateNutzdatenblockPostfachBestaetigung(payloadType, ids))));
+                        payloadType == "PostfachBestaetigung"
+                            ? new[] { GenerateNutzdatenblockPostfachBestaetigung(payloadType, ids) }
+                            : ids.Select(id => GenerateNutzdatenblock(payloadType, id)))));
             return payloadDoc;
         }
 

@@ -1,6 +1,7 @@
 using System;
 using Lannetra.Components.Elster.Transmission.Provider;
 using Lannetra.Components.Elster.TransmissionInterfaces;
+using ApplicationId = Lannetra.Components.Elster.TransmissionInterfaces.ApplicationId;
 
 namespace Lannetra.Components.Elster.Transmission.SendCase
 {
@@ -11,7 +12,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
     public interface ISendCase
     {
         /// <summary>
-        /// Identity of the case. Store returns a Guid as well.
+        /// Identity of the case.
         /// </summary>
         Guid Guid { get; }
         SendCaseType Type { get; }
@@ -44,10 +45,6 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
         string ProducerId { get; }
         string MaterialNumber { get; }
 
-        /// <summary>
-        /// Persists the case through the given repository and returns a Guid.
-        /// </summary>
-        Guid Store(ISendCaseRepository repository);
         /// <summary>
         /// Records the outcome of a transmission. The certificate is passed in because the result
         /// may need it.

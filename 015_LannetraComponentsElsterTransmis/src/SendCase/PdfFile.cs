@@ -34,7 +34,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase {
         /// <inheritdoc />
         public void Dispose() {
             Dispose(true);
-            GC.SuppressFinalize(true);
+            GC.SuppressFinalize(this);
         }
 
         /// <inheritdoc />

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using Lannetra.Components.Elster.TransmissionInterfaces;
+using ApplicationId = Lannetra.Components.Elster.TransmissionInterfaces.ApplicationId;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
 using Lannetra.Components.Elster.Transmission.Provider;
 

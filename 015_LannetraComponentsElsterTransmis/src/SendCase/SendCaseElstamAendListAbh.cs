@@ -1,5 +1,6 @@
 using System;
 using Lannetra.Components.Elster.TransmissionInterfaces;
+using ApplicationId = Lannetra.Components.Elster.TransmissionInterfaces.ApplicationId;
 using System.Globalization;
 using Lannetra.Components.Elster.Transmission.Provider;
 

@@ -8,6 +8,7 @@ using Lannetra.Components.ElsterInternals.TaxDataAccess;
 using Lannetra.Components.ElsterInternals.TaxDataAccess.Elstam;
 using Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb;
 using Lannetra.Components.ElsterUtilities;
+using Lannetra.Components.ElsterInterfaces.V2;
 using Lannetra.Components.Elster.Transmission.Provider;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
 
@@ -76,7 +77,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
                             InfoId = lstbInfoId,
                             MaterialNumber = dataProvider.MaterialNumber
                         };
-                case SendCaseType.LstBescheinigung:
+                case SendCaseType.LstBProtocol:
                     var lstbProtocolInfoId = CreateInfoId(dataProvider);
                     lstbProtocolInfoId.TaxablePeriodInfo = Convert.ToString(dataProvider.TaxablePeriod, CultureInfo.InvariantCulture);
                     // The certificate case sends no payload; it relies on the existing transfer
@@ -110,8 +111,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
                             InfoId = CreateInfoId(dataProvider),
                             MaterialNumber = dataProvider.MaterialNumber
                         };
-                case SendCaseType.Ustme:
-                    // Ustme is built as SendCaseUste.
+                case SendCaseType.UstE:
                     return new SendCaseUste(dataProvider.TaxablePeriod, dataProvider.IsTestCase, dataPath)
                         {
                             Guid = dataProvider.Guid,
@@ -272,7 +272,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
                 SendCaseType = dataProvider.Type,
                 TaxablePeriodInfo = dataProvider.TaxablePeriodDetails.ToString(),
                 FederalState = Enum.GetName(typeof(FederalState), dataProvider.FederalState),
-                SelectedDataProvider = dataProvider.ProviderIsCompany ? DataProviderType.Company : DataProviderType.Private
+                SelectedDataProvider = dataProvider.ProviderIsCompany ? DataProviderType.Company : DataProviderType.Mandant
             };
         }
         

@@ -24,7 +24,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
 
         public override SendCaseType Type
         {
-            get { return SendCaseType.LstbProtocol; }
+            get { return SendCaseType.LstBProtocol; }
         }
 
         public override IPdfFile PdfProtocol
@@ -130,7 +130,8 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
         }
 
         /// <summary>
-        /// Codes 0 to 3 map from accepted to rejected. Any other value throws.
+        /// Codes 0 to 3 map from accepted to rejected; 1 is accepted but still in process, so the
+        /// protocol is pending. Any other value throws.
         /// </summary>
         private static ProtocolState TransformToProtocolState(string rawProtocolState)
         {
@@ -138,7 +139,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
             {
                 case "3": return ProtocolState.Rejected;
                 case "2": return ProtocolState.PartiallyAccepted;
-                case "1": return ProtocolState.AcceptedInProcess;
+                case "1": return ProtocolState.Pending;
                 case "0": return ProtocolState.Accepted;
             }
 

@@ -1,5 +1,6 @@
 using System;
 using Lannetra.Components.Elster.TransmissionInterfaces;
+using ApplicationId = Lannetra.Components.Elster.TransmissionInterfaces.ApplicationId;
 using SendCaseType = Lannetra.Components.Elster.TransmissionInterfaces.SendCaseType;
 
 namespace Lannetra.Components.Elster.Transmission.SendCase
@@ -17,7 +18,7 @@ namespace Lannetra.Components.Elster.Transmission.SendCase
 
         public override SendCaseType Type
         {
-            get { return SendCaseType.Uste; }
+            get { return SendCaseType.UstE; }
         }
 
         public int TaxablePeriod { get; private set; }

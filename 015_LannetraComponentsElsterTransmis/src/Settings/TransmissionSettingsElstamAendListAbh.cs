@@ -13,7 +13,7 @@ namespace Lannetra.Components.Elster.Transmission.Settings
     /// <summary>
     /// The initializer is always overwritten by the constructor.
     /// </summary>
-    private SendCaseType _type = SendCaseType.ElstamAendListAbh;
+    private SendCaseType _type = SendCaseType.ElstamAenListAbh;
 
     public TransmissionSettingsElstamAendListAbh(bool isTestTransmission, string producerId, IProviderInfo dataTransmitter, SendCaseType type)
       : base(isTestTransmission, producerId, dataTransmitter)
@@ -28,9 +28,9 @@ namespace Lannetra.Components.Elster.Transmission.Settings
 
     public override string Datenart
     {
-      // Only ElstamAendListBest gives a confirmation. Every other type, including the default,
-      // gives a query.
-      get { return _type != SendCaseType.ElstamAendListBest ? "PostfachAnfrage" : "PostfachBestaetigung"; }
+      // Only ElstamAenListAbhConfirmation gives a confirmation. Every other type, including the
+      // default, gives a query.
+      get { return _type != SendCaseType.ElstamAenListAbhConfirmation ? "PostfachAnfrage" : "PostfachBestaetigung"; }
     }
 
     public override string DatenartVersion

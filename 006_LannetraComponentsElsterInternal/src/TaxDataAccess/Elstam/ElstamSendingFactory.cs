@@ -12,11 +12,11 @@ public static class ElstamSendingFactory
 	{
 		switch (type)
 		{
-		case SendCaseType.ELSTAM:
+		case SendCaseType.ElstamAn:
 			return new ElstamRegistrationSending(elstamSending);
-		case SendCaseType.DATA_TRANSFER_REQUEST:
+		case SendCaseType.ElstamUm:
 			return new ElstamReregistrationSending(elstamSending);
-		case SendCaseType.LICENSE_REQUEST:
+		case SendCaseType.ElstamAb:
 			return new ElstamDeregistrationSending(elstamSending);
 		default:
 			// Any other send case throws, so new cases must be added here.

@@ -87,11 +87,12 @@ namespace Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb
          return new XElement(desiredNamespace + "Nutzdatenblock",
             new XAttribute("nutzdatenTicket", dataBlock.NutzdatenTicket),
             new XAttribute("code", GetDataBlockCodeV6(dataBlock.State)),
-            new XAttribute("text", GetDataBlockInfoV6(dataBlock.State)));
+            new XAttribute("text", GetDataBlockInfoV6(dataBlock.State)),
+            dataBlock.Errors.Select(e => CreateProtocolDataBlockErrorV6(e, desiredNamespace)));
       }
 
       /// <summary>
-      /// Builds the same NdSFehler shape as the version-3 builder, in the namespace given.
+      /// Builds NdSFehler as the version-6 reader takes it: the description in attribute fehlerText.
       /// </summary>
       private static XElement CreateProtocolDataBlockErrorV6(ILstbDataBlockError dataBlockError, XNamespace desiredNamespace)
       {
@@ -99,7 +100,7 @@ namespace Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb
             new XAttribute("ordnungsMerkmal", dataBlockError.Ordnungsmerkmal),
             new XAttribute("fehlerNummer", dataBlockError.Fehlernummer),
             new XAttribute("lfdNr", dataBlockError.LfdNr),
-            dataBlockError.Description);
+            new XAttribute("fehlerText", dataBlockError.Description));
       }
 
       /// <summary>

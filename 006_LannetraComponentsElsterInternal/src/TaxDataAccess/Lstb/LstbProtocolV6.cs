@@ -39,7 +39,7 @@ namespace Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb
 
             // With no protocol, an Anfrage element with no child elements means the authority has
             // not answered yet. Any other content is treated as an invalid response.
-            State = ContainsTheEmptyRequest(response) ? LstbProtocolState.WaitingForProtocol : LstbProtocolState.InvalidResponse;
+            State = ContainsTheEmptyRequest(response) ? LstbProtocolState.WaitingForProtocol : LstbProtocolState.TechnicalError;
             _request = response;
         }
 

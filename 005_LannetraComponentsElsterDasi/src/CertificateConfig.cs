@@ -1,22 +1,22 @@
 using System.Collections.Generic;
 using System.Linq;
-using Tallatix.Elster.DataServer;
+using Lannetra.Components.Elster.DataServer;
 using Lannetra.Components.Elster.TransmissionInterfaces;
-using Tallatix.Elster.DataServer.Provider;
+using Lannetra.Components.Elster.DataProvider;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
 
 namespace Lannetra.Components.ElsterDasi
 {
-  internal class CertificateConfigDeprecated
+  internal class CertificateConfig
   {
     private readonly IConfigDataProvider _configData;
 
-    public static CertificateConfigDeprecated Create(IElsterDataServer dataServer)
+    public static CertificateConfig Create(IDataServer dataServer)
     {
-      return new CertificateConfigDeprecated(ConfigDataProvider.Create(dataServer));
+      return new CertificateConfig(ConfigDataProvider.Create(dataServer));
     }
 
-    private CertificateConfigDeprecated(IConfigDataProvider configData)
+    private CertificateConfig(IConfigDataProvider configData)
     {
       _configData = configData;
     }
@@ -66,7 +66,7 @@ namespace Lannetra.Components.ElsterDasi
       _configData.SetSoftwareCertificates(historyItems);
     }
 
-    public void Save(IElsterDataServer dataServer)
+    public void Save(IDataServer dataServer)
     {
       _configData.Save(dataServer);
     }
