@@ -26,6 +26,9 @@ namespace Elster.Example
                 case "check-lock": return CheckLock(rest);
                 case "dasi": return Dasi(rest);
                 case "dasi-certificate": return DasiCertificate(rest);
+                case "bsview-load": return BsViewLoad(rest);
+                case "bsview-filing": return BsViewFiling(rest);
+                case "bsview-export": return BsViewExport(rest);
                 default:
                     Console.WriteLine("unknown command " + args[0]);
                     return 2;

@@ -1038,7 +1038,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                         if (!string.IsNullOrEmpty(transferTicket))
                         {
                             string formularLSTB = Path.Combine(path, "elsLStBOverview.vmb");
-                            ElsterTaxView objView = new()
+                            objView = new()
                             {
                                 Id = Guid.NewGuid(),
                                 PrintForm = formularLSTB,
@@ -1084,10 +1084,9 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                 ProtocolXml = DataServerProvider.GetProtocol(DataServer, taxCaseId);
             }
             ILstbProtocol protocol = LstbProtocolProvider.Create(ProtocolXml).Protocol;
-            // An error protocol is only built for failed transfers or transfers still in the
-            // transfer log. Any other state returns null, and the caller then shows an empty
-            // protocol.
-            if (null == protocol || (protocol.State != LstbProtocolState.Failed && protocol.State != LstbProtocolState.InTransferLog))
+            // An error protocol is only built for rejected or partially accepted transfers. Any
+            // other state returns null, and the caller then shows an empty protocol.
+            if (null == protocol || (protocol.State != LstbProtocolState.Rejected && protocol.State != LstbProtocolState.PartiallyAccepted))
             {
                 return null;
             }
@@ -1311,9 +1310,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             catch (OutOfMemoryException)
             {
                 string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
-                // Substring(0, 30) assumes the message has at least 30 characters. It always
-                // starts with "OutOfMem: ", so the method name must supply at least 20 more.
-                Log.Trace(s.Substring(0, 30));
+                // Trace text is cut to at most 30 characters.
+                Log.Trace(s.Substring(0, Math.Min(30, s.Length)));
             }
 
             // The display name is computed again outside the try, so it uses whatever code and
@@ -1444,7 +1442,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             if (string.IsNullOrWhiteSpace(protocol))
             {
                 string dataResult = null;
-                DataServer.GetData(DataProviderActionType.GetProtokollXml, guid, ref dataResult, "", ref protocol);
+                DataServer.GetData(DataProviderActionType.GetProtokollXml, guid, out dataResult, "", out protocol);
             }
 
             UTF8Encoding encodingDruckNT = new UTF8Encoding();
@@ -1812,7 +1810,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             catch (OutOfMemoryException)
             {
                 string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
-                Log.Trace(s.Substring(0, 30));
+                Log.Trace(s.Substring(0, Math.Min(30, s.Length)));
             }
             return displayName;
         }
@@ -2135,7 +2133,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             catch (OutOfMemoryException)
             {
                 string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
-                Log.Trace(s.Substring(0, 30));
+                Log.Trace(s.Substring(0, Math.Min(30, s.Length)));
             }
 
             return saveName;
@@ -2701,8 +2699,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                 }
 
                 var nodeProtocolState = lstbNewInfo.AppendChild(xmlDoc.CreateElement("ProtocolState", lstbNewNsString));
-                // A missing protocol shows as StateNotSet instead of leaving the element empty.
-                nodeProtocolState.InnerText = protocol?.State.ToString() ?? LstbProtocolState.StateNotSet.ToString();
+                // A missing protocol shows as None instead of leaving the element empty.
+                nodeProtocolState.InnerText = protocol?.State.ToString() ?? LstbProtocolState.None.ToString();
 
                 var nodeIsAccepted = lstbNewInfo.AppendChild(xmlDoc.CreateElement("IsAccepted", lstbNewNsString));
                 // if protocol is not found, default to not accepted
@@ -2714,9 +2712,9 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                 {
                     ILstbDataBlock lstbDataBlock = protocol.GetDataBlock(nutzdatenblockTicket);
                     // The block counts as accepted only when the protocol holds a data block for
-                    // this ticket with state NoError. A missing ticket or a missing block both
+                    // this ticket with state Accepted. A missing ticket or a missing block both
                     // give "false".
-                    nodeIsAccepted.InnerText = (null != lstbDataBlock && lstbDataBlock.State == LstbDataBlockState.NoError) ? "true" : "false";
+                    nodeIsAccepted.InnerText = (null != lstbDataBlock && lstbDataBlock.State == LstbDataBlockState.Accepted) ? "true" : "false";
                 }
 
                 var nodeIsReplaced = lstbNewInfo.AppendChild(xmlDoc.CreateElement("IsReplaced", lstbNewNsString));

@@ -9,15 +9,12 @@ using Lannetra.Components.Elster.DataProvider;
 using Lannetra.Components.Elster.DataServer;
 using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.ElsterAccess;
-using Lannetra.Components.ElsterAccess.Collections;
 using Lannetra.Components.ElsterInterfaces.V2;
 using Lannetra.Components.ElsterUtilities;
-using Lannetra.Components.ElsterBsObjectLibrary.Legacy.Src.ElsterPrint;
 using IElsterPrint20 = Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator.IElsterPrint20;
 
 namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 {
-    using static VALVAVEL.Core.Diagnostics.LoggingV4.Contrib;
     using static Lannetra.Components.Elster.DbDeclarations.ElsterDbDeclarations;
     using static Lannetra.Components.Elster.DbDeclarations.ElsterDbDeclarations.PrintActionType;
 

@@ -258,7 +258,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
             string txtAllValues = "";
             string txtErrors = "";
             // An empty result string is treated as a read failure. txtErrors is not checked.
-            ElsterDataServer.GetData(ElsterDbDeclarations.DataProviderActionType.GetAllDeliverer, "", ref txtErrors, "", ref txtAllValues);
+            ElsterDataServer.GetData(ElsterDbDeclarations.DataProviderActionType.GetAllDeliverer, "", out txtErrors, "", out txtAllValues);
             if ( txtAllValues == "" ) {
                 MessageBox.Show("Der Datenübermittler konnte nicht gelesen werden.");
                 return null;

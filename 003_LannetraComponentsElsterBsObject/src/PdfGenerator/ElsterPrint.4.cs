@@ -7,7 +7,6 @@ using System.Xml;
 using System.Xml.XPath;
 using Lannetra.Components.ElsterInterfaces.V2;
 using Lannetra.Components.Elster.DbDeclarations;
-using Lannetra.Components.Elster.DataServer.NProvider.V2.Elster.Forms;
 
 namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 {	

@@ -5,10 +5,6 @@ using System.Reflection;
 using System.Windows.Forms;
 using Lannetra.Components.Elster.DataServer;
 using Lannetra.Components.ElsterAccess;
-using Lannetra.Components.ElsterAccess.Access;
-using Lannetra.Components.ElsterAccess.Errors;
-using Lannetra.Components.ElsterAccess.Helper;
-using Lannetra.Components.ElsterInternals.BsObjectLibraryRefs;
 using Lannetra.Components.ElsterUtilities;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
  

@@ -231,7 +231,6 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 		/// Number and date formatting therefore stays standard de-DE on every machine.
 		/// </summary>
 		private readonly CultureInfo _exactGerman = new CultureInfo("de-DE", false);
-		private static readonly Logger Log;
 
 		/// <summary>
 		/// Reads the data directory and application id from the data server once, at construction.

@@ -11,6 +11,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 		public enum LstbType
 		{
 			Before2016 = 0,
+			OriginProcess = Before2016,
 			New = 1,
 			Correction = 2,
 			Storno = 3
