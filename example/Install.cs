@@ -9,7 +9,8 @@ namespace Elster.Example
         /// <summary>
         /// What the setup does before the host runs: the install folders (Verzeichnisse\Prog,
         /// \Daten, \Formulare, \Hilfe) below ELSTER_EXAMPLE_ROOT (default: a folder in the temp
-        /// folder) unless they are set, and the empty database templates in the data folder.
+        /// folder) unless they are set, the empty database templates in the data folder and the
+        /// registration of the Visual C++ runtime.
         /// </summary>
         private static void Install()
         {
@@ -31,6 +32,16 @@ namespace Elster.Example
                     var path = Path.Combine((string)key.GetValue("Daten"), template);
                     if (!File.Exists(path))
                         File.WriteAllText(path, string.Empty);
+                }
+            }
+            // The Visual C++ runtime the setup installs with the native ELSTER libraries.
+            foreach (var platform in new[] { "x86", "x64" })
+            {
+                using (var runtime = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\" + platform))
+                {
+                    runtime.SetValue("Installed", 1);
+                    runtime.SetValue("Major", 14);
+                    runtime.SetValue("Minor", 40);
                 }
             }
         }

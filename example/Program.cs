@@ -29,6 +29,21 @@ namespace Elster.Example
                 case "bsview-load": return BsViewLoad(rest);
                 case "bsview-filing": return BsViewFiling(rest);
                 case "bsview-export": return BsViewExport(rest);
+                case "elster-settings": return ElsterSettings(rest);
+                case "send": return Send(rest);
+                case "collect-lstb": return CollectLstb(rest);
+                case "read": return Read(rest);
+                case "query": return Query(rest);
+                case "edit": return Edit(rest);
+                case "elstam": return Elstam(rest);
+                case "data-provider": return DataProvider(rest);
+                case "certificate": return Certificate(rest);
+                case "versions": return Versions(rest);
+                case "tax-office": return TaxOffice(rest);
+                case "db-update": return DbUpdate(rest);
+                case "adaptor-setdata": return AdaptorSetData(rest);
+                case "adaptor-setdatalist": return AdaptorSetDataList(rest);
+                case "adaptor-elstam": return AdaptorElstam(rest);
                 default:
                     Console.WriteLine("unknown command " + args[0]);
                     return 2;

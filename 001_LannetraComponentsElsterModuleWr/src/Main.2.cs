@@ -12,10 +12,12 @@ using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.Elster.DbUtilities;
 using Lannetra.Components.ElsterAppAdaptor;
 using Lannetra.Components.ElsterController;
+using Lannetra.Components.ElsterInterfaces.V2;
 using Lannetra.Components.ElsterInternals;
 using Lannetra.Components.ElsterUtilities;
 using Lannetra.Components.EricWrapper;
 using Lannetra.Components.EricWrapper.NativeBindings;
+using EricTypes = Lannetra.Components.EricWrapper.NativeBindings.EricTypes;
 
 namespace Lannetra.Components.ElsterModuleWrapper
 {
@@ -103,7 +105,7 @@ namespace Lannetra.Components.ElsterModuleWrapper
                 // any other value returns the data unchanged.
                 if (elsterNamespaceVersion == "ElsterNamespaceV01")
                 {
-                    taxCaseData = this.AdjustToNamespaceV01ForLstaList(taxCaseData);
+                    taxCaseData = AdjustToNamespaceV01ForLstaList(taxCaseData);
                 }
 
                 return taxCaseData;
@@ -212,7 +214,7 @@ namespace Lannetra.Components.ElsterModuleWrapper
                 dataServer.GetGuidListWithStatusAndTaxType(statCode, taxTypeId, string.Empty, out guids, out count);
                 // The guid list is parsed only when count is positive. Otherwise a new empty
                 // collection is returned without reading guids.
-                return count > 0 ? guids.GetGuidCollectionFromXml() : new Collection<Guid>();
+                return count > 0 ? Casts.GetGuidCollectionFromXml(guids) : new Collection<Guid>();
             }
         }
 
@@ -334,7 +336,7 @@ namespace Lannetra.Components.ElsterModuleWrapper
 
                     var configXml = new XmlDocument();
                     configXml.LoadXml(dataAdditionalInfo);
-                    return this.GetDataProviderFromConfigData(configXml);
+                    return GetDataProviderFromConfigData(configXml);
                 }
                 catch (Exception ex)
                 {
@@ -451,7 +453,7 @@ namespace Lannetra.Components.ElsterModuleWrapper
             ////To update LOG if Elster DBUpdate was performed already and user prints Elster version
             Lannetra.Components.ElsterUtilities.Options.ElsterDbUpdateRanButLogeNotInitialized = false;
 
-            return new Version(ElsterVersion.GetElsterLongVersion());
+            return new Version(ElsterVersion.GetElsterVersion());
         }
 
         /// <summary>

@@ -473,7 +473,7 @@ namespace Lannetra.Components.ElsterModuleWrapper
 
             // Build document
             var xdDataProvider = new XmlDocument();
-            xdDataProvider.CreateXmlDeclaration("1.0", "UTF-8", "yes");
+            xdDataProvider.AppendChild(xdDataProvider.CreateXmlDeclaration("1.0", "UTF-8", "yes"));
             Log.Trace(
                 CultureInfo.CurrentCulture, 
                 "GetDataProviderFromConfigData CreateXmlDeclaration Encoding: {0}", 

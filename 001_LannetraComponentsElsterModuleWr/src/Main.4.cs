@@ -6,7 +6,6 @@ using Lannetra.Components.ElsterController;
 using Lannetra.Components.ElsterInternals;
 using Lannetra.Components.ElsterUiLibrary;
 using Lannetra.Components.ElsterUtilities;
-using Lannetra.Components.ElsterUtilities.Facades;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Windows.Forms;
 using System;
@@ -18,12 +17,10 @@ using VALVAVEL.Core.Diagnostics;
 
 namespace Lannetra.Components.ElsterModuleWrapper
 {
-    using Lannetra.Components.Elster.DataServer.TaxCases;
     using Lannetra.Components.Elster.DbDeclarations;
     using Lannetra.Components.Elster.DbUpdate.Assistant;
     using Lannetra.Components.Elster.DbUtilities;
     using Lannetra.Components.ElsterAppAdaptor;
-    using Lannetra.Components.ElsterAppAdaptor.LstbBind;
     using Lannetra.Components.EricWrapper;
 
     using Microsoft.Win32;

@@ -45,7 +45,7 @@ namespace Lannetra.Components.ElsterModuleWrapper {
             // made on it.
             Log.Info(System.Globalization.CultureInfo.CurrentCulture, "CreateMetaData input: {0} ", taxCase.DataProvider);
             XmlDocument MetaData = new XmlDocument();
-            MetaData.CreateXmlDeclaration("1.0", "UTF-8", "yes");
+            MetaData.AppendChild(MetaData.CreateXmlDeclaration("1.0", "UTF-8", "yes"));
             Log.Trace(System.Globalization.CultureInfo.CurrentCulture, "CreateMetaData CreateXmlDeclaration Encoding: {0}", MetaData);
 
             XmlNode AppData = application.SelectSingleNode("ElsterApplication");
@@ -68,7 +68,7 @@ namespace Lannetra.Components.ElsterModuleWrapper {
 
             XmlUtils.CreateAppendChildNode(MetaData, ref Node, "PgmID", Specifica.GetPgmIdFromProgramId(AppData, "ProgramId"));
 
-            XmlUtils.CreateAppendChildNodeFromGivenSourceParentNodeAndSourceNodeName(MetaData, AppData, ref Node, "", "PgmVersion");
+            XmlUtils.CreateAppendChildNodeFromGivenSourceParentNodeAndSourceNodeName(MetaData, AppData, ref Node, "ProgramVersion", "PgmVersion");
             XmlUtils.CreateAppendChildNodeFromGivenSourceParentNodeAndSourceNodeName(MetaData, AppData, ref Node, "ApplicationTitle", "AppTitle");
             XmlUtils.CreateAppendChildNodeFromGivenSourceParentNodeAndSourceNodeName(MetaData, AppData, ref Node, "MaterialNumber", "Materialnummer");
 

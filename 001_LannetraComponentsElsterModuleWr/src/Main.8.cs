@@ -6,12 +6,9 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using Lannetra.Components.Elster.DataProvider;
-using Lannetra.Components.Elster.DataProvider.State;
 using Lannetra.Components.Elster.DataServer;
-using Lannetra.Components.Elster.DataSource;
 using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.Elster.DbUpdate.Assistant;
-using Lannetra.Components.Elster.DbUpdate.BackupTool;
 using Lannetra.Components.Elster.DbUtilities;
 using Lannetra.Components.Elster.LstbStateChecker;
 using Lannetra.Components.ElsterAppAdaptor;
@@ -134,8 +131,9 @@ namespace Lannetra.Components.ElsterModuleWrapper
 
     private static Version VersionOfCallingApp
     {
-      // Version.Parse throws if the product version string is not a valid version.
-      get { return Version.Parse(Application.ProductVersion); }
+      // Build metadata after a '+' (as in "2.9.3+9712244020") is left out; Version.Parse throws if
+      // the rest is not a valid version.
+      get { return Version.Parse(Application.ProductVersion.Split('+')[0]); }
     }
 
     private static void Transmit(XmlNode application, XmlNode sourceNode)

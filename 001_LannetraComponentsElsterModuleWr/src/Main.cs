@@ -9,7 +9,6 @@ using Lannetra.Components.Elster.DataServer;
 using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.Elster.TransmissionInterfaces;
 using Lannetra.Components.ElsterAppAdaptor.Contrib;
-using Lannetra.Components.ElsterAppAdaptor.ElsdatUtils;
 using Lannetra.Components.ElsterInternals;
 using Lannetra.Components.ElsterUtilities;
 
@@ -135,7 +134,7 @@ namespace Lannetra.Components.ElsterModuleWrapper
             foreach (var value in guids.Zip(sendCasesAsList, Tuple.Create))
             {
                 var id = value.Item1;
-                var sendCase = value.Item2;
+                dynamic sendCase = value.Item2;
 
                 sendCase.TaxCaseGuid = id;
 

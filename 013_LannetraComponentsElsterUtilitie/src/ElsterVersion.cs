@@ -25,5 +25,13 @@ namespace Lannetra.Components.ElsterUtilities
         {
             return GetElsterVersion() + "." + VersionInfo.ProductMajorPart;
         }
+
+        /// <summary>
+        /// True when the installed version is the given one or a later one.
+        /// </summary>
+        public static bool IsGivenVersionLowerEqualThanInstalledElsterVersion(Version version)
+        {
+            return version <= new Version(GetElsterVersion());
+        }
     }
 }

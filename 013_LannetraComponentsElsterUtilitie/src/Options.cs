@@ -253,6 +253,21 @@ namespace Lannetra.Components.ElsterUtilities
         public static bool IsUpdateDialogLocked { get; set; }
 
         /// <summary>
+        /// Set when the database update ran but the host program still has to be restarted to
+        /// finish it; the module wrapper then asks the user to restart.
+        /// </summary>
+        public static bool ElsterDbUpdateRanButLogeNotInitialized { get; set; }
+
+        /// <summary>
+        /// Up to this number of stored tax cases the certificate check collects the usage data of
+        /// the latest ELStAM cases; -1 when not set.
+        /// </summary>
+        public static int MaxCountOfTaxCasesInTelemetry
+        {
+            get { return RegUtil.GetRegValue(UserOptionsRegKey + @"\MaxCountOfTaxCasesInTelemetry", -1); }
+        }
+
+        /// <summary>
         /// Data folder of the professional products, used when a filing names neither data path
         /// nor application id.
         /// </summary>

@@ -11,10 +11,81 @@ namespace Lannetra.Components.ElsterUtilities
         /// Inner text of the first node the XPath selects below the given node; string.Empty when
         /// there is none.
         /// </summary>
-        public static string GetStringFromChildNode(XmlNode node, string xpath)
+        public static string GetStringFromChildNode(this XmlNode node, string xpath)
         {
             var child = node == null ? null : node.SelectSingleNode(xpath);
             return child == null ? string.Empty : child.InnerText;
+        }
+
+        /// <summary>
+        /// The first node at the path anywhere below the given node (e.g. "AdresseListe" below
+        /// EricHoleFinanzamtsdaten/Finanzamtsdaten); null when there is none.
+        /// </summary>
+        public static XmlNode GetNodeFromXmlPath(this XmlNode node, string xpath)
+        {
+            return node == null ? null : node.SelectSingleNode(".//" + xpath);
+        }
+
+        /// <summary>
+        /// The first node at the path anywhere in the XML text (e.g. "ElsDat", the root of the
+        /// ELStAM metadata); null when there is none.
+        /// </summary>
+        public static XmlNode GetNodeFromXmlPath(string xml, string xpath)
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml(xml);
+            return doc.SelectSingleNode("//" + xpath);
+        }
+
+        /// <summary>
+        /// Creates an element with the value as its text and appends it to the parent node.
+        /// </summary>
+        public static void CreateAppendChildNode(XmlDocument doc, ref XmlNode parentNode, string name, string value)
+        {
+            var node = doc.CreateNode(XmlNodeType.Element, name, string.Empty);
+            node.InnerText = value;
+            parentNode.AppendChild(node);
+        }
+
+        /// <summary>
+        /// Copies the text of the child sourceName of the source node into a new element
+        /// targetName appended to the parent node; a missing source child adds no element.
+        /// </summary>
+        public static void CreateAppendChildNodeFromGivenSourceParentNodeAndSourceNodeName(XmlDocument doc, XmlNode sourceParentNode, ref XmlNode parentNode, string sourceName, string targetName)
+        {
+            var source = sourceParentNode.SelectSingleNode(sourceName);
+            if (source != null)
+            {
+                CreateAppendChildNode(doc, ref parentNode, targetName, source.InnerText);
+            }
+        }
+
+        /// <summary>
+        /// Joins the texts of the nodes the XPath selects in the XML text with the separator:
+        /// "&lt;GuidList&gt;&lt;GUID&gt;a&lt;/GUID&gt;&lt;GUID&gt;b&lt;/GUID&gt;&lt;/GuidList&gt;" with "GuidList/GUID" and ","
+        /// gives "a,b"; empty text gives string.Empty.
+        /// </summary>
+        public static string BuildCsListFromXmlString(string xml, string xpath, string separator)
+        {
+            if (string.IsNullOrEmpty(xml))
+            {
+                return string.Empty;
+            }
+
+            var doc = new XmlDocument();
+            doc.LoadXml(xml);
+            return string.Join(separator, System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<XmlNode>(doc.SelectNodes(xpath)), n => n.InnerText));
+        }
+
+        /// <summary>
+        /// A date stored as "yyyyMMddHHmmss" (e.g. DateDelivered); DateTime.MinValue for an empty
+        /// or other text.
+        /// </summary>
+        public static System.DateTime GetDateFromString(string text)
+        {
+            System.DateTime date;
+            return System.DateTime.TryParseExact(text, "yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out date) ? date : System.DateTime.MinValue;
         }
 
         /// <summary>

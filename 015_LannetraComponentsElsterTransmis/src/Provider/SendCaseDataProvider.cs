@@ -365,6 +365,7 @@ namespace Lannetra.Components.Elster.Transmission.Provider
                     return SendCaseState.WaitingForProtocol;
 
                 case "Accepted":
+                case "Successful":
                     return SendCaseState.Accepted;
 
                 case "Rejected":

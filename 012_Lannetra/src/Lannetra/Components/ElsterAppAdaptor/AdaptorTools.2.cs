@@ -7,7 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Xsl;
-using Lannetra.Common.TaskDialogNamespace;
+using Lannetra.Common.UI.TaskDialog;
 using Lannetra.Components.Elster.DataProvider;
 using Lannetra.Components.Elster.DataServer;
 using Lannetra.Components.Elster.DbDeclarations;
@@ -19,8 +19,8 @@ using Lannetra.Components.ElsterInternals;
 using Lannetra.Components.ElsterUiLibrary;
 using Lannetra.Components.ElsterUtilities;
 using VALVAVEL.Core.Diagnostics.LoggingV4;
-using Hmg.Components.ElsterControl20;
-using Lexware.WizardFramework;
+using Valvavel.Components.ElsterControl20;
+using Tallatix.WizardFramework;
 
 namespace Lannetra.Components.ElsterAppAdaptor
 {
@@ -125,7 +125,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                 // rights check below, because both read them.
                 SetTaxTypeFlags();
 
-                if (TaxTypeFlag == ElsterDbDeclarations.TaxType.TemporaryCertificat)
+                if (TaxTypeFlag == ElsterDbDeclarations.TaxType.Ust)
                 {
                     ElsterTaskDialogs.UserDidReadTemporaryCertificateStoringNote(Control.FromHandle(parentWnd));
                 }
@@ -526,6 +526,9 @@ namespace Lannetra.Components.ElsterAppAdaptor
                         return;
                     }
 
+                    // The stored case is listed to send, as the multi-case path does; the
+                    // controller sends the listed cases.
+                    ElsterDataServer.SetListOfSendCases(guidOut);
                     var eRoutCode = Transmit(parentWnd, false);
                     // If the first Transmit already sent the single case, the
                     // incomplete-configuration hints and the second Transmit are skipped.
@@ -878,7 +881,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
             {
                 MessageBox.Show(
                     "Die " + TaxText + " der Firma \"" + CompanyName + "\" kann nicht angezeigt werden, weil Sie nicht über die nötige Berechtigung verfügen.",
-                    "Contoso ELSTER Anwendungsadapter",
+                    "Tallatix ELSTER Anwendungsadapter",
                     MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
         }

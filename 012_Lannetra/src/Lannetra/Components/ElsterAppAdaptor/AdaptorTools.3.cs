@@ -11,7 +11,8 @@ using Lannetra.Components.Elster.DbDeclarations;
 using Lannetra.Components.Elster.DbUtilities;
 using Lannetra.Components.ElsterUtilities;
 using Valvavel.Components.ElsterControl20;
-using Tallatix.WizardFramework40;
+using Tallatix.WizardFramework;
+using Lannetra.Components.ElsterUiLibrary;
 
 namespace Lannetra.Components.ElsterAppAdaptor
 {

@@ -12,7 +12,6 @@ using Lannetra.Components.ElsterController;
 using Lannetra.Components.ElsterUiLibrary;
 using Lannetra.Components.ElsterUtilities;
 using Valvavel.Components.ElsterControl20;
-using Valvavel.Core.Presentation.Lux;
 using LxHhlp10;
 using Lannetra.Components.ElsterAppAdaptor.Properties;
 using System.Windows.Forms;

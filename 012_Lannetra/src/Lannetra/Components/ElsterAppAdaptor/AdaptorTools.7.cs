@@ -112,7 +112,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                             BindingFlags.InvokeMethod, null, framemoniker, arguments);
                         if (dbManager != null)
                         {
-                            ILxActiveUser4 activeUser = dbManager.ActiveUser;
+                            ILxActiveUser4 activeUser = (ILxActiveUser4)dbManager.ActiveUser;
                             if (activeUser != null)
                             {
                                 int isSupervisor = 0;
@@ -140,7 +140,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                                 if (userGroupId != 2 && userGroupId != -1) //-1 = Maklerteam
                                     userId = userGroupId;
 
-                                ILXDatabase2 globalDatabase = dbManager.GlobalDatabase;
+                                ILXDatabase2 globalDatabase = (ILXDatabase2)dbManager.GlobalDatabase;
                                 if (globalDatabase != null)
                                 {
                                     globalDatabase.IsOpen();

@@ -4,7 +4,7 @@ using System.IO;
 using System.Xml.XPath;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Tallatix.WizardFramework40;
+using Tallatix.WizardFramework;
 using Lannetra.Components.Elster.DataServer;
 using Lannetra.Common.UI.TaskDialog;
 
@@ -13,7 +13,6 @@ using Lannetra.Components.Elster.DbUtilities;
 using Lannetra.Components.ElsterUtilities;
 using Lannetra.Components.ElsterDataServerUtilities;
 using Lannetra.Components.ElsterUiLibrary;
-using Lannetra.Components.ElsterBsObjectLibrary.DbObjects;
 using LstbStateChecker = Lannetra.Components.Elster.LstbStateChecker.LstbStateChecker;
 
 using VALVAVEL.Core.Diagnostics;
@@ -702,7 +701,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
         {
             // The Visual C++ 2022 runtime check comes first, before any XML is parsed. Without the
             // runtime nothing else in the send path is attempted, and guidOut is left empty.
-            if (!this.EnsureVcRedist22IsInstalled(parentWnd))
+            if (!EnsureVcRedist22IsInstalled(parentWnd))
             {
                 guidOut = string.Empty;
                 errCode = ElsterDbDeclarations.ErrorCode.RequiredApplicationInstallationsMissing;
@@ -742,7 +741,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                 // The certificate block check runs only while ContextHelpActivationState is true.
                 // The constructor sets it to true, so a caller has to switch it off on purpose to
                 // skip this check.
-                if (ContextHelpActivationState && this.IsBlockedByCertificateEngel(parentWnd, ElsterDataServer))
+                if (ContextHelpActivationState && IsBlockedByCertificateEngel(parentWnd, ElsterDataServer))
                 {
                     guidOut = string.Empty;
                     errCode = ElsterDbDeclarations.ErrorCode.NotPermittedByCertificateEngel;
@@ -818,7 +817,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
         /// <param name="protocol">Pfad zu den Protokollen (Logs)</param>
         public void ExecSetData(Stream inMetaDataXml, Stream inDataXml, IntPtr parentWnd, out string guidOut, out ElsterDbDeclarations.ErrorCode errCode, out string errText, string protocol = null)
         {
-            if (!this.EnsureVcRedist22IsInstalled(parentWnd))
+            if (!EnsureVcRedist22IsInstalled(parentWnd))
             {
                 guidOut = string.Empty;
                 errCode = ElsterDbDeclarations.ErrorCode.RequiredApplicationInstallationsMissing;
@@ -850,7 +849,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                     throw new ArgumentOutOfRangeException("MissingConfigurationType");
                 }
 
-                if (ContextHelpActivationState && this.IsBlockedByCertificateEngel(parentWnd, ElsterDataServer))
+                if (ContextHelpActivationState && IsBlockedByCertificateEngel(parentWnd, ElsterDataServer))
                 {
                     guidOut = string.Empty;
                     errCode = ElsterDbDeclarations.ErrorCode.NotPermittedByCertificateEngel;
@@ -925,7 +924,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
             // branches below that fail the data protection note or reach the send step clear it to
             // an empty string instead.
             guidOut = EmptyGuidListXmlDocument(inListDataXml.Count);
-            if (!this.EnsureVcRedist22IsInstalled(parentWnd))
+            if (!EnsureVcRedist22IsInstalled(parentWnd))
             {
                 errCode = ElsterDbDeclarations.ErrorCode.RequiredApplicationInstallationsMissing;
                 errText = "Visual C++ Redistributable 22 is not installed";
@@ -948,7 +947,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                     throw new ArgumentOutOfRangeException("MissingConfigurationType");
                 }
 
-                if (ContextHelpActivationState && this.IsBlockedByCertificateEngel(parentWnd, ElsterDataServer))
+                if (ContextHelpActivationState && IsBlockedByCertificateEngel(parentWnd, ElsterDataServer))
                 {
                     errCode = ElsterDbDeclarations.ErrorCode.NotPermittedByCertificateEngel;
                     errText = "Das ausgewählte Zertifikat ist für die Übertragung nicht zugelassen.";

@@ -103,7 +103,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
 
         public bool IsOfflineDataListCheckValid(string xmlMetaData, IList<string> xmlData, out ElsterDbDeclarations.ErrorCode errCode, out string errText)
         {
-            MessageBox.Show(@"IElsterAppAdaptor: Interface function IsOfflineDataStreamCheckValid not implemented");
+            MessageBox.Show(@"IElsterAppAdaptor: Interface function IsOfflineDataListCheckValid not implemented");
             errCode = ElsterDbDeclarations.ErrorCode.eucOk;
             errText = "";
 
@@ -112,7 +112,16 @@ namespace Lannetra.Components.ElsterAppAdaptor
 
         public bool IsOfflineDataListStreamCheckValid(Stream streamMetaData, IList<Stream> streamData, out ElsterDbDeclarations.ErrorCode errCode, out string errText)
         {
-            MessageBox.Show(@"IElsterAppAdaptor: Interface function IsOfflineDataStreamCheckValid not implemented");
+            MessageBox.Show(@"IElsterAppAdaptor: Interface function IsOfflineDataListStreamCheckValid not implemented");
+            errCode = ElsterDbDeclarations.ErrorCode.eucOk;
+            errText = "";
+
+            return true;
+        }
+
+        public bool IsOfflineMetaDataCheckValid(string xmlMetaData, out ElsterDbDeclarations.ErrorCode errCode, out string errText)
+        {
+            MessageBox.Show(@"IElsterAppAdaptor: Interface function IsOfflineMetaDataCheckValid not implemented");
             errCode = ElsterDbDeclarations.ErrorCode.eucOk;
             errText = "";
 

@@ -37,10 +37,10 @@ namespace Lannetra.Components.ElsterAppAdaptor
         
         public ElsterAppAdaptorWizardForm(AdaptorTools tools)
         {
-            // Initialize must run first because it sets _tools, which every later step and all
-            // button handlers use.
+            // The designer part runs first, so its defaults do not undo what Initialize sets
+            // (Mode). Initialize sets _tools, which every later step and all button handlers use.
+            InitializeComponent();
             Initialize(tools);
-            InitializeComponent();          
             InitializePages();
 
             _tools.CheckTestmerkerRegKeySet();
@@ -356,6 +356,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.Mode = default(Mode);
             this.Name = "ElsterAppAdaptorWizardForm";
+            this.ResumeLayout(false);
         }
     }
 }
