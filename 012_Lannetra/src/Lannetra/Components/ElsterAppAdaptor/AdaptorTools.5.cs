@@ -35,7 +35,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
             // Only this tax type rewrites the procedure name, and only when the header still
             // carries the pairing ElsterLohn2 with ElsterLohn2Daten; any other pairing stays as it
             // is.
-            if (identifier.ElsterTaxType.ToString() == "ElstamAenListAbh")
+            if (identifier.ElsterTaxType == ElsterInterfaces.V2.ElsterTaxType.ElstamAenListAbh)
             { 
              scheme = string.Empty;
                 // The Elster node is first looked up without a prefix and only then with the V11
