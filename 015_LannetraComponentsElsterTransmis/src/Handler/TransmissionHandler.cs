@@ -253,19 +253,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
 
         protected virtual bool IsRepeatable(TransmissionException ex)
         {
-            // Network, target-unavailable and HTTP codes count as temporary. Code 610101210 is
-            // retried only with the sub-code 080015014.
-            return ex.ErrorCode == 610101278 || // Not enough internet connection, retry later
-                   ex.ErrorCode == 610101271 || // Ziel derzeit nicht verfügbar, versuchen Sie später erneut! 
-                   ex.ErrorCode == 610101276 || // generic codierungs error; ends up in TransmissionError
-                   ex.ErrorCode == 610201106 || // HTTP error
-                   ex.ErrorCode == 610101283 || // Ziel derzeit nicht verfügbar, versuchen Sie später erneut!
-                   ex.ErrorCode == 610101284 || // Ziel derzeit nicht verfügbar, versuchen Sie später erneut!
-                   ex.ErrorCode == 610201110 || // Some sort of eric/telery error, retry later
-                   ( 
-                        ex.ErrorCode == 610101210 // Fehler im Transferheader
-                        && ex.SubCode == "080015014" 
-                   );
+            return ErrorHandling.IsRepeatable(ex);
         }
 
         protected static bool IsLstbProtocolOttoError(ISendCase sendCase, TransmissionException ex)
