@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 
 namespace Elster.Tests
@@ -19,6 +20,12 @@ namespace Elster.Tests
         public static string ProgDir { get { return Path.Combine(Root, "Prog"); } }
 
         public static string DataDir { get { return Path.Combine(Root, "Daten"); } }
+
+        /// <summary>The example's software certificate (PKCS#12, PIN 123456).</summary>
+        public static string CertificateFile([CallerFilePath] string thisFile = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(thisFile), "..", "example", "data", "certificate-pin-123456.pfx");
+        }
 
         /// <summary>A new empty folder below the test root.</summary>
         public static string NewFolder(string name)
