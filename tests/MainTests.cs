@@ -100,6 +100,17 @@ namespace Elster.Tests
         }
 
         [Fact]
+        public void FetchedLstaKeepsItsStatus()
+        {
+            var lohn = Application("application-lohn.xml");
+            var guid = Send(lohn, null, SendCase("sendcase-lsta.xml"));
+
+            // Its protocol is no LStB protocol, so the stored status stands.
+            Assert.Equal("Successful", ((DatabaseTaxCase)_main.Fetch(lohn, new[] { guid }).Single()).TaxStatusString);
+            Assert.Equal("Successful", _main.GetStatus(lohn, guid));
+        }
+
+        [Fact]
         public void CasesAreFoundByCompanyTaxTypeAndStatus()
         {
             var lohn = Application("application-lohn.xml");

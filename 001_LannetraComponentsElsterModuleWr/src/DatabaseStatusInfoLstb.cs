@@ -108,8 +108,8 @@ namespace Lannetra.Components.ElsterModuleWrapper
     private static string GetTaxStatus([NotNull] Lannetra.Components.Elster.DataServer.IDataServer dataServer, Guid guid, [NotNull] string protocol)
     {
       string preliminaryTaxStatus;
-      // Without a protocol the stored database status is the only source.
-      if (string.IsNullOrEmpty(protocol))
+      // Without a protocol, or for a case other than LStB, the stored database status is the only source.
+      if (string.IsNullOrEmpty(protocol) || Elster.DataProvider.DataServerProvider.GetTaxType(dataServer, guid) != Elster.DbDeclarations.ElsterDbDeclarations.TaxType.Lstb)
       {
         preliminaryTaxStatus = GetTaxStatusString(dataServer, guid);
       }
