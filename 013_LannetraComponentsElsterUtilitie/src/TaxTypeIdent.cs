@@ -355,6 +355,12 @@ namespace Lannetra.Components.ElsterUtilities
 		/// ELSTERLOHN 2 Anwendungs-Namensraum der Arbeitgebermeldung "DatenuebermittlerWechsel"
 		/// </summary>
 		public const string Elo2DueWechselScheme2015 = @"http://www.elster.de/elo2/datenuebermittler/DatenuebermittlerWechselRequest/2015";
+
+		/// <summary>
+		/// Namespace of the data retrieval "Datenabholung" version 3, as the adaptor stores it
+		/// </summary>
+		public const string DatenabholungSchemeNameV3 = @"DatAbhV3";
+		public const string DatenabholungSchemeV3 = @"http://finkonsens.de/elster/elsterdatenabholung/v3";
 				
 		/// <summary>
 		/// Used ubnder others in ELSTER documents
@@ -1161,6 +1167,7 @@ namespace Lannetra.Components.ElsterUtilities
 								nsmgr.AddNamespace(Elo2AnAnmeldenSchemeName2015, Elo2AnAnmeldenScheme2015);
 								nsmgr.AddNamespace(Elo2AnAbmeldenSchemeName2015, Elo2AnAbmeldenScheme2015);
 								nsmgr.AddNamespace(Elo2DueWechselSchemeName2015, Elo2DueWechselScheme2015);
+								nsmgr.AddNamespace(DatenabholungSchemeNameV3, DatenabholungSchemeV3);
 
 								string ns2 = Elsterlohn2SchemeName + @":";
 								string ns2AnAnmelden = Elo2AnAnmeldenSchemeName + @":";
@@ -1227,10 +1234,14 @@ namespace Lannetra.Components.ElsterUtilities
 										}
 										else
 										{
-											// Data retrieval uses the document's own prefix and
-											// gets no year or code here. These are set in
-											// GetSingleElstamDataFields.
+											// Data retrieval uses the document's own prefix or the
+											// Datenabholung V3 one and gets no year or code here.
+											// These are set in GetSingleElstamDataFields.
 											nodeNutzdatenArt = nodeNutzdaten.SelectSingleNode(ns + ElsdatNdblckNdDatenabholung, nsmgr);
+											if (nodeNutzdatenArt == null)
+											{
+												nodeNutzdatenArt = nodeNutzdaten.SelectSingleNode(DatenabholungSchemeNameV3 + @":" + ElsdatNdblckNdDatenabholung, nsmgr);
+											}
 											if (nodeNutzdatenArt != null)
 											{
 												ident.ElsterTaxType = ElsterTaxType.ElstamAenListAbh;
@@ -1885,6 +1896,10 @@ namespace Lannetra.Components.ElsterUtilities
 			if (result.ElsterTaxType == ElsterTaxType.ElstamAenListAbh)
 			{
 				XmlNode nodeElo2AnAnmelden = nodeElstam.SelectSingleNode(ElsterSchemeNameV11 + @":" + ElsdatNdblckNdAnfrage, nsmgr);
+				if (nodeElo2AnAnmelden == null)
+				{
+					nodeElo2AnAnmelden = nodeElstam.SelectSingleNode(DatenabholungSchemeNameV3 + @":" + ElsdatNdblckNdAnfrage, nsmgr);
+				}
 				if (nodeElo2AnAnmelden != null)
 				{
 					XmlAttributeCollection attrCol = nodeElo2AnAnmelden.Attributes;
