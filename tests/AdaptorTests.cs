@@ -30,30 +30,6 @@ namespace Elster.Tests
         /// <summary>The test marker the application puts into test filings.</summary>
         private const string TestMarker = "700000004";
 
-        /// <summary>A self-signed software certificate (PKCS#12, PIN 123456).</summary>
-        private static readonly byte[] Certificate = Convert.FromBase64String(
-            "MIIGMQIBAzCCBfcGCSqGSIb3DQEHAaCCBegEggXkMIIF4DCCAt8GCSqGSIb3DQEHBqCCAtAwggLMAgEAMIICxQYJKoZIhvcNAQcBMBwGCiqGSI" +
-            "b3DQEMAQMwDgQIjORWokpbffsCAggAgIICmOHVupMjUWbtOA4JqJ1wnOpaYyCC9wCZau1ei4SpwsO5NrVK7TGRfHm+zmvTNibIl0mkkzD/MGaC" +
-            "8Sn8c/9Nn4K+iQ+UM6F5jN5ZlKSzpLe7Psj3JixSbFlAMOhgYSf/v8kqOQB07u9RUNjmPw+8Ij9e3rI/M+zpGPuG9DUaVPrBx8MhsWOdAD+vqT" +
-            "5ILso/uoE/xQ4kYDiaWxiE0mJ3RUqlwevr4mge38YoOYUYKrOTXfqUv99sFVxwxVefhyiXP8gRwPmD5utJ9a1LmA9dPL1u7abnHEa/hFP+V7Ap" +
-            "5hrCw6ZDkOX1IDGTf0v6fmdQY2whh3JBECiT8rtd3EaC4Pm2CqSldu0SpCcKHffwseYTGW15LuhsitO3Qs65Uq4oejGLhgZQmqbmE1aUA7Jets" +
-            "hsrV04/v50MZUu5HTpVjAX+z3POmb22t9CdKedmfQvpIfiI33YH3SJZtgTSvxv4NlM3R8hj5kwT3Wx/8e120l1+Bul64T2kK0mtTbMel9sYS3p" +
-            "jFtW3rkDcovujF1/0WqpkciB/Cy1ILcIUZO6EQEhRKaZaz2X1+wt21lWIMRkMepDd6XeHCrCmAPn7yMC3POuQMv967PdNc/4ILnm4BkP7RNZTX" +
-            "GQqihCdRRh/ElVFB5OFkr1S+xh4zllF2cGd09xxKS0sheZLqi8r0zhBj3r3acIROhwQaHJv75xDHhdyyKWV1V+KTdjj764Sjjbo1Th12psXaTa" +
-            "R+J32Wb+C1QHfErtOKD3mQAaZDSkjIOap0vOK3zoeeh3rwcxNRbPEij0iaWJrtiiisUbxf6UrNt6A3KCmM5p1Gjn5kHaiOpkSXETVnV7ca3upT" +
-            "icEgYYU5dVyoD73fm07xnK2bvRGcVLl/RyScrJfWcwggL5BgkqhkiG9w0BBwGgggLqBIIC5jCCAuIwggLeBgsqhkiG9w0BDAoBAqCCAqYwggKi" +
-            "MBwGCiqGSIb3DQEMAQMwDgQITByx5n5kq6oCAggABIICgPJBFSReHQc4+8CpPfcCRyzxhPRlob+BECG0yzTqReekyfzUPeiMPVraNgWofp5yzo" +
-            "2VEMB/defRo9BuNGt7QA1AQYCSStI6QfZTJjI62qGqzqzRuKoH5niNgAYVVuVO8v5aM7VH6KfaU/cvH9XCnC3ISzDePWIpOaKcEz5jBF3jANTX" +
-            "+khm5ybFON2C0RR4w08UQtnntpSV/whvtRLRJzEvJF3CZTEhyFo0Ry1vnYcmbswlPWv9SotasTw+j08QPlHnMu9iAKT6mxK9RxAg3fQuohXriE" +
-            "ailGLjMn4GgMYf8if88d19xfwPhQn4ot8KBKpoxOVV8YfUQJ7zwhxHD96qlKrXz8fi7vo6yOkK7VyM0abCbU/CviFqN7d8q2bvNhXG6lFLVwvF" +
-            "lOkb9A0KNnQ61tmYZt4L2+CdfB5fXe8SGEyV6tbQQh4RSvr2w5VyTGt0DqO4OWj82FTq1v1HLiXbgn0KMxTxIGBCT0F4lTiDsRsupHJ9wKf9bd" +
-            "jSqy0iGi0eNwg3+3+6KFhzvmsnAAveriXWWCrJ7yPRMP2kZO8W/VHoAj6F8JdseHNYjjWtBnBJECci7W7F0aXlepFo1vjcrPDZuLaj260T0Nbw" +
-            "kFIjwV61LE1X8KZUMB+ntVf4mY+0dr1v3gMn+WvwLiJRz0/0eyyqcDfmEcHLyeiCTn+4kS7z77Gw6uPz4anjL9k5i8E93jYyeXM47CVzChwSEr" +
-            "WrzM/GvFSclkmk1iidEotqUfY3qpKr1OccHoxmx6+vOYbkiaXmFTNAff6klxO9bf1vvhe5pMCgIo6XyvzXxEPG0C0s67pxgdIr9QBtJNUh+iN5" +
-            "vOq9F0m5y6QJv54YNzAxJTAjBgkqhkiG9w0BCRUxFgQUKEeTLwfHBCN6FMubgVhoXriZ9nswMTAhMAkGBSsOAwIaBQAEFG903C9WO9urlAXCL4" +
-            "EMFze0D4ofBAj1BUBKf9n4qgICCAA=" +
-            "");
-
         private readonly string _dataPath;
         private readonly DialogUser _user = new DialogUser();
 
@@ -165,6 +141,24 @@ namespace Elster.Tests
             Assert.Contains(_user.Seen, text => text.StartsWith("Tallatix ELSTER ELStAM Arbeitnehmer anmelden"));
         }
 
+        [Fact]
+        public void ElstamChangeListRequestIsStoredWithItsTaxType()
+        {
+            using (var adapter = new ElsterApplicationAdapter())
+            {
+                adapter.Prepare(Client("loge32"));
+                // The adaptor stores the Datenabholung in its V3 namespace.
+                var guid = adapter.AddNew(Elster("ElsterDatenabholung", "ElsterLohn2Daten", string.Empty, "<Empfaenger id=\"L\">9</Empfaenger>",
+                    "<Datenabholung version=\"31\"><Anfrage anforderungsticket=\"0123\" agstnr=\"" + TestTaxNumber + "\" /></Datenabholung>"), "<Employees />");
+
+                using (var dataServer = DataServerProvider.GetInitializedDataServer(_dataPath))
+                {
+                    Assert.Equal(Lannetra.Components.Elster.DbDeclarations.ElsterDbDeclarations.TaxType.ElstamAenListAbh, DataServerProvider.GetTaxType(dataServer, guid));
+                    Assert.Equal(DateTime.Now.Year, DataServerProvider.GetYear(dataServer, guid));
+                }
+            }
+        }
+
         // ---- helpers ----
 
         /// <summary>The Visual C++ runtime as its setup registers it.</summary>
@@ -187,7 +181,7 @@ namespace Elster.Tests
             var dataPath = TestEnvironment.NewFolder("adaptor").ToLowerInvariant();
             Directory.CreateDirectory(dataPath);
             var certificate = Path.Combine(dataPath, "firma.pfx");
-            File.WriteAllBytes(certificate, Certificate);
+            File.Copy(TestEnvironment.CertificateFile(), certificate);
             using (var dataServer = DataServerProvider.GetInitializedDataServer(dataPath))
             {
                 var config = ConfigDataProvider.Create(dataServer);
