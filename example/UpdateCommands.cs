@@ -50,6 +50,8 @@ namespace Elster.Example
         static int UpdateInfo(string[] args)
         {
             var dataPath = InstallFairUse(args[0], args[1]);
+            // The host runs in its program folder, where the update plug-ins sit.
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
             new Update20RequestInfo().CheckAvailableAndCreateNewsFromParameter(UpdateProduct, args[2], args[3], args[4], args[5]);
             var json = Path.Combine(dataPath, "UpdateInfoLocal.json");
             Console.WriteLine(File.Exists(json) ? File.ReadAllText(json) : "no update information written (no update plug-in next to the program)");

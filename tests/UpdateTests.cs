@@ -1,13 +1,10 @@
 using System;
-using System.Collections.Generic;
-using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using Lannetra.Common.Update2X;
 using Lannetra.Common.Update2X.Serial;
 using Lannetra.Components.GlobalInterfaces;
-using Lannetra.Components.GlobalInterfaces.Update2X;
 using Microsoft.Win32;
 using Xunit;
 
@@ -65,7 +62,7 @@ namespace Elster.Tests
 
             var json = RequestUpdateInfo(product, "02024", "");
 
-            Assert.Equal(expected, json.Contains("\"Serial\":\"LG25-MAIN-0001\",\"Jev\":\"2026\""));
+            Assert.Equal(expected, json.Contains("\"Serial\":\"LG25-MAIN-0001\"") && json.Contains("\"Jev\":\"2026\""));
         }
 
         [Fact]
@@ -117,8 +114,7 @@ namespace Elster.Tests
 
         /// <summary>
         /// Runs the host's update-info request in a host folder (its own app domain) that holds the
-        /// program's assemblies and an update plug-in (this assembly under a name the plug-in search
-        /// matches), and returns the JSON the plug-in wrote.
+        /// program's assemblies and the update plug-in, and returns the JSON the plug-in wrote.
         /// </summary>
         private static string RequestUpdateInfo((string Name, string DataPath) product, string material, string components)
         {
@@ -128,7 +124,6 @@ namespace Elster.Tests
             {
                 File.Copy(dll, Path.Combine(hostFolder, Path.GetFileName(dll)));
             }
-            File.Copy(typeof(UpdateTests).Assembly.Location, Path.Combine(hostFolder, "Lannetra.Tests.Offline.dll"));
 
             var host = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = hostFolder });
             try
@@ -148,40 +143,6 @@ namespace Elster.Tests
         {
             var request = (string[])AppDomain.CurrentDomain.GetData("request");
             new Update20RequestInfo().CheckAvailableAndCreateNewsFromParameter(request[0], request[1], "2025", request[2], "25.00");
-        }
-    }
-
-    /// <summary>An update plug-in: keeps the serials handed to it and writes them as UpdateInfoLocal.json.</summary>
-    [Export(typeof(IUpdatePersister))]
-    public class UpdateInfoFilePlugin : IUpdatePersister
-    {
-        private readonly List<string> _entries = new List<string>();
-
-        public string CurrentVersion { get; set; }
-
-        public string LocalStoragePath { get; set; }
-
-        public string RemoteStorageFile { get; set; }
-
-        public bool IgnoreNextRequestDate { get; set; }
-
-        public void AddInMemory(string productRegName, string serial, string materialNumber, bool isExtensionSerial, string jev, string currentVersion, bool isTerminate)
-        {
-            _entries.Add($"{{\"Serial\":\"{serial}\",\"Jev\":\"{jev}\",\"Material\":\"{materialNumber}\",\"Extension\":{(isExtensionSerial ? "true" : "false")}}}");
-        }
-
-        public void Serialize()
-        {
-            File.WriteAllText(Path.Combine(LocalStoragePath, "UpdateInfoLocal.json"), "[" + string.Join(",", _entries) + "]");
-        }
-
-        public IEnumerable<IUpdate20RequestData> Deserialize()
-        {
-            return Enumerable.Empty<IUpdate20RequestData>();
-        }
-
-        public void DeserializeAndTriggerRequests()
-        {
         }
     }
 }
