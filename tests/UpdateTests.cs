@@ -62,7 +62,7 @@ namespace Elster.Tests
 
             var json = RequestUpdateInfo(product, "02024", "");
 
-            Assert.Equal(expected, json.Contains("\"Serial\":\"LG25-MAIN-0001\"") && json.Contains("\"Jev\":\"2026\""));
+            Assert.Equal(expected, json.Contains("\"Serial\":\"LG25-MAIN-0001\",\"MaterialNumber\":\"020240200\",\"IsZu\":false,\"Jev\":\"2026\""));
         }
 
         [Fact]
