@@ -818,6 +818,8 @@ namespace Lannetra.Components.ElsterModuleWrapper
                 // Do not throw exception when file already exists for send case. The original file is used in
                 // DLL for further processing.
                 case ElsterDbDeclarations.ErrorCode.TaxFileAlreadyExists:
+                    return guidCollection;
+
                 // These codes are not thrown either. The caller gets one Guid.Empty per send case,
                 // with the count equal to localSendCases.Count, and must treat that as nothing
                 // stored.
