@@ -235,6 +235,8 @@ namespace Lannetra.Components.ElsterModuleWrapper
                 return Guid.Empty;
             }
 
+            DatabaseUpdateSuppressedWhileSendingElstam = false;
+
             using (var elsterApplicationAdaptor = new ElsterApplicationAdapter())
             {
                 // Every call creates its own adapter and prepares it from the metadata before it
