@@ -166,7 +166,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						case "42":
 						case "43":
 						case "44":
-							result = false;
+							result = true;
 							break;
 						default:
 							result = false;
