@@ -476,6 +476,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                         outValue = fieldName.Length >= 4 ? fieldName.Substring(2, 2) : "";
                                         fieldName = "";
                                     }
+                                    nodeSearch = _nodeSteuerDetails;
                                     break;
                                 case "Zeilen23_30/TextZeile":
                                     outValue = LstAGetZeilenText(_lfdKennzahlZeile23Bis30);
@@ -523,6 +524,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                         outValue = fieldName.Length >= 4 ? fieldName.Substring(2, 2) : "";
                                         fieldName = "";
                                     }
+                                    nodeSearch = _nodeSteuerDetails;
                                     break;
                                 // Full row range 17 to 32. Rows 20 and 25 to 31 depend on the
                                 // state code as well as on the tax year.
@@ -771,8 +773,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                             System.Windows.Forms.MessageBox.Show("Konvertierung für " + aktTag + "Zeilen17_32/TextZeile   lfdKennzahlZeile = " + _lfdKennzahlZeile17Bis32.ToString() + " fehlt");
                                             break;
                                     }
-                                    // Unlike the 19-to-21 and 23-to-30 blocks under this prefix,
-                                    // this block sets the search node, so only these rows can read
+                                    // Like the 19-to-21 and 23-to-30 blocks under this prefix,
+                                    // this block sets the search node, so these rows can read
                                     // an amount through the generic lookup.
                                     if (strOutput == "Zeilen17_32/KennzahlZeile")
                                     {
