@@ -71,7 +71,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 											return "";
 										}
 
-										if (isBetrag)
+										if (isBetrag && attrib != "")
 										{
 											try
 											{
