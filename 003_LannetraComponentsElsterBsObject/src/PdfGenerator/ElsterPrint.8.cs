@@ -150,9 +150,9 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
             return false;
         }
         /// <summary>
-        /// Areas 1100 and 1200 of group "U" are the only ones accepted. Callers from IsUstVA with
-        /// other "U" areas, such as 1003, reach the default here and get a warning before their own
-        /// check runs. Groups other than "P" and "U" pass silently.
+        /// Areas 1100 and 1200 of group "U" are the only ones accepted. The "U" areas that IsUstVA
+        /// checks itself, such as 1003, pass silently here; other areas get a warning. Groups other
+        /// than "P" and "U" pass silently.
         /// </summary>
         private bool IsZusatzinfoHeaderFieldAvailable(string gruppe, int bereich)
         {
@@ -189,6 +189,12 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                             {
                                 return true;
                             }
+                            break;
+                        case 1003:
+                        case 1005:
+                        case 1006:
+                        case 1007:
+                        case 1015:
                             break;
 
                         default:
