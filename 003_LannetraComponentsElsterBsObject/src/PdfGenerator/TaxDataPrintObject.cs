@@ -41,9 +41,9 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
         }
 
         /// <summary>
-        /// Static: the prefix that matched last in any instance applies to every later lookup.
+        /// The prefix that matched last in this object; child objects start with it.
         /// </summary>
-        private static string _scheme = string.Empty;
+        private string _scheme = string.Empty;
 
         public void SetNode (System.Xml.XmlNode node, System.Xml.XmlNamespaceManager nmsgr)
         {
@@ -100,6 +100,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                     {
                         var obj = new TaxDataPrintObject(inTag);
                         obj.SetNode(node, _nsmgr);
+                        obj._scheme = _scheme;
                         lx.Add(obj);
                         res = true;
                     }
@@ -216,6 +217,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                         if (newNode != null)
                         {
                             obj.SetNode(newNode, _nsmgr);
+                            obj._scheme = _scheme;
                             res = obj.GetXmlValue(inTag, leftOver);
                         }
                     }
@@ -298,7 +300,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
         }
 
         /// <summary>
-        /// The attribute is read without a prefix first, then by the name with the static scheme
+        /// The attribute is read without a prefix first, then by the name with the scheme
         /// prefix in front.
         /// </summary>
         private string GetNodeAttribute(string tag)
@@ -418,14 +420,15 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                         if (newNode != null)
                         {
                             obj.SetNode(newNode, _nsmgr);
+                            obj._scheme = _scheme;
                             // The child is cached in DicObjects, so later loops on the same path
                             // reuse its list state.
                             DicObjects.Add(leftOver, obj);
                             if (rightOver.Contains("/"))
                             {
                                 res = obj.InitList(inTag, leftOver);
-                                // ListObjectCurrent.Add throws if the key already exists.
-                                ListObjectCurrent.Add(leftOver, obj);
+                                // An existing entry for the same key is replaced.
+                                ListObjectCurrent[leftOver] = obj;
                             }
                             else
                             {
