@@ -89,6 +89,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                 _nsmgrProtocol.AddNamespace("ns2", "http://www.elster.de/elo2/datenuebermittler/aenderungsliste/2015");
                 _nsmgrProtocol.AddNamespace("schemeElsterYr", "http://www.elster.de/elsterxml/schema/v11");
                 _nsmgrProtocol.AddNamespace("nsAbholungV31", "http://finkonsens.de/elster/elsterdatenabholung/v3");
+                _nsmgrProtocol.AddNamespace("nsAbholungV17", "http://finkonsens.de/elster/elsterdatenabholung/v2");
             }
             catch (Exception)
             {
@@ -592,8 +593,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 
         /// <summary>
         /// Looks for the path Datenabholung/Abholung/Datenpaket under the v3 namespace. The
-        /// "nsAbholungV17" fallback prefix is never registered with the namespace manager, so that
-        /// query throws instead of returning null.
+        /// "nsAbholungV17" fallback prefix finds a protocol that was converted to data retrieval
+        /// version 1.7.
         /// </summary>
         private XmlNode Aenderungsliste
         {
