@@ -472,20 +472,20 @@ namespace Lannetra.Components.ElsterInternals
         {
             XNamespace ns = GetValidCertificateInfoNs(certificateInfo);
 
-            IEnumerable<XElement> issuerValueInfoPairs = certificateInfo.Descendants(ns + "Signaturzertifikateigenschaften")
-                    .Descendants(ns + "Issuer")
+            IEnumerable<XElement> subjectValueInfoPairs = certificateInfo.Descendants(ns + "Signaturzertifikateigenschaften")
+                    .Descendants(ns + "Subjekt")
                     .Descendants(ns + "Info");
 
-            foreach (XElement issuerInfoPair in issuerValueInfoPairs)
+            foreach (XElement subjectInfoPair in subjectValueInfoPairs)
             {
-                XElement idElement = issuerInfoPair.Element(ns + "Name");
-                XElement valueElement = issuerInfoPair.Element(ns + "Wert");
+                XElement idElement = subjectInfoPair.Element(ns + "Name");
+                XElement valueElement = subjectInfoPair.Element(ns + "Wert");
 
                 string id = idElement != null ? idElement.Value : string.Empty;
                 string value = valueElement != null ? valueElement.Value : string.Empty;
 
                 // The match is case-sensitive. Only the first CN pair found under the signature
-                // certificate's issuer is returned, and an empty string is returned when there is
+                // certificate's subject is returned, and an empty string is returned when there is
                 // none.
                 if (id == "CN")
                 {
