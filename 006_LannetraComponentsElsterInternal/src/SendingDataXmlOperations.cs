@@ -631,8 +631,7 @@ namespace Lannetra.Components.ElsterInternals
 
             // Three cases: an unqualified Elster root gets the 2002 namespace added, a
             // 2002-qualified root is returned unchanged, and a V11-qualified root has its
-            // namespace URI replaced. Any other document leaves newDoc empty, and the header and
-            // Nutzdaten passes then return it unchanged.
+            // namespace URI replaced. Any other document is returned as given.
             if (doc.SelectSingleNode("//" + ElsdatElster) == null)
             {
                 if (doc.SelectSingleNode("//" + namespacePrefixElster2002 + ElsdatElster, nsmgr) != null)
@@ -646,6 +645,10 @@ namespace Lannetra.Components.ElsterInternals
                     // The V11 namespace URI is swapped for the 2002 URI everywhere in the text,
                     // including inside attribute values or content that happen to contain it.
                     newDoc.LoadXml(doc.OuterXml.Replace(ElsterSchemeContentV11, "http://www.elster.de/2002/XMLSchema"));
+                }
+                else
+                {
+                    return xmlText;
                 }
             }
             else
@@ -707,6 +710,10 @@ namespace Lannetra.Components.ElsterInternals
                 else if (doc.SelectSingleNode("//" + namespacePrefixV11 + ElsdatElster, nsmgr) != null)
                 {
                     newDoc.LoadXml(doc.OuterXml.Replace(ElsterSchemeContentV11, ElsterSchemeContentV11));
+                }
+                else
+                {
+                    return xmlText;
                 }
             }
             else
