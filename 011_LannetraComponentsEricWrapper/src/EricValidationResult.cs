@@ -44,18 +44,17 @@ namespace Lannetra.Components.EricWrapper
             try
             {
                 var strb = new StringBuilder();
-                // Lines are appended without their '\n', so a multi-line result comes back as one
-                // line.
+                // Lines are appended with a '\n' separator, so a multi-line result keeps its lines.
                 foreach (var line in input.Split('\n'))
                 {
                     Regex regex = new Regex(string.Format("('value ')(.*?)(')"));
                     // Only text inside 'value '...' is masked; the lazy match stops at the first
                     // closing quote, so a value containing a quote is only partly masked.
                     string replaced = regex.Replace(line, m => m.Groups[1].Value + StringUtil.Anonymize(m.Groups[2].Value) + m.Groups[3].Value);
-                    strb.Append(replaced);
+                    strb.Append(replaced).Append('\n');
                 }
 
-                result = strb.ToString();
+                result = strb.ToString(0, strb.Length - 1);
             }
             catch (OutOfMemoryException)
             {
@@ -125,10 +124,9 @@ namespace Lannetra.Components.EricWrapper
                     continue;
                 }
                 // Column is incremented before the comparison, so the first character of a line
-                // has column 1; with the zero-based target this hits one character after the
-                // reported column.
+                // has column 1; one is subtracted to compare against the zero-based target.
                 ++column;
-                if (line == currentPos.Item1 && column == currentPos.Item2)
+                if (line == currentPos.Item1 && column - 1 == currentPos.Item2)
                 {
                     var startXmlTag = IdentifyStartPos(input, pos);
                     var endXmlTag = IdentifyStopPos(input, startXmlTag);
