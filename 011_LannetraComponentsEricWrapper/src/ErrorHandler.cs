@@ -192,9 +192,20 @@ namespace Lannetra.Components.EricWrapper
         private static IXmlDataError CreateXmlDataError(IEricNativeBindings eric, String serverAnswerXml)
         {
             string transferTicket, transferHeaderErrorCode, transferHeaderErrorMessage, getErrorMessagesFromXmlAnswerRes;
-            // The out parameters and the result XML come from ERiC; its return code is not checked
-            // here.
-            eric.EricGetErrorMessagesFromXmlAnswer(serverAnswerXml, out transferTicket, out transferHeaderErrorCode, out transferHeaderErrorMessage, out getErrorMessagesFromXmlAnswerRes);
+            // The out parameters and the result XML come from ERiC; they are only parsed when its
+            // return code is Ok.
+            var getErrorMessagesReturnCode = eric.EricGetErrorMessagesFromXmlAnswer(serverAnswerXml, out transferTicket, out transferHeaderErrorCode, out transferHeaderErrorMessage, out getErrorMessagesFromXmlAnswerRes);
+            if (getErrorMessagesReturnCode != EricFehlerCode.Ok || String.IsNullOrEmpty(getErrorMessagesFromXmlAnswerRes))
+            {
+                Log.Warn(CultureInfo.InvariantCulture, "EricGetErrorMessagesFromXmlAnswer returned {0}: could not extract error messages from server answer", getErrorMessagesReturnCode);
+                return new XmlDataError()
+                {
+                    TransferTicket = transferTicket,
+                    TransferHeaderErrorCode = transferHeaderErrorCode,
+                    TransferHeaderErrorMessage = transferHeaderErrorMessage,
+                    NutzdatenHeaderErrors = Enumerable.Empty<INutzdatenHeaderError>()
+                };
+            }
 
             var answer = (EricGetErrormessagesFromXMLAnswer)SerializationService.Deserialize(getErrorMessagesFromXmlAnswerRes, typeof(EricGetErrormessagesFromXMLAnswer));
             var fehlerList = answer.Fehler;
