@@ -305,7 +305,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                 XmlNode elsdatIFSenderTel = GetNewChildNode(ref docData, "IFSenderTel", "");
                 elsdatVars.AppendChild(elsdatIFSenderTel);
 
-                XmlNode elsdatIFSenderEmail = GetNewChildNode(ref docData, "IFSenderEmail", strDatLiefArray[4]);
+                XmlNode elsdatIFSenderEmail = GetNewChildNode(ref docData, "IFSenderEmail", strDatLiefArray[4].TrimEnd(';'));
                 elsdatVars.AppendChild(elsdatIFSenderEmail);
 
                 XmlNode elsdatIFZeitraumArt = GetNewChildNode(ref docData, "IFZeitraumArt", SafelySelectSingleNodeText(metaDataXml, "//IFZeitraumArt"));
@@ -674,11 +674,11 @@ namespace Lannetra.Components.ElsterAppAdaptor
                 {
                     // Name, Strasse, PLZ, Ort and Email are read directly once the block is found.
                     // Tel and Web are left unchanged.
-                    MandantName = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Name", _nsmgr).InnerText);
-                    MandantStreet = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Strasse", _nsmgr).InnerText);
-                    MandantPid = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "PLZ", _nsmgr).InnerText);
-                    MandantTown = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Ort", _nsmgr).InnerText);
-                    MandantEmail = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Email", _nsmgr).InnerText);
+                    MandantName = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Name", _nsmgr)?.InnerText ?? String.Empty);
+                    MandantStreet = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Strasse", _nsmgr)?.InnerText ?? String.Empty);
+                    MandantPid = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "PLZ", _nsmgr)?.InnerText ?? String.Empty);
+                    MandantTown = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Ort", _nsmgr)?.InnerText ?? String.Empty);
+                    MandantEmail = StringUtil.GetValidEricString(elsdatNdblckNdhDaLi.SelectSingleNode(ns + "Email", _nsmgr)?.InnerText ?? String.Empty);
                 }
             }
         }
