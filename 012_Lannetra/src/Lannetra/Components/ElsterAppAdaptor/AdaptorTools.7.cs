@@ -128,7 +128,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                                 // The company name may arrive XML-escaped. It is unescaped before
                                 // comparing it with the database name and before looking it up by
                                 // name.
-                                sCompany = sCompany.Replace("&lt;", "<").Replace("&gt;", ">");
+                                sCompany = sCompany.Replace("&lt;", "<").Replace("&gt;", ">").Replace("&quot;", "\"").Replace("&apos;", "'").Replace("&amp;", "&");
                                 if (sCompany == "unbestimmt")
                                     return true;
 
