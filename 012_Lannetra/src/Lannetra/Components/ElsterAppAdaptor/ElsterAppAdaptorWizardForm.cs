@@ -46,7 +46,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
             _tools.CheckTestmerkerRegKeySet();
             // If the application set the test flag, the dialog closes before it is ever shown.
             if (_tools.CheckTestmerkerSetByApplication())
-                Close();
+                this.Load += delegate { Close(); };
             
             // The test state is written to the data XML whether the flag came from the registry or
             // from the application.
