@@ -143,7 +143,7 @@ namespace Lannetra.Components.ElsterUtilities
                         continue;
                     }
 
-                    if (this.Street.Substring(n - 1, 1) == " " && IsNumAtPos(this.Street, n - 2) && dlSeen || IsSpecCharAtPos(this.Street, n - 2))
+                    if (n > 1 && (this.Street.Substring(n - 1, 1) == " " && IsNumAtPos(this.Street, n - 2) && dlSeen || IsSpecCharAtPos(this.Street, n - 2)))
                     {
                         p--;
                         continue;
