@@ -84,6 +84,7 @@ namespace Lannetra.Components.ElsterUtilities
             illegalChars.SetValue('\\', illegalChars.Length - 1);
             illegalChars.SetValue(':', illegalChars.Length - 2);
             illegalChars.SetValue('*', illegalChars.Length - 3);
+            illegalChars = illegalChars.Concat(new[] { '/', '?' }).ToArray();
             foreach (var illegal in illegalChars.Where(x => ret.Any(x2 => x2 == x)))
             {
                 // Every match becomes '_', so the length never changes.
