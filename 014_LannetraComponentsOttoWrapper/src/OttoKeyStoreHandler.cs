@@ -30,12 +30,13 @@ public class OttoKeyStoreHandler : IDisposable
 
     public OttoKeyStoreHandler(ICertificate certificate) : this(new OttoFacade(), certificate)
     {
+        _ottoFacadeIsDisposedExternally = false;
     }
 
     public OttoKeyStoreHandler(IOttoFacade ottoFacade, ICertificate certificate)
     {
-        // Set for both constructors, including the one that creates its own OttoFacade, so Dispose
-        // never disposes the facade.
+        // Set for a supplied facade; the constructor that creates its own OttoFacade clears it so
+        // Dispose disposes that facade.
         _ottoFacadeIsDisposedExternally = true;
         _ottoFacade = ottoFacade;
         PinInfo = GetPinInfos();
