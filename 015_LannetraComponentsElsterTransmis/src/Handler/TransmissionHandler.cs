@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Lannetra.Components.Elster.DataProvider;
 using Lannetra.Components.Elster.DataServer;
@@ -185,6 +186,10 @@ namespace Lannetra.Components.Elster.Transmission.Handler
 					catch (ArgumentException argumentException)
 					{
 						Log.Info("Storing certificate of tax case {0} failed, Reason: {1}", sendCase.Guid, argumentException.Message);
+					}
+					catch (CryptographicException cryptographicException)
+					{
+						Log.Info("Storing certificate of tax case {0} failed, Reason: {1}", sendCase.Guid, cryptographicException.Message);
 					}
 				}
 			}
