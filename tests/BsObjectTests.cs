@@ -144,6 +144,9 @@ namespace Elster.Tests
             Assert.Equal("", print.GetPrintXML("UStVA", "elsUStVA.vmb"));
             Assert.Equal("Muster GmbH", print.Get("F", 1));
             Assert.Equal("März 2024", print.Get("B", 11));
+            Assert.False(print.XMLBool("Bericht/BenoetigtHinweis"));
+            Assert.Equal("1. Quartal 2024", print.GetZeitanzeige("41", "2024"));
+            Assert.True(print.XMLBool("Bericht/BenoetigtHinweis"));
             Assert.Equal("2.345,67", print.FormatCurrency(0, 0, print.GetCurrencyValue("U", 83, 0)));
             Assert.Equal("***Testfall***   ***Testfall***   ***Testfall***", print.Get("P", 99));
             Assert.False(print.IsOption("IsSupervisor"));

@@ -152,6 +152,20 @@ namespace Elster.Tests
             }
         }
 
+        [Fact]
+        public void Validate_NamesTheXmlNodeOfEachReportedPosition()
+        {
+            var emptyBlock = new XElement(Elster + "Nutzdatenblock", new XElement(Elster + "Nutzdaten"));
+            using (var processor = new PayloadProcessor())
+            {
+                var result = processor.Validate(new XElement(Elster + "Elster", new XElement(Elster + "DatenTeil", emptyBlock, emptyBlock)).ToString(), LstaSettings());
+
+                var lines = result.Split('\n');
+                Assert.Equal(2, lines.Count(line => line.EndsWith("Element 'Nutzdaten' ist leer.")));
+                Assert.Equal(2, lines.Count(line => line.EndsWith("entspricht Xml-Knoten <Nutzdaten />")));
+            }
+        }
+
         private static TestCertificate Certificate(string pin)
         {
             return new TestCertificate(CertificatePath.Value, pin);

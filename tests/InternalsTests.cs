@@ -77,6 +77,19 @@ namespace Elster.Tests
         {
             Assert.Equal("<Elster", SendingDataXmlOperations.AssureValidElsterNamespaceVersionV11("<Elster"));
             Assert.Equal(string.Empty, SendingDataXmlOperations.AssureValidElsterNamespaceVersionV01(null));
+            Assert.Equal("<RealData />", SendingDataXmlOperations.AssureValidElsterNamespaceVersionV01("<RealData />"));
+            Assert.Equal("<RealData />", SendingDataXmlOperations.AssureValidElsterNamespaceVersionV11("<RealData />"));
+        }
+
+        [Fact]
+        public void CertificateNameIsTheCommonNameOfItsSubject()
+        {
+            XNamespace ns = "http://www.elster.de/EricXML/1.0/EricHoleZertifikatEigenschaften";
+            Func<string, string, XElement> name = (kind, cn) => new XElement(ns + kind, new XElement(ns + "Info", new XElement(ns + "Name", "CN"), new XElement(ns + "Wert", cn)));
+            var info = new XElement(ns + "EricHoleZertifikatEigenschaften",
+                new XElement(ns + "Signaturzertifikateigenschaften", new XElement(ns + "GueltigBis", "20301231"), new XElement(ns + "Registrierertyp", "Person"), name("Issuer", "ELSTER CA"), name("Subjekt", "Max Muster")));
+
+            Assert.Equal("Max Muster", CertificateProperties.Create(info.ToString()).CertificateIndividualName);
         }
 
         // ---- LStA amounts of a serialized tax case ----
