@@ -556,10 +556,11 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                         var node = _nodeLstB.SelectSingleNode($"{_scheme}Dauer/{_scheme}Ende", _nsmgr);
                                         if (node != null)
                                         {
-                                            // Ende is expected as "dd.MM.yy", so Substring(2)
-                                            // keeps ".MM.yy". With jahr=2020 and Ende "31.12.20"
-                                            // the result is "01..12.20.2020". A value shorter than
-                                            // 2 characters throws ArgumentOutOfRangeException.
+                                            // Ende is "ddMM", as PrepareEmployeesForOverview
+                                            // reads it, so Substring(2) keeps "MM". With jahr=2020
+                                            // and Ende "3112" the result is "01.12.2020". A value
+                                            // shorter than 2 characters throws
+                                            // ArgumentOutOfRangeException.
                                             bisMonatUndJahr = $"01.{node.InnerText.Substring(2)}.{jahr}";
                                         }
                                     }
