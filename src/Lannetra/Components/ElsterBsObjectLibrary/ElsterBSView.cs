@@ -432,7 +432,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                     XmlElement el = docBlock.CreateElement(nodeNutzdatenElsterChild.Name, nodeNutzdatenElsterChild.NamespaceURI);
                     el.InnerXml = nodeNutzdatenElsterChild.InnerXml;
 
-                    #region LLDA-1825: Namensraumänderung für Stornobearbeitung bei LSTB
+                    #region Namensraumänderung für Stornobearbeitung bei LSTB
                     // Die Attribute für Storno haben Prefixe, es muss in den xml-Dokument neue Attribute dinamisch erstellt werden.
                     XmlAttributeCollection xmlAttribs = nodeNutzdatenElsterChild.Attributes;
                     if (xmlAttribs != null)
@@ -1022,12 +1022,12 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                     string path = Path.GetDirectoryName(formularName);
                     if (path != null)
                     {
-                        var nodeLSTB = doc.SelectSingleNode("//" + schemeElster + "TransferHeader", nsmgrElster);
-                        string nodeTransferTicket = string.Format(CultureInfo.CurrentCulture, "{0}TransferTicket", schemeElster);
+                        var nodeTransferHeader = doc.SelectSingleNode("//" + schemeElster + "TransferHeader", nsmgrElster);
+                        string xpathTransferTicket = string.Format(CultureInfo.CurrentCulture, "{0}TransferTicket", schemeElster);
                         string transferTicket = null;
-                        if (nodeLSTB != null)
+                        if (nodeTransferHeader != null)
                         {
-                            var node = nodeLSTB.SelectSingleNode(nodeTransferTicket, nsmgrElster);
+                            var node = nodeTransferHeader.SelectSingleNode(xpathTransferTicket, nsmgrElster);
                             if (node != null)
                             {
                                 transferTicket = node.InnerText;
@@ -1309,7 +1309,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             }
             catch (OutOfMemoryException)
             {
-                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
+                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name);
                 // Trace text is cut to at most 30 characters.
                 Log.Trace(s.Substring(0, Math.Min(30, s.Length)));
             }
@@ -1698,7 +1698,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                 {
                     XmlNode node = null;
 
-                    #region #LLDA-1325: New and old versions of namespaces are handled
+                    #region New and old versions of namespaces are handled
 
                     // Namespaces are tried from next year down to 2022, each in version 01 and
                     // then 02, and the first one that matches wins. AddNamespace re-adds the same
@@ -1809,7 +1809,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             }
             catch (OutOfMemoryException)
             {
-                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
+                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name);
                 Log.Trace(s.Substring(0, Math.Min(30, s.Length)));
             }
             return displayName;
@@ -1924,7 +1924,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                 {
                     XmlNode node = null;
 
-                    #region #LLDA-1325: New and old versions of namespaces are handled
+                    #region New and old versions of namespaces are handled
 
                     int currentYear = DateTime.Now.Year + 1;
 
@@ -2002,8 +2002,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                     {
                         // Example result: "LSTB_2023_Muster,Anna_15042024". Any part that is
                         // missing is skipped.
-                        string nodeTemp = string.Format(CultureInfo.CurrentCulture, "//{0}Dauer/@jahr", scheme);
-                        XmlNode node2 = node.SelectSingleNode(nodeTemp, nms);
+                        string xpathJahr = string.Format(CultureInfo.CurrentCulture, "//{0}Dauer/@jahr", scheme);
+                        XmlNode node2 = node.SelectSingleNode(xpathJahr, nms);
                         if (node2 != null)
                         {
                             sb.AppendFormat("LSTB_{0}_", node2.InnerText);
@@ -2030,7 +2030,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             }
             catch (OutOfMemoryException)
             {
-                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
+                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name);
                 Log.Trace(s.Substring(0, 30));
             }
             return saveName;
@@ -2132,7 +2132,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             }
             catch (OutOfMemoryException)
             {
-                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
+                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name);
                 Log.Trace(s.Substring(0, Math.Min(30, s.Length)));
             }
 
@@ -2180,7 +2180,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                 {
                     XmlNode node = null;
 
-                    #region #LLDA-1325: New and old versions of namespaces are handled
+                    #region New and old versions of namespaces are handled
 
                     int currentYear = DateTime.Now.Year + 1;
 
@@ -2355,7 +2355,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
             }
             catch (OutOfMemoryException)
             {
-                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
+                string s = string.Format("OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name);
                 Log.Trace(s.Substring(0, 30));
             }
             return subdirectoryName;
@@ -2546,7 +2546,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
         }
 
         /// <summary>
-        /// Parse the nodes of the Lstb XML to determine the type of change. Feature LSTB correction and cancellation LLDA-1325
+        /// Parse the nodes of the Lstb XML to determine the type of change. Feature LSTB correction and cancellation
         /// </summary>
         /// <param name="xmlNodeLstb"></param>
         /// <returns>New, Correction, Cancellation</returns>
@@ -2650,8 +2650,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
 
             if (lstbType is LstbType.Correction or LstbType.Storno)
             {
-                XmlNode zusatzInfoNodeSteuerID = lstbNewInfo.AppendChild(xmlDoc.CreateElement(lstbType == LstbType.Correction ? "IsCorrection" : "IsStorno", lstbNewNsString));
-                zusatzInfoNodeSteuerID.InnerText = "true";
+                XmlNode nodeIsCorrectionOrStorno = lstbNewInfo.AppendChild(xmlDoc.CreateElement(lstbType == LstbType.Correction ? "IsCorrection" : "IsStorno", lstbNewNsString));
+                nodeIsCorrectionOrStorno.InnerText = "true";
             }
 
             // The ticket is read from the NutzdatenHeader two levels up. It serves both as the
@@ -2688,11 +2688,11 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
                 nodeIsSend.InnerText = "true";
                 var nodeSendingDate = lstbNewInfo.AppendChild(xmlDoc.CreateElement("SendingDate", lstbNewNsString));
 
-                var nodeVorgangValue = nodeTransferHeader.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "./{0}EingangsDatum", elsterXmlNsPrefix), _lstbNewNsManager);
-                if (nodeVorgangValue != null)
+                var nodeEingangsDatum = nodeTransferHeader.SelectSingleNode(string.Format(CultureInfo.InvariantCulture, "./{0}EingangsDatum", elsterXmlNsPrefix), _lstbNewNsManager);
+                if (nodeEingangsDatum != null)
                 {
                     //Try to format the date to dots as separators in case of elsterlohn2022
-                    if (DateTime.TryParseExact(nodeVorgangValue.InnerText.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedDate))                    
+                    if (DateTime.TryParseExact(nodeEingangsDatum.InnerText.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsedDate))                    
                     {
                         nodeSendingDate.InnerText = parsedDate.ToString("dd.MM.yyyy",CultureInfo.InvariantCulture);
                     }

@@ -28,11 +28,11 @@ namespace Lannetra.Components.ElsterBsObjectLibrary
         /// </summary>
         public static PreviewObject Create(string payload)
         {
-            using (var eo = new EricAccess())
+            using (var ericAccess = new EricAccess())
             {
-                var ric = new ElsterExecuteOperation(eo);
+                var executeOperation = new ElsterExecuteOperation(ericAccess);
                 var path = GetTmpPdfFilePath();
-                var result = ric.ElsterPreview(payload, path);
+                var result = executeOperation.ElsterPreview(payload, path);
                 // A zero ErrorCode means the preview PDF was written to path; any other code gives
                 // an HTML error view in place of a PDF path.
                 return result.ErrorCode == 0

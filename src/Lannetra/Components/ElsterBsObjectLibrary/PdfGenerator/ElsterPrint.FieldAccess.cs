@@ -56,7 +56,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
                 // The Info block below therefore comes from the first non-origin certificate in
                 // that order.
                 foreach ( XmlNode node in _nodeListLstB.OrderBy(_nsmgr, _scheme, LstbStornoNsPrefix) ) {
-                    XmlElement employeeNode = (XmlElement)_docMa.CreateElement("Employee");
+                    XmlElement employeeNode = _docMa.CreateElement("Employee");
                     _nodeEmployees.AppendChild(employeeNode);
 
                     // <Nutzdatenticket>
@@ -157,7 +157,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
                                 // gesendet is "true" unless ProtocolState is PartiallyAccepted. In
                                 // that case it needs an IsAccepted of exactly "true", and a
                                 // missing IsAccepted gives "false".
-                                var partiallyAccepted = true;
+                                var gesendet = true;
 
                                 elemTmp = node.SelectSingleNode(string.Format("./{0}Info/{0}ProtocolState", _scheme), _nsmgr);
 
@@ -165,13 +165,13 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
                                     elemTmp = node.SelectSingleNode(string.Format("./{0}Info/{0}IsAccepted", _scheme), _nsmgr);
 
                                     if ( elemTmp != null )
-                                        partiallyAccepted = elemTmp.InnerText == "true";
+                                        gesendet = elemTmp.InnerText == "true";
                                     else
-                                        partiallyAccepted = false;
+                                        gesendet = false;
                                 }
 
                                 elem = _docMa.CreateElement("gesendet");
-                                elem.InnerText = partiallyAccepted ? "true" : "false";
+                                elem.InnerText = gesendet ? "true" : "false";
                                 employeeNode.AppendChild(elem);
                             }
                             else { // lstbType == LstbXmlNodeHelper.LstbType.OriginProcess
@@ -220,7 +220,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
 
                             // Same rule as above: only a PartiallyAccepted storno whose IsAccepted
                             // is not "true" is marked unsent.
-                            var isPartialyAccepted = true;
+                            var stornoGesendet = true;
 
                             elemTmp = node.SelectSingleNode(string.Format("./{0}:Info/{0}:ProtocolState", LstbStornoNsPrefix), _nsmgr);
 
@@ -228,13 +228,13 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
                                 elemTmp = node.SelectSingleNode(string.Format("./{0}:Info/{0}:IsAccepted", LstbStornoNsPrefix), _nsmgr);
 
                                 if ( elemTmp != null )
-                                    isPartialyAccepted = elemTmp.InnerText == "true";
+                                    stornoGesendet = elemTmp.InnerText == "true";
                                 else
-                                    isPartialyAccepted = false;
+                                    stornoGesendet = false;
                             }
 
                             elem = _docMa.CreateElement("gesendet");
-                            elem.InnerText = isPartialyAccepted ? "true" : "false";
+                            elem.InnerText = stornoGesendet ? "true" : "false";
                             employeeNode.AppendChild(elem);
 
                             break;
@@ -244,7 +244,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
                     // Personalnummer is written only when the helper returns a value.
                     if ( personnelNumber != null ) {
                         var childNode = employeeNode.AppendChild(_docMa.CreateElement("Personalnummer"));
-                        childNode.InnerText = Convert.ToString(personnelNumber);
+                        childNode.InnerText = personnelNumber;
                     }
                 }
 

@@ -657,16 +657,16 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 
             var nsmgr = new XmlNamespaceManager(docReal.NameTable);
             var nsPrefix = string.Empty;
-            var modelPfix = string.Empty;
+            var elsterPrefix = string.Empty;
 
             // This namespace manager is local, so the probing here never changes _nsmgr or
             // _schemeElsterYr.
-            var elster = docReal.SelectSingleNode($"//{modelPfix}Elster", nsmgr);
+            var elster = docReal.SelectSingleNode($"//{elsterPrefix}Elster", nsmgr);
             if (elster == null)
             {
                 nsmgr.AddNamespace(SchemeElsterYr, SchemeElsterV11);
-                modelPfix = string.Concat(SchemeElsterYr, ":");
-                elster = docReal.SelectSingleNode($"//{modelPfix}Elster", nsmgr);
+                elsterPrefix = string.Concat(SchemeElsterYr, ":");
+                elster = docReal.SelectSingleNode($"//{elsterPrefix}Elster", nsmgr);
             }
 
             if (elster == null)
@@ -677,7 +677,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
             // The first try searches the whole document for an Arbeitgeber element with only the
             // Elster prefix. When it matches, nsPrefix stays empty and the address children are
             // looked up without a prefix.
-            var nodeArbeitgeber = elster.SelectSingleNode($"//{modelPfix}Arbeitgeber", nsmgr);
+            var nodeArbeitgeber = elster.SelectSingleNode($"//{elsterPrefix}Arbeitgeber", nsmgr);
             if (nodeArbeitgeber == null)
             {
                 var elsterYear = DateTime.Now;
@@ -692,7 +692,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                         var lstbNs = $"Lstb{lstbyear.ToString("d4")}{releasenr.ToString("d2")}";
                         nsPrefix = lstbNs + ":";
                         nsmgr.AddNamespace(lstbNs, lstbUri);
-                        nodeArbeitgeber = elster.SelectSingleNode($"{modelPfix}DatenTeil/{modelPfix}Nutzdatenblock/{modelPfix}Nutzdaten/{nsPrefix}Lohnsteuerbescheinigung/{nsPrefix}Besteuerungsgrundlagen/{nsPrefix}Arbeitgeber", nsmgr);
+                        nodeArbeitgeber = elster.SelectSingleNode($"{elsterPrefix}DatenTeil/{elsterPrefix}Nutzdatenblock/{elsterPrefix}Nutzdaten/{nsPrefix}Lohnsteuerbescheinigung/{nsPrefix}Besteuerungsgrundlagen/{nsPrefix}Arbeitgeber", nsmgr);
                         if (nodeArbeitgeber != null)
                         {
                             break;
@@ -717,11 +717,11 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                     {
                         var nsNumber = (100 * j) + k;
                         nsPrefix = "scheme" + nsNumber.ToString("d4");
-                        var num2 = j + 2000;
-                        var postUrl = string.Format(ElsterSchemeContentLstbTemplateDeprecated, num2.ToString("d4"), k.ToString("d2"));
-                        nsmgr.AddNamespace(nsPrefix, postUrl);
+                        var fullYear = j + 2000;
+                        var namespaceUri = string.Format(ElsterSchemeContentLstbTemplateDeprecated, fullYear.ToString("d4"), k.ToString("d2"));
+                        nsmgr.AddNamespace(nsPrefix, namespaceUri);
                         nsPrefix = nsPrefix + ":";
-                        nodeArbeitgeber = elster.SelectSingleNode($"{modelPfix}DatenTeil/{modelPfix}Nutzdatenblock/{modelPfix}Nutzdaten/{nsPrefix}Lohnsteuerbescheinigung/{nsPrefix}Besteuerungsgrundlagen/{nsPrefix}Arbeitgeber", nsmgr);
+                        nodeArbeitgeber = elster.SelectSingleNode($"{elsterPrefix}DatenTeil/{elsterPrefix}Nutzdatenblock/{elsterPrefix}Nutzdaten/{nsPrefix}Lohnsteuerbescheinigung/{nsPrefix}Besteuerungsgrundlagen/{nsPrefix}Arbeitgeber", nsmgr);
                         if (nodeArbeitgeber != null)
                         {
                             break;

@@ -18,7 +18,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 		/// <param name="isBetrag">Druck eines Betrages</param>
 		private string GetNodeText(string searchTag, XmlNode nodeRef, bool isBetrag, string nodeTaxType)
 		{
-			var retvally = "";
+			var result = "";
 			XmlNode nodeCurrent = null;
 
 			if (searchTag != "")
@@ -79,7 +79,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 												// "1234.50" converts under a German-style culture.
 												// Then "{0:N}" with _exactGerman gives "1.234,50".
 												decimal convAttrib = Convert.ToDecimal(attrib.Replace('.', ','));
-												retvally = string.Format(_exactGerman, "{0:N}", convAttrib);
+												result = string.Format(_exactGerman, "{0:N}", convAttrib);
 											}
 											catch (OverflowException e)
 											{
@@ -87,11 +87,11 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 											}
 										}
 										else
-											retvally = attrib;
+											result = attrib;
 										// When the attribute branch finds a node with attributes
 										// it returns here, even if the result is empty, and never
 										// falls through to the element search below.
-										return retvally;
+										return result;
 									}
 								}
 							}
@@ -99,16 +99,16 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 					}
 					// This element search is also reached when the attribute search found no node,
 					// so the whole attribute path is then tried as an element XPath.
-					var nodelleX = nodeRef.SelectNodes(searchTag);
-					if (nodelleX != null && nodelleX.Count == 0 && _scheme != "")
+					var elementNodes = nodeRef.SelectNodes(searchTag);
+					if (elementNodes != null && elementNodes.Count == 0 && _scheme != "")
 					{
-						nodelleX = nodeRef.SelectNodes(_scheme + searchTag, _nsmgr);
+						elementNodes = nodeRef.SelectNodes(_scheme + searchTag, _nsmgr);
 					}
-					if (nodelleX != null)
+					if (elementNodes != null)
 					{
-						_nrOfNodes = nodelleX.Count;
+						_nrOfNodes = elementNodes.Count;
 						if (_nrOfRunningNode < _nrOfNodes)
-							nodeCurrent = nodelleX.Item(_nrOfRunningNode);
+							nodeCurrent = elementNodes.Item(_nrOfRunningNode);
 					}
 				}
 				else
@@ -129,12 +129,12 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 									decimal convKiGeld = Convert.ToDecimal(nodeCurrent.InnerText.Replace('.', ','));
 									// Whole-number format with a trailing dot, for example 250.00
 									// prints as "250.".
-									retvally = string.Format(_exactGerman, "{0:0}", convKiGeld) + ".";
+									result = string.Format(_exactGerman, "{0:0}", convKiGeld) + ".";
 								}
 								else
 								{
 									decimal convLstA = Convert.ToDecimal(nodeCurrent.InnerText.Replace('.', ','));
-									retvally = string.Format(_exactGerman, "{0:N}", convLstA);
+									result = string.Format(_exactGerman, "{0:N}", convLstA);
 								}
 							}
 							else
@@ -145,10 +145,10 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 									// here, so the conversion follows the current culture's
 									// separator.
 									decimal convKiGeld = Convert.ToDecimal(nodeCurrent.InnerText);
-									retvally = string.Format(_exactGerman, "{0:0}", convKiGeld) + ".";
+									result = string.Format(_exactGerman, "{0:0}", convKiGeld) + ".";
 								}
 								else
-									retvally = nodeCurrent.InnerText;
+									result = nodeCurrent.InnerText;
 							}
 						}
 						catch (OverflowException e)
@@ -157,10 +157,10 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						}
 					}
 					else
-						retvally = nodeCurrent.InnerText;
+						result = nodeCurrent.InnerText;
 				}
 			}
-			return retvally;
+			return result;
 		}
 
 		/// <summary>
@@ -169,10 +169,10 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 		/// <param name="bereich">Nummer der Druckvariable</param>
 		public string GetUstVA(string gruppe, int bereich)
 		{
-			var retvally = "";
+			var result = "";
 
 			if (!_xmlDataIsValid)
-				return retvally;
+				return result;
 
 			if (gruppe == "F")
 			{
@@ -214,17 +214,17 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						// field 33 and "215811" in field 34. Any other value gives "11" and "58".
 						// A missing node leaves field 33 empty but gives "58" in field 34.
 						if (_nodeWrk != null && _nodeWrk.InnerText != "9")
-							retvally = "11";
-						return retvally;
+							result = "11";
+						return result;
 					case 34:
 						_nodeWrk = _nodeLxElsa.SelectSingleNode("BundesLand");
 						if (_nodeWrk != null && _nodeWrk.InnerText == "9")
-							retvally = "215811";
+							result = "215811";
 						else
-							retvally = "58";
-						return retvally;
+							result = "58";
+						return result;
 					case 35:
-						retvally = "EUR";
+						result = "EUR";
 						break;
 					case 90:
 						_nodeWrk = _nodeLxElsa.SelectSingleNode("FaName");
@@ -257,7 +257,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						MessageBox.Show(_warnMsg, WarnHdr);
 						break;
 				}
-				return retvally;
+				return result;
 			}
 			if (gruppe == "B")
 			{
@@ -279,7 +279,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 							if (_wrk.Length == 2 && _steuerJahr.Length == 4)
 								return _steuerJahr.Substring(2, 2) + _wrk;
 						}
-						retvally = "";
+						result = "";
 						break;
 					default:
 						_warnMsg = "Funktion GetUstVA(): Unbekannte Druckvariable " + bereich.ToString() + 
@@ -287,7 +287,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						MessageBox.Show(_warnMsg, WarnHdr);
 						break;
 				}
-				return retvally;
+				return result;
 			}
 			if (gruppe == "U")
 			{
@@ -305,8 +305,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 							if (_wrk.Length == 2 && _steuerJahr.Length == 4)
 								return _steuerJahr.Substring(2, 2) + _wrk;
 						}
-						retvally = "";
-						return retvally;
+						result = "";
+						return result;
 					case 1100:
 						_nodeWrk = GetNodeNsIndependent(_nodeNutzdatenHeader, "NutzdatenTicket");
 						if (_nodeWrk == null)
@@ -317,13 +317,13 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 					case 1200:
 						// The transfer ticket comes from stored case data keyed by the current
 						// case GUID, not from the XML.
-						ElsterDataServer.GetField(GetGuidOfCurrentTaxCase().ToString(), "TransferTicket", out retvally);
-						return retvally;
+						ElsterDataServer.GetField(GetGuidOfCurrentTaxCase().ToString(), "TransferTicket", out result);
+						return result;
 					default:
 						_warnMsg = "Funktion GetUstVA(): Unbekannte Druckvariable " + bereich.ToString() + 
 							" in Gruppe " + gruppe;
 						MessageBox.Show(_warnMsg, WarnHdr);
-						return retvally;
+						return result;
 				}
 			}
 			if (gruppe == "P")
@@ -375,7 +375,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 					case 21:
 						if (_steuerJahr.Length == 4)
 							return _steuerJahr;
-						retvally = string.Empty;
+						result = string.Empty;
 						break;
 					case 99:
 						_nodeWrk = GetNodeNsIndependent(_nodeParameter, "Testmerker");
@@ -394,7 +394,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						MessageBox.Show(_warnMsg, WarnHdr);
 						break;
 				}
-				return retvally;
+				return result;
 			}
 			if (gruppe == "Z")
 			{
@@ -434,12 +434,12 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						_warnMsg = "Funktion GetUstVA(): Unbekannte Druckvariable " + bereich.ToString() + 
 							" in Gruppe " + gruppe;
 						MessageBox.Show(_warnMsg, WarnHdr);
-						return retvally;
+						return result;
 				}
 			}
 			_warnMsg = "Funktion GetUstVA(): Unbekannte Druckvariablengruppe " + gruppe;
 			MessageBox.Show(_warnMsg, WarnHdr);
-			return retvally;
+			return result;
 		}
 		/// <summary>
 		/// Ersetzt HTML-Anfuehrungszeichen durch normale Anfuehrungszeichen
@@ -459,10 +459,10 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 		/// <returns>Wert der Druckvariable</returns>
 		public string GetErklaerung(string gruppe, int bereich)
 		{
-			var retvally = "";
+			var result = "";
 
 			if (!_xmlDataIsValid)
-				return retvally;
+				return result;
 
 			var guid = GetGuidOfCurrentTaxCase().ToString();
 
@@ -503,17 +503,17 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 					case 33:
 						_nodeWrk = GetNodeNsIndependent(_nodeLxElsa, "BundesLand");
 						if (_nodeWrk != null && _nodeWrk.InnerText != "9")
-							retvally = "11";
-						return retvally;
+							result = "11";
+						return result;
 					case 34:
 						_nodeWrk = GetNodeNsIndependent(_nodeLxElsa, "BundesLand");
 						if (_nodeWrk != null && _nodeWrk.InnerText == "9")
-							retvally = "215811";
+							result = "215811";
 						else
-							retvally = "58";
-						return retvally;
+							result = "58";
+						return result;
 					case 35:
-						retvally = "EUR";
+						result = "EUR";
 						break;
 					case 90:
 						_nodeWrk = GetNodeNsIndependent(_nodeLxElsa, "FaName");
@@ -546,7 +546,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						MessageBox.Show(_warnMsg, WarnHdr);
 						break;
 				}
-				return retvally;
+				return result;
 			}
 			if (gruppe == "B")
 			{
@@ -567,7 +567,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 							if (_wrk.Length == 2 && _steuerJahr.Length == 4)
 								return _steuerJahr.Substring(2, 2) + _wrk;
 						}
-						retvally = string.Empty;
+						result = string.Empty;
 						break;
 					default:
 						_warnMsg = "Funktion GetErklaerung(): Unbekannte Druckvariable " + bereich.ToString() + 
@@ -575,7 +575,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						MessageBox.Show(_warnMsg, WarnHdr);
 						break;
 				}
-				return retvally;
+				return result;
 			}
 			if (gruppe == "U")
 			{
@@ -593,21 +593,21 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 							if (_wrk.Length == 2 && _steuerJahr.Length == 4)
 								return _steuerJahr.Substring(2, 2) + _wrk;
 						}
-						retvally = string.Empty;
-						return retvally;
+						result = string.Empty;
+						return result;
 					case 1100:
 						_nodeWrk = GetNodeNsIndependent(_nodeNutzdatenHeader, "NutzdatenTicket");
 						if (_nodeWrk == null)
 							return string.Empty;
 						return ReplaceQuotationMarks(_nodeWrk.InnerText);
 					case 1200:
-						ElsterDataServer.GetField(guid, "TransferTicket", out retvally);
-						return retvally;
+						ElsterDataServer.GetField(guid, "TransferTicket", out result);
+						return result;
 					default:
 						_warnMsg = "Funktion GetErklaerung(): Unbekannte Druckvariable " + bereich.ToString() + 
 							" in Gruppe " + gruppe;
 						MessageBox.Show(_warnMsg, WarnHdr);
-						return retvally;
+						return result;
 				}
 			}
 			if (gruppe == "P")
@@ -617,37 +617,37 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 					case 1:
 						// Unlike GetUstVA, sender data in groups P and Z comes from stored case
 						// data via the data server, not from the XML nodes.
-						ElsterDataServer.GetField(guid, "DatLiefName", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatLiefName", out result);
+						return ReplaceQuotationMarks(result);
 					case 2:
-						ElsterDataServer.GetField(guid, "DatLiefStrasse", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatLiefStrasse", out result);
+						return ReplaceQuotationMarks(result);
 					case 3:
-						ElsterDataServer.GetField(guid, "DatLiefPlz", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatLiefPlz", out result);
+						return ReplaceQuotationMarks(result);
 					case 4:
-						ElsterDataServer.GetField(guid, "DatLiefOrt", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatLiefOrt", out result);
+						return ReplaceQuotationMarks(result);
 					case 5:
-						ElsterDataServer.GetField(guid, "DatLiefTel", out retvally);
-						if (retvally != string.Empty)
-						retvally = "Tel: " + retvally;
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatLiefTel", out result);
+						if (result != string.Empty)
+						result = "Tel: " + result;
+						return ReplaceQuotationMarks(result);
 					case 6:
-						ElsterDataServer.GetField(guid, "DatLiefEmail", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatLiefEmail", out result);
+						return ReplaceQuotationMarks(result);
 					case 11:
 						_nodeWrk = GetNodeNsIndependent(_nodeKorbInfo, "Status");
 						if (_nodeWrk == null)
 							return string.Empty;
 						return ReplaceQuotationMarks(_nodeWrk.InnerText);
 					case 12:
-						ElsterDataServer.GetField(guid, "DateDelivered", out retvally);
-						return FormatDateTime(retvally);
+						ElsterDataServer.GetField(guid, "DateDelivered", out result);
+						return FormatDateTime(result);
 					case 21:
 						if (_steuerJahr.Length == 4)
 							return _steuerJahr;
-						retvally = string.Empty;
+						result = string.Empty;
 						break;
 					case 99:
 						_nodeWrk = GetNodeNsIndependent(_nodeParameter, "Testmerker");
@@ -664,42 +664,42 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 						MessageBox.Show(_warnMsg, WarnHdr);
 						break;
 				}
-				return retvally;
+				return result;
 			}
 			if (gruppe == "Z")
 			{
 				switch (bereich)
 				{
 					case 1:
-						ElsterDataServer.GetField(guid, "DatSendName", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatSendName", out result);
+						return ReplaceQuotationMarks(result);
 					case 2:
-						ElsterDataServer.GetField(guid, "DatSendStrasse", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatSendStrasse", out result);
+						return ReplaceQuotationMarks(result);
 					case 3:
-						ElsterDataServer.GetField(guid, "DatSendPlz", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatSendPlz", out result);
+						return ReplaceQuotationMarks(result);
 					case 4:
-						ElsterDataServer.GetField(guid, "DatSendOrt", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatSendOrt", out result);
+						return ReplaceQuotationMarks(result);
 					case 5:
-						ElsterDataServer.GetField(guid, "DatSendTel", out retvally);
-						if (retvally != "")
-							retvally = "Tel: " + retvally;
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatSendTel", out result);
+						if (result != "")
+							result = "Tel: " + result;
+						return ReplaceQuotationMarks(result);
 					case 6:
-						ElsterDataServer.GetField(guid, "DatSendEmail", out retvally);
-						return ReplaceQuotationMarks(retvally);
+						ElsterDataServer.GetField(guid, "DatSendEmail", out result);
+						return ReplaceQuotationMarks(result);
 					default:
 						_warnMsg = "Funktion GetErklaerung(): Unbekannte Druckvariable " + bereich.ToString() + 
 							" in Gruppe " + gruppe;
 						MessageBox.Show(_warnMsg, WarnHdr);
-						return retvally;
+						return result;
 				}
 			}
 			_warnMsg = "Funktion GetErklaerung(): Unbekannte Druckvariablengruppe " + gruppe;
 			MessageBox.Show(_warnMsg, WarnHdr);
-			return retvally;
+			return result;
 		}
 
 		/// <summary>
@@ -956,26 +956,26 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 		/// </summary>
 		public string FormatCurrencyUstVA(int ccID, int format, double value)
 		{
-			string retvally = "";
+			string result = "";
 			if (!_xmlDataIsValid)
-				return retvally;
+				return result;
 
 			// "F" follows the current culture's decimal separator, so the comma split in
 			// FormatPointComma only finds the fraction when that culture uses a comma.
-			retvally = value.ToString("F");
-			return FormatPointComma(retvally);
+			result = value.ToString("F");
+			return FormatPointComma(result);
 		}
 		/// <summary>
 		/// Formatierung einer currency-Zahl fuer das Ausdrucken.
 		/// </summary>
 		public string FormatCurrencyLstA(int ccID, int format, double value)
 		{
-			string retvally = "";
+			string result = "";
 			if (!_xmlDataIsValid)
-				return retvally;
+				return result;
 
-			retvally = value.ToString("F");
-			return FormatPointComma(retvally);
+			result = value.ToString("F");
+			return FormatPointComma(result);
 		}
 		/// <summary>
 		/// Tausender-Trennung und Umwandeln des US-Dezimaltrennzeichens
@@ -983,13 +983,13 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 		public string FormatPointComma(string value)
 		{
 			// Punkt vor dem Komma entfernen
-			string ssheet;
+			string result;
 			// Only a comma is taken as the decimal separator. A value with more than one comma
 			// yields an empty string, and one without a comma is returned as grouped digits alone.
-			var stempel = value.Split(',');
+			var parts = value.Split(',');
 			// Spaces and existing dots are stripped first so that separators already in the value
 			// are not doubled when the groups are rebuilt.
-			string wrk = stempel[0].Replace(" ", "");
+			string wrk = parts[0].Replace(" ", "");
 			wrk = wrk.Replace(".", "");
 			int j = 1;
 			while (true)
@@ -1009,19 +1009,19 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 				wrk = wrk.Insert(wrk.Length - (4 * j - 1), ".");
 				j++;
 			}
-			switch (stempel.Length)
+			switch (parts.Length)
 			{
 				case 1:
-					ssheet = wrk;
+					result = wrk;
 					break;
 				case 2:
-					ssheet = wrk + "," + stempel[1];
+					result = wrk + "," + parts[1];
 					break;
 				default:
-					ssheet = "";
+					result = "";
 					break;
 			}
-			return ssheet;
+			return result;
 		}
 	}
 }

@@ -583,17 +583,17 @@ public double XMLLong(string printTag)
 			var result = 0.0;//Dim
 			try
 			{
-				IFormatProvider frmtdeDE = new CultureInfo("de-DE", true);
+				IFormatProvider formatProvider = new CultureInfo("de-DE", true);
 				IFormatProvider frmtenUS = new CultureInfo("en-US", true);
 
 				if (printTag.Length > 0 && printTag[0] == '.')
 				{
 					printTag = printTag.Substring(1);
-					frmtdeDE = frmtenUS;
+					formatProvider = frmtenUS;
 				}
 				// NumberStyles.Any allows thousands separators and currency signs; a parsed value
 				// is rounded to three places, e.g. 1,23456 gives 1.235.
-				if (double.TryParse(XMLString(printTag), NumberStyles.Any, frmtdeDE, out result))
+				if (double.TryParse(XMLString(printTag), NumberStyles.Any, formatProvider, out result))
 					result = Math.Round(result, 3);
 				else
 					result = -99999999.0;

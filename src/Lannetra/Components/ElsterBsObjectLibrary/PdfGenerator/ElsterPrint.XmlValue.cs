@@ -193,8 +193,8 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                     // The request currently being printed. All attribute reads
                                     // below depend on the caller having set it, along with
                                     // _nodeCurrentArbeitnehmer, before this call.
-                                    XmlNode _nodeAn = _nodeCurrentRequest;
-                                    if (_nodeAn != null)
+                                    XmlNode nodeRequest = _nodeCurrentRequest;
+                                    if (nodeRequest != null)
                                     {
                                         switch (strOutput)
                                         {
@@ -202,7 +202,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                                 // Maps the request element name to the printed kind
                                                 // of registration. An unknown request kind prints
                                                 // its raw element name.
-                                                switch (_nodeAn.Name)
+                                                switch (nodeRequest.Name)
                                                 {
                                                     case "ArbeitnehmerAnmeldenRequest":
                                                         outValue = "Anmeldung";
@@ -214,7 +214,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                                         outValue = "Ummeldung";
                                                         break;
                                                     default:
-                                                        outValue = _nodeAn.Name;
+                                                        outValue = nodeRequest.Name;
                                                         break;
                                                 }
                                                 break;
@@ -222,9 +222,9 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
                                                 // The employer tax number comes from the stnrAG
                                                 // attribute of the request, not from the protocol. A
                                                 // missing attribute leaves the field blank.
-                                                if (_nodeAn.Attributes != null)
+                                                if (nodeRequest.Attributes != null)
                                                 {
-                                                    XmlAttribute xaStnrAG = _nodeAn.Attributes["stnrAG"];
+                                                    XmlAttribute xaStnrAG = nodeRequest.Attributes["stnrAG"];
                                                     if (xaStnrAG != null)
                                                     {
                                                         outValue = xaStnrAG.InnerText;
