@@ -30,11 +30,11 @@ namespace Lannetra.Components.ElsterInternals
         /// </summary>
         public static System.Collections.ObjectModel.Collection<System.Guid> GetGuidCollectionFromXml(string listGuidOut)
         {
-            System.Collections.ObjectModel.Collection<System.Guid> guidSeparator = new System.Collections.ObjectModel.Collection<System.Guid>();
+            System.Collections.ObjectModel.Collection<System.Guid> guids = new System.Collections.ObjectModel.Collection<System.Guid>();
             if (String.IsNullOrEmpty(listGuidOut))
             {
                 // alle Transferhandles sind überflüssig, return "leere" Collection
-                return guidSeparator;
+                return guids;
             }
             else
             {
@@ -72,7 +72,7 @@ namespace Lannetra.Components.ElsterInternals
                                 // Text that is not a GUID makes the Guid constructor throw, so the
                                 // whole call fails rather than skipping that entry.
                                 var transferHandle = new Guid(xmlNode.InnerText);
-                                guidSeparator.Add(transferHandle);
+                                guids.Add(transferHandle);
                             }
                         }
                     }
@@ -85,7 +85,7 @@ namespace Lannetra.Components.ElsterInternals
                     return null;
                 }
             }
-            return guidSeparator;
+            return guids;
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace Lannetra.Components.ElsterInternals
             catch (OutOfMemoryException)
             {
                 string buf;
-                buf = string.Format("OutOfMem: {0}", System.Reflection.MethodBase.GetCurrentMethod().Name.ToString());
+                buf = string.Format("OutOfMem: {0}", System.Reflection.MethodBase.GetCurrentMethod().Name);
                 // The "OutOfMem: " prefix plus a method name this long always exceeds 30
                 // characters, so the substring never throws; the caller gets an empty string.
                 Log.Trace(buf.Substring(0, 30));
@@ -194,10 +194,10 @@ namespace Lannetra.Components.ElsterInternals
                     // overwriting the regional settings by cultureinvariant doesn't work
                     SendingDataXmlOperations.RoundNumbersProperly(xmlValue);
                     object xmlValueCopy = xmlValue;
-                    var enc = new XmlSerializer(xmlValueCopy.GetType());
+                    var serializer = new XmlSerializer(xmlValueCopy.GetType());
                     using (var writer = XmlWriter.Create(xtw))
                     {
-                        enc.Serialize(writer, xmlValueCopy);
+                        serializer.Serialize(writer, xmlValueCopy);
                     }
                     // GetBuffer returns the whole internal buffer, including unused capacity after
                     // the written bytes. Those bytes decode as '\0' characters, which the TrimEnd
@@ -281,7 +281,7 @@ namespace Lannetra.Components.ElsterInternals
                 catch (OutOfMemoryException)
                 {
                     string buf;
-                    buf = string.Format("OutOfMem: {0}", System.Reflection.MethodBase.GetCurrentMethod().Name.ToString());
+                    buf = string.Format("OutOfMem: {0}", System.Reflection.MethodBase.GetCurrentMethod().Name);
                     Log.Trace(buf.Substring(0, 30));
                 }
                 return result;

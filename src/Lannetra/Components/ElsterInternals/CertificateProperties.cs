@@ -206,11 +206,11 @@ namespace Lannetra.Components.ElsterInternals
         /// <returns> whether it is a testcertificate or not </returns>
         private static bool GetIsTestCertificate(XDocument certificateInfo)
         {
-            string certType = GetIsTestCertificateInfo(certificateInfo);
+            string testCertificateText = GetIsTestCertificateInfo(certificateInfo);
 
             // Only "true" or "false", in any letter case, are accepted. Other non-empty text makes
             // Convert.ToBoolean throw a FormatException.
-            return !string.IsNullOrEmpty(certType) && Convert.ToBoolean(certType, CultureInfo.InvariantCulture);
+            return !string.IsNullOrEmpty(testCertificateText) && Convert.ToBoolean(testCertificateText, CultureInfo.InvariantCulture);
         }
 
         /// <param name="certificateInfo"> info about certificate </param>
@@ -228,8 +228,7 @@ namespace Lannetra.Components.ElsterInternals
             // Only the first 8 characters are used as yyyyMMdd, so any time part after them is
             // ignored. If GueltigBis is missing, the value is null and Substring throws; a shorter
             // value throws too.
-            var dateTime = DateTime.ParseExact(dateString.Substring(0, 8), "yyyyMMdd", null, DateTimeStyles.None);
-            return dateTime;
+            return DateTime.ParseExact(dateString.Substring(0, 8), "yyyyMMdd", null, DateTimeStyles.None);
         }
 
         /// <param name="certificateInfo"> info about certificate </param>

@@ -77,11 +77,11 @@ namespace Lannetra.Components.ElsterInternals
                                 // clock in 2025 the years tried are 2026, 2025, 2024 and so on
                                 // down to 2021. If no year matches, the wage tax section stays
                                 // null and the document is returned unchanged.
-                                for (int iCheckVersion = year + 1; iCheckVersion >= 2021; iCheckVersion--)
+                                for (int checkYear = year + 1; checkYear >= 2021; checkYear--)
                                 {
-                                    string actualyLoopingVersion = iCheckVersion.ToString();
-                                    string actualLoopingVersionAddNamespaceName = ElsterSchemeNameLsta2021 + actualyLoopingVersion;
-                                    string actualLoopingVersionAddNamespaceTarget = ElsterSchemeContentLsta2021 + actualyLoopingVersion;
+                                    string checkYearText = checkYear.ToString();
+                                    string actualLoopingVersionAddNamespaceName = ElsterSchemeNameLsta2021 + checkYearText;
+                                    string actualLoopingVersionAddNamespaceTarget = ElsterSchemeContentLsta2021 + checkYearText;
 
                                     // Each pass adds another prefix to the same manager. A prefix
                                     // that was added on an earlier pass stays registered, but only
@@ -237,13 +237,13 @@ namespace Lannetra.Components.ElsterInternals
             if (node != null)
             {
                 // Namespaces am Root-Element löschen:
-                XmlAttributeCollection strAttr = node.Attributes;
-                if (strAttr != null)
+                XmlAttributeCollection attributes = node.Attributes;
+                if (attributes != null)
                 {
                     // The indexer returns null when the attribute is absent, so this line is
                     // reached even for documents that never declared xsi or xsd.
-                    strAttr.Remove(strAttr["xmlns:xsi"]);
-                    strAttr.Remove(strAttr["xmlns:xsd"]);
+                    attributes.Remove(attributes["xmlns:xsi"]);
+                    attributes.Remove(attributes["xmlns:xsd"]);
                 }
 
                 // The data part is searched with the same prefix that located the root. Under a
@@ -254,11 +254,11 @@ namespace Lannetra.Components.ElsterInternals
                 if (dataPart != null)
                 {
                     // Namespaces am DatenTeil-Element löschen:
-                    strAttr = dataPart.Attributes;
-                    if (strAttr != null)
+                    attributes = dataPart.Attributes;
+                    if (attributes != null)
                     {
-                        strAttr.Remove(strAttr["xmlns:xsi"]);
-                        strAttr.Remove(strAttr["xmlns:xsd"]);
+                        attributes.Remove(attributes["xmlns:xsi"]);
+                        attributes.Remove(attributes["xmlns:xsd"]);
                     }
                 }
             }

@@ -228,11 +228,11 @@ namespace Lannetra.Components.ElsterInternals
             if (nodeElstDatenteil == null)
                 return doc;
 
-            var nodelNutzdatenblocks = nodeElstDatenteil.SelectNodes(prefix + ElsdatNutzdatenblock, nsmgr);
-            if (nodelNutzdatenblocks == null)
+            var nodeNutzdatenblocks = nodeElstDatenteil.SelectNodes(prefix + ElsdatNutzdatenblock, nsmgr);
+            if (nodeNutzdatenblocks == null)
                 return doc;
 
-            foreach (XmlNode nodeNutzdatenblock in nodelNutzdatenblocks)
+            foreach (XmlNode nodeNutzdatenblock in nodeNutzdatenblocks)
             {
                 if (nodeNutzdatenblock != null)
                 {
@@ -494,13 +494,13 @@ namespace Lannetra.Components.ElsterInternals
                 var nodeElstDatenteil = xmlNode.SelectSingleNode(prefix + ElsdatElstDatenteil, nsmgr);
                 if (nodeElstDatenteil != null)
                 {
-                    var nodelNutzdatenblocks = nodeElstDatenteil.SelectNodes(prefix + ElsdatNutzdatenblock, nsmgr);
+                    var nodeNutzdatenblocks = nodeElstDatenteil.SelectNodes(prefix + ElsdatNutzdatenblock, nsmgr);
                     // A missing Nutzdatenblock list ends the whole method, so Elster elements
                     // after this one are left unconverted.
-                    if (nodelNutzdatenblocks == null)
+                    if (nodeNutzdatenblocks == null)
                         return doc;
 
-                    foreach (XmlNode nodeNutzdatenblock in nodelNutzdatenblocks)
+                    foreach (XmlNode nodeNutzdatenblock in nodeNutzdatenblocks)
                     {
                         if (nodeNutzdatenblock != null)
                         {
@@ -779,14 +779,14 @@ namespace Lannetra.Components.ElsterInternals
                     nsmgr.AddNamespace(ElsterSchemeNameDatenAbholungV31, ElsterSchemeContentDatenAbholungV31);
                     var schemeDatAbhV31 = ElsterSchemeNameDatenAbholungV31 + ':';
 
-                    foreach (XmlNode ndNutzdaten in lstNutzdatenblock)
+                    foreach (XmlNode ndNutzdatenblock in lstNutzdatenblock)
                     {
-                        var lstNutzdaten = ndNutzdaten.SelectNodes(scheme + ElsdatNdblckNutzdaten, nsmgr);
+                        var lstNutzdaten = ndNutzdatenblock.SelectNodes(scheme + ElsdatNdblckNutzdaten, nsmgr);
                         if (lstNutzdaten != null)
                         {
-                            foreach (XmlNode ndAnmeldest in lstNutzdaten)
+                            foreach (XmlNode ndNutzdaten in lstNutzdaten)
                             {
-                                var ndAbh = ndAnmeldest.SelectSingleNode(scheme + ElsdatNdblckNdDatenabholung, nsmgr);
+                                var ndAbh = ndNutzdaten.SelectSingleNode(scheme + ElsdatNdblckNdDatenabholung, nsmgr);
                                 if (ndAbh != null)
                                 {
                                     var attribs = ndAbh.Attributes;
@@ -897,14 +897,14 @@ namespace Lannetra.Components.ElsterInternals
                     nsmgr.AddNamespace(ElsterSchemeNameDatenAbholungV17, ElsterSchemeContentDatenAbholungV17);
                     var schemeDatAbhV17 = ElsterSchemeNameDatenAbholungV17 + ':';
 
-                    foreach (XmlNode ndNutzdaten in lstNutzdatenblock)
+                    foreach (XmlNode ndNutzdatenblock in lstNutzdatenblock)
                     {
-                        var lstNutzdaten = ndNutzdaten.SelectNodes(scheme + ElsdatNdblckNutzdaten, nsmgr);
+                        var lstNutzdaten = ndNutzdatenblock.SelectNodes(scheme + ElsdatNdblckNutzdaten, nsmgr);
                         if (lstNutzdaten != null)
                         {
-                            foreach (XmlNode ndAnmeldest in lstNutzdaten)
+                            foreach (XmlNode ndNutzdaten in lstNutzdaten)
                             {
-                                var ndAbh = ndAnmeldest.SelectSingleNode(scheme + ElsdatNdblckNdDatenabholung, nsmgr);
+                                var ndAbh = ndNutzdaten.SelectSingleNode(scheme + ElsdatNdblckNdDatenabholung, nsmgr);
                                 if (ndAbh != null)
                                 {
                                     var attribs = ndAbh.Attributes;

@@ -112,12 +112,12 @@ namespace Lannetra.Components.ElsterInternals
             if (application == null)
                 throw new ArgumentNullException("application");
 
-            string progId = string.Empty;
-            var programIdNode = application.SelectSingleNode("//DataPath");
-            if (programIdNode != null)
-                progId = programIdNode.InnerText;
+            string dataPath = string.Empty;
+            var dataPathNode = application.SelectSingleNode("//DataPath");
+            if (dataPathNode != null)
+                dataPath = dataPathNode.InnerText;
 
-            return progId.TrimEnd('\\');
+            return dataPath.TrimEnd('\\');
         }
 
         public static string GetAppId(XmlNode application)
@@ -125,12 +125,12 @@ namespace Lannetra.Components.ElsterInternals
             if (application == null)
                 throw new ArgumentNullException("application");
 
-            string progId = string.Empty;
-            var programIdNode = application.SelectSingleNode("//AppId");
-            if (programIdNode != null)
-                progId = programIdNode.InnerText;
+            string appId = string.Empty;
+            var appIdNode = application.SelectSingleNode("//AppId");
+            if (appIdNode != null)
+                appId = appIdNode.InnerText;
 
-            return progId.TrimEnd('\\');
+            return appId.TrimEnd('\\');
         }
 
 

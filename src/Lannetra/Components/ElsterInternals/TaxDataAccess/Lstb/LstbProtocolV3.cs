@@ -31,10 +31,9 @@ namespace Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb
 
       internal LstbProtocolV3(XContainer response)
       {
-         // A document without an Elster element gets TechnicalError without further parsing. The
-         // cast has no effect, since GetProtocolState already returns the enum.
+         // A document without an Elster element gets TechnicalError without further parsing.
          State = IsValidElsterProtocol(response)
-                    ? (LstbProtocolState)GetProtocolState(response)
+                    ? GetProtocolState(response)
                     : LstbProtocolState.TechnicalError;
 
          // The XML is stored only for a non-negative State; otherwise _protocol stays null.

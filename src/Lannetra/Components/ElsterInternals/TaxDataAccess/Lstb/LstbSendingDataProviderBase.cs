@@ -104,21 +104,21 @@ internal abstract class LstbSendingDataProviderBase
 	/// </summary>
 	protected string GetName(XContainer lstb)
 	{
-		XElement xElement = lstb.Descendants(LstbNamespace + "Familienname").SingleOrDefault();
-		if (xElement == null)
+		XElement familienname = lstb.Descendants(LstbNamespace + "Familienname").SingleOrDefault();
+		if (familienname == null)
 		{
 			return string.Empty;
 		}
-		string value = xElement.Descendants(LstbNamespace + "Name").Single().Value.Trim();
-		string trimmedFirstName = xElement.Descendants(LstbNamespace + "Vorname").Single().Value.Trim();
-		if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(trimmedFirstName))
+		string lastName = familienname.Descendants(LstbNamespace + "Name").Single().Value.Trim();
+		string trimmedFirstName = familienname.Descendants(LstbNamespace + "Vorname").Single().Value.Trim();
+		if (!string.IsNullOrEmpty(lastName) && !string.IsNullOrEmpty(trimmedFirstName))
 		{
 			// Both parts present gives "Name, Vorname". A first name with no surname is dropped.
-			return value + ", " + trimmedFirstName;
+			return lastName + ", " + trimmedFirstName;
 		}
-		if (!string.IsNullOrEmpty(value))
+		if (!string.IsNullOrEmpty(lastName))
 		{
-			return value;
+			return lastName;
 		}
 		return string.Empty;
 	}
