@@ -86,23 +86,23 @@ namespace b
 
       public override string ToString()
       {
-          string str;
-          string str2;
+          string innerExceptionText;
+          string nestedExceptionText;
           if (base.InnerException != null)
           {
-              str = base.InnerException.ToString();
+              innerExceptionText = base.InnerException.ToString();
           }
           else
           {
-              str = string.Empty;
+              innerExceptionText = string.Empty;
           }
           if (this.NestedException != null)
           {
-              str2 = this.NestedException.ToString();
+              nestedExceptionText = this.NestedException.ToString();
           }
           else
           {
-              str2 = string.Empty;
+              nestedExceptionText = string.Empty;
           }
           // The four slots fill the placeholders {0} to {3} of the format string in order: type,
           // message, primary exception, nested exception.
@@ -121,18 +121,18 @@ namespace b
               value = string.Empty;
           }
           args[1] = value;
-          if (str != null)
+          if (innerExceptionText != null)
           {
-              value = str;
+              value = innerExceptionText;
           }
           else
           {
               value = string.Empty;
           }
           args[2] = value;
-          if (str2 != null)
+          if (nestedExceptionText != null)
           {
-              value = str2;
+              value = nestedExceptionText;
           }
           else
           {

@@ -19,13 +19,13 @@ namespace Lannetra.Components.ElsterDasi
       // Loading again for the same app replaces its list and compares it again with the first
       // loaded app.
       _certificates[appIdentifier] = config.LoadCertificates().ToList();
-      IdentifiyDuplicates(appIdentifier);
+      IdentifyDuplicates(appIdentifier);
     }
 
     public void LoadFromReport(Report report, string appIdentifier)
     {
       _certificates[appIdentifier] = report.GetCertificates(appIdentifier).ToList();
-      IdentifiyDuplicates(appIdentifier);
+      IdentifyDuplicates(appIdentifier);
     }
 
     public bool IsLoadedFor(string appIdentifier)
@@ -63,9 +63,9 @@ namespace Lannetra.Components.ElsterDasi
 
     public void WriteBackupReport(Report report, string appIdentifier)
     {
-      // Named the other way round: true means no software certificate failed; stick certificates
+      // True means no software certificate failed; stick certificates
       // never affect it.
-      bool foundErrors = true;
+      bool success = true;
       bool showInfo = true;
       foreach (var certificate in GetCertificates(appIdentifier))
       {
@@ -74,10 +74,10 @@ namespace Lannetra.Components.ElsterDasi
         if (certificate is SoftwareCertificate && !certificate.Success)
         {
           showInfo = false;
-          foundErrors = false;
+          success = false;
         }
       }
-      report.Success = foundErrors;
+      report.Success = success;
       report.ShowInfo = showInfo;
     }
 
@@ -91,15 +91,15 @@ namespace Lannetra.Components.ElsterDasi
         string sourcePath = Path.Combine(backupPath, "HistoryItemList", 
                                          i == 0 ? "HistoryItem" : 
                                          string.Format(CultureInfo.InvariantCulture, "{0}{1}", "HistoryItem", i - 1));
-        string alternaiveDestination = Path.Combine(alternativeDestinationPath, "Elster", "Zertifikate");
-        softwareCertificate.Restore(sourcePath, alternaiveDestination);
+        string alternativeDestination = Path.Combine(alternativeDestinationPath, "Elster", "Zertifikate");
+        softwareCertificate.Restore(sourcePath, alternativeDestination);
         i++;
       }
     }
 
     public void WriteRestoreReport(Report report, string appIdentifier)
     {
-      bool foundErrors = true;
+      bool success = true;
       bool showInfo = true;
       foreach (var certificate in GetCertificates(appIdentifier))
       {
@@ -110,12 +110,12 @@ namespace Lannetra.Components.ElsterDasi
 
           if (!softwareCertificate.Success)
           {
-            foundErrors = false;
+            success = false;
             showInfo = false;
           }
           else if (softwareCertificate.MovedToElsterDir)
           {
-            foundErrors = false;
+            success = false;
           }
         }
         else
@@ -123,11 +123,11 @@ namespace Lannetra.Components.ElsterDasi
           report.AddCertificate(certificate, appIdentifier);
         }
       }
-      report.Success = foundErrors;
+      report.Success = success;
       report.ShowInfo = showInfo;
     }
 
-    private void IdentifiyDuplicates(string appIdentifier)
+    private void IdentifyDuplicates(string appIdentifier)
     {
       // Duplicates are searched only against the first loaded app; with one app loaded there is
       // nothing to compare.

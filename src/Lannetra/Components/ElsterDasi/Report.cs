@@ -96,21 +96,21 @@ namespace Lannetra.Components.ElsterDasi
         /// <param name="appIdentifier">The app identifier.</param>
         public void AddCertificate(Certificate certificate, string appIdentifier)
         {
-            XElement xmlDoc;
+            XElement section;
             var softwareCertificate = certificate as SoftwareCertificate;
             // Only software certificates flagged as duplicates go to DuplicateCertificates; every
             // other kind goes to Certificates.
             if (softwareCertificate != null && softwareCertificate.IsDuplicate)
             {
                 // Single throws if the loaded file lacks the section or has it twice.
-                xmlDoc = _xmlDoc.Descendants("DuplicateCertificates").Single();
+                section = _xmlDoc.Descendants("DuplicateCertificates").Single();
             }
             else
             {
-                xmlDoc = _xmlDoc.Descendants("Certificates").Single();
+                section = _xmlDoc.Descendants("Certificates").Single();
             }
 
-            xmlDoc.Add(certificate.CreateForReport(appIdentifier));
+            section.Add(certificate.CreateForReport(appIdentifier));
         }
 
         /// <summary>

@@ -98,11 +98,11 @@ namespace Lannetra.Components.Elster.DataProvider
             get
             {
                 // Every GUID element below the single SendCase element counts, at any depth.
-                var node = _configData.Descendants("SendCase").Single().Descendants("GUID");
+                var guidNodes = _configData.Descendants("SendCase").Single().Descendants("GUID");
 
                 // The sequence is lazy, so a GUID that does not parse throws only when it is
                 // enumerated, not when the property is read.
-                return node.Select(guidNode => Guid.Parse(guidNode.Value));
+                return guidNodes.Select(guidNode => Guid.Parse(guidNode.Value));
             }
         }
 

@@ -166,13 +166,13 @@ namespace Lannetra.Components.Elster.OtterDataServer
     }
     private bool ExecuteInitialize(bool checkForMissingOtterDb = false)
     {
-        var t = GetDbAndThesaurusPathName("Otter.sdb", "Elster.dd");
-        string dbPathName = t.Item1;
+        var paths = GetDbAndThesaurusPathName("Otter.sdb", "Elster.dd");
+        string dbPathName = paths.Item1;
         this.OtterTools ??= new OtterTools();
 
         // Either file missing triggers creation from templates; if that fails the path is looked
         // up again, since creation always writes into the validated subdirectory of the data path.
-        if (!File.Exists(t.Item1) || !File.Exists(t.Item2))
+        if (!File.Exists(paths.Item1) || !File.Exists(paths.Item2))
         {
           if (!AssureExistingDatabaseAndThesaurus())
           {
@@ -388,7 +388,7 @@ namespace Lannetra.Components.Elster.OtterDataServer
 
     public static int GetNumberOfOtterfiles(IOtterDataServer dataServer)
     {
-      return (int)dataServer.OtterfilesCount();
+      return dataServer.OtterfilesCount();
     }
 
     public static OtterfilesEntity GetSingleOtterfile(IOtterDataServer dataServer, Guid taxCaseGuid, string fileNameWithExtension)

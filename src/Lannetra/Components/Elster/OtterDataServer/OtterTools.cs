@@ -64,7 +64,7 @@ namespace Lannetra.Components.Elster.OtterDataServer
         /// </summary>
         internal IList<Tuple<string, string>> ExecGetListOfOtterfilesOnlyFileNameWithExtension(Guid taxCaseGuid)
         {
-            IList<Tuple<string, string>> l = null;
+            IList<Tuple<string, string>> result = null;
             using (new EntityContextScope(SqLiteEntityContext))
             {
                 // Loads every stored row and filters in memory, so the cost grows with the whole
@@ -79,20 +79,20 @@ namespace Lannetra.Components.Elster.OtterDataServer
                         // matches rows stored in upper case.
                         if (String.Compare(item.TaxCaseGuid, taxCaseGuid.ToString(), StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            if (l == null)
+                            if (result == null)
                             {
-                                l = new List<Tuple<string, string>>();
+                                result = new List<Tuple<string, string>>();
                             }
                             // Item1 is the GUID text as stored in the row, which can differ in
                             // case from the argument.
-                            l.Add(Tuple.Create(item.TaxCaseGuid, item.FileNameWithExtension));
+                            result.Add(Tuple.Create(item.TaxCaseGuid, item.FileNameWithExtension));
                         }
                     }
 
                     transactionScope.Complete();
                 }
             }
-            return l;
+            return result;
         }
 
         /// <summary>
@@ -252,9 +252,9 @@ namespace Lannetra.Components.Elster.OtterDataServer
 
             using (new EntityContextScope(SqLiteEntityContext))
             {
-                var allRuutedOrgs = OtterfilesCount.LoadEntityOtterfilesCount();
+                var countResult = OtterfilesCount.LoadEntityOtterfilesCount();
 
-                rowCount = allRuutedOrgs.Otterfiles;
+                rowCount = countResult.Otterfiles;
             }
 
             return rowCount;

@@ -65,34 +65,34 @@ namespace Lannetra.Components.DruckNT.PDFOptionDialogLib.Data
             try
             {
                 PdfOptionData pdfOptionData = new PdfOptionData();
-                RegistryKey registryKey1 = hKey.CreateSubKey(regpath);
+                RegistryKey registryKey = hKey.CreateSubKey(regpath);
                 // Loading writes the field directly because the setter would overwrite
                 // JpegCompression; with no JpegOption value, the result is manual mode at Mittel.
                 pdfOptionData._useAutoCompression = false;
                 pdfOptionData.JpegCompression = JpegCompressionOption.Mittel;
-                if (registryKey1 != null)
+                if (registryKey != null)
                 {
-                    object obj1 = registryKey1.GetValue("PdfA");
-                    if (obj1 != null)
-                        pdfOptionData.CreatePdfA = Convert.ToInt32(obj1) > 0;
-                    object obj2 = registryKey1.GetValue("Borderless");
-                    if (obj2 != null)
-                        pdfOptionData.Borderless = Convert.ToInt32(obj2) != 0;
-                    object obj3 = registryKey1.GetValue("Option");
-                    if (obj3 != null)
+                    object pdfAValue = registryKey.GetValue("PdfA");
+                    if (pdfAValue != null)
+                        pdfOptionData.CreatePdfA = Convert.ToInt32(pdfAValue) > 0;
+                    object borderlessValue = registryKey.GetValue("Borderless");
+                    if (borderlessValue != null)
+                        pdfOptionData.Borderless = Convert.ToInt32(borderlessValue) != 0;
+                    object optionValue = registryKey.GetValue("Option");
+                    if (optionValue != null)
                     {
-                        int int32 = Convert.ToInt32(obj3);
+                        int filenameOptions = Convert.ToInt32(optionValue);
                         // Every code GetAmyuniFilenameOptions returns reads back to the same font
                         // flags, except the PDF/A code, which reads back with both font flags set.
-                        if ((int32 & 2097168) > 0)
+                        if ((filenameOptions & 2097168) > 0)
                             pdfOptionData.EmbedFonts = true;
-                        if ((int32 & 4194304) > 0)
+                        if ((filenameOptions & (int)FILENAMEOPTIONS.EmbedLicensedFonts) > 0)
                             pdfOptionData.EmbedLicensedFonts = true;
                     }
-                    object obj4 = registryKey1.GetValue("JpegOption");
-                    if (obj4 != null)
+                    object jpegOptionValue = registryKey.GetValue("JpegOption");
+                    if (jpegOptionValue != null)
                     {
-                        switch (Convert.ToInt32(obj4))
+                        switch (Convert.ToInt32(jpegOptionValue))
                         {
                             // 0 and any unknown value both mean auto compression, matching what
                             // the setter enforces.
@@ -158,7 +158,7 @@ namespace Lannetra.Components.DruckNT.PDFOptionDialogLib.Data
                 return 6291984;
             if (this.EmbedFonts)
                 return 2097680;
-            return this.EmbedLicensedFonts ? 4194304 : 0;
+            return this.EmbedLicensedFonts ? (int)FILENAMEOPTIONS.EmbedLicensedFonts : 0;
         }
     }
 }
