@@ -236,15 +236,15 @@ namespace Lannetra.Components.ElsterModuleWrapper
             {
                 try
                 {
-                    var configDataProvider = ConfigDataProvider.Create(dataServer).GetActiveCertificateProperties();
-                    if (configDataProvider == null ||
-                        string.IsNullOrEmpty(configDataProvider.ToString()))
+                    var activeCertificateProperties = ConfigDataProvider.Create(dataServer).GetActiveCertificateProperties();
+                    if (activeCertificateProperties == null ||
+                        string.IsNullOrEmpty(activeCertificateProperties.ToString()))
                     {
                         return null;
                     }
 
                     var certificateProperties = new XmlDocument();
-                    certificateProperties.LoadXml(configDataProvider.ToString());
+                    certificateProperties.LoadXml(activeCertificateProperties.ToString());
 
                     return certificateProperties;
                 }

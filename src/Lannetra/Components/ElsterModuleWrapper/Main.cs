@@ -242,8 +242,7 @@ namespace Lannetra.Components.ElsterModuleWrapper
                 // Every call creates its own adapter and prepares it from the metadata before it
                 // adds, sends or confirms.
                 elsterApplicationAdaptor.Prepare(metadata);
-                var result = elsterApplicationAdaptor.AddNew(payload, metadata);
-                return result;
+                return elsterApplicationAdaptor.AddNew(payload, metadata);
             }
         }
 
