@@ -50,7 +50,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
         // The attribute is created by a throwaway XmlDocument; SetNamedItem accepts it only
         // because it is created with no namespace and no owner is checked before insertion here.
         XmlAttribute transferHeaderVersion = new XmlDocument().CreateAttribute("", "version", null);
-        transferHeaderVersion.InnerText = "8";
+        transferHeaderVersion.InnerText = TransferHeaderVersion;
 
         if (null != transferHeader.Attributes)
         {
@@ -179,7 +179,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
         }
       }
 
-      string annpv = string.Empty;
+      string lstaPrefix = string.Empty;
       if (null == mandantUnternehmer)
       {
         // The LStA search runs only when no VAT-return node was found, so a VAT match takes
@@ -188,10 +188,10 @@ namespace Lannetra.Components.ElsterAppAdaptor
         {
           string schemeContentLsta = string.Format(ElsterSchemeContentLstaTemplate, i.ToString("d4"));
           string schemeNameLsta = string.Format(ElsterSchemeNameLstaTemplate, i.ToString("d4"));
-          annpv = schemeNameLsta + ":";
+          lstaPrefix = schemeNameLsta + ":";
 
           _nsmgr.AddNamespace(schemeNameLsta, schemeContentLsta);
-          mandantUnternehmer = realNutzdatenBlock.SelectSingleNode(prefix + ElsdatNdblckNutzdaten + "/" + annpv + ElsdatAnmeldungsSteuern + "/" + annpv + ElsdatNdblckNdhDaLi, _nsmgr);
+          mandantUnternehmer = realNutzdatenBlock.SelectSingleNode(prefix + ElsdatNdblckNutzdaten + "/" + lstaPrefix + ElsdatAnmeldungsSteuern + "/" + lstaPrefix + ElsdatNdblckNdhDaLi, _nsmgr);
 
           if (null != mandantUnternehmer)
           {
@@ -587,14 +587,14 @@ namespace Lannetra.Components.ElsterAppAdaptor
           }
         }
       }
-      catch (Exception realMayHappen)
+      catch (Exception ex)
       {
-        Log.Warn(realMayHappen, "AdaptorTools::AssureValidDataFieldsForLstb");
+        Log.Warn(ex, "AdaptorTools::AssureValidDataFieldsForLstb");
         StackFrame oCurrentFrame = new StackFrame();
         throw new ElsterException(String.Format("Illegal XmlData Value in method {0}{1}{1}{2}!",
                                                    oCurrentFrame.GetMethod(),
                                                    Environment.NewLine,
-                                                   realMayHappen)
+                                                   ex)
                                      , unchecked((int)0x80040204));
       }
     }
@@ -871,30 +871,30 @@ namespace Lannetra.Components.ElsterAppAdaptor
           {
             // EÜR address and name fields are made ERiC-valid one by one; missing fields are
             // skipped.
-            XmlNode none = realNodeName.SelectSingleNode(string.Format("{0}EUER/{0}Allg", innerPrefix), _nsmgr);
-            if (null != none)
+            XmlNode euerAllg = realNodeName.SelectSingleNode(string.Format("{0}EUER/{0}Allg", innerPrefix), _nsmgr);
+            if (null != euerAllg)
             {
               // Erste Zeile Eintragung im Vordruck 1
               // "Anrede Vorname Nachname"
-              XmlNode nonecode = none.SelectSingleNode(innerPrefix + "E6000016", _nsmgr);
-              if (null != nonecode)
+              XmlNode nameNode = euerAllg.SelectSingleNode(innerPrefix + "E6000016", _nsmgr);
+              if (null != nameNode)
               {
-                nonecode.InnerText = StringUtil.GetValidEricString(nonecode.InnerText);
+                nameNode.InnerText = StringUtil.GetValidEricString(nameNode.InnerText);
               }
-              XmlNode none2 = none.SelectSingleNode(innerPrefix + "E6000023", _nsmgr);        // Straße
-              if (null != none2)
+              XmlNode streetNode = euerAllg.SelectSingleNode(innerPrefix + "E6000023", _nsmgr);        // Straße
+              if (null != streetNode)
               {
-                none2.InnerText = StringUtil.GetValidEricString(none2.InnerText);
+                streetNode.InnerText = StringUtil.GetValidEricString(streetNode.InnerText);
               }
-              XmlNode none3 = none.SelectSingleNode(innerPrefix + "E6000024", _nsmgr);        // Postleitzahl
-              if (null != none3)
+              XmlNode postcodeNode = euerAllg.SelectSingleNode(innerPrefix + "E6000024", _nsmgr);        // Postleitzahl
+              if (null != postcodeNode)
               {
-                none3.InnerText = StringUtil.GetValidEricString(none3.InnerText);
+                postcodeNode.InnerText = StringUtil.GetValidEricString(postcodeNode.InnerText);
               }
-              XmlNode none4 = none.SelectSingleNode(innerPrefix + "E6000025", _nsmgr);        // Ort
-              if (null != none4)
+              XmlNode townNode = euerAllg.SelectSingleNode(innerPrefix + "E6000025", _nsmgr);        // Ort
+              if (null != townNode)
               {
-                none4.InnerText = StringUtil.GetValidEricString(string.Concat(none4.InnerText));
+                townNode.InnerText = StringUtil.GetValidEricString(string.Concat(townNode.InnerText));
               }
             }
           }

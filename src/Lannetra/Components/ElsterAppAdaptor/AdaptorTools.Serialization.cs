@@ -279,8 +279,8 @@ namespace Lannetra.Components.ElsterAppAdaptor
                 // exists. For example, an empty DatenLieferant gives ";;;;" and five empty
                 // strings. The count of 5 puts everything after the fourth ';' into the last part.
                 string strDatLief = SafelySelectSingleNodeText(dataXml, "//DatenLieferant", _nsmgr) + ";;;;";
-                char[] mersper = { ';' };
-                var strDatLiefArray = strDatLief.Split(mersper, 5);
+                char[] separator = { ';' };
+                var strDatLiefArray = strDatLief.Split(separator, 5);
 
                 // The same first part is written as DatenLiefTH, DatenLiefNDH and IFSenderName.
                 XmlNode elsdatDatLiefTH = GetNewChildNode(ref docData, "DatenLiefTH", strDatLiefArray[0]);
@@ -437,7 +437,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                                     programName);
                             hinweisform.ShowDialog();
                         }
-                            throw new ElsterTimeRangeException(elsterException.Message, (int)elsterException.Error);
+                            throw new ElsterTimeRangeException(elsterException.Message, elsterException.Error);
 
                         // All other ELSTER errors are shown and rethrown, and the general catch
                         // turns them into ErrInvalidTaxdata.

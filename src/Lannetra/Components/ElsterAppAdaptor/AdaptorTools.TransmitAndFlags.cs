@@ -141,7 +141,7 @@ public partial class AdaptorTools : IElsterContext
             string testmerkerContentFromSingleDataXml = GetTestmerkerContentFromSingleDataXml(_docDataSerializable);
             // Only these three values in the data mark a test submission set by the calling
             // program.
-            if (testmerkerContentFromSingleDataXml == "220002000" || testmerkerContentFromSingleDataXml == "700000001" || testmerkerContentFromSingleDataXml == "700000004")
+            if (testmerkerContentFromSingleDataXml == ProducerTestLstb || testmerkerContentFromSingleDataXml == ProducerTestElstamMock || testmerkerContentFromSingleDataXml == ProducerTestAst)
             {
                 // Answering No returns true to the caller; the test flag is still switched on
                 // below in either case.
@@ -215,10 +215,10 @@ public partial class AdaptorTools : IElsterContext
     private bool SendCaseBlockedByEngel(IntPtr parentWnd, string guidOut)
     {
         IEnumerable<Guid> guidListFromGuidXml = GetGuidListFromGuidXml(guidOut);
-        int num = 0;
+        int unblockedCount = 0;
         if (guidListFromGuidXml != null)
         {
-            num = guidListFromGuidXml.Count();
+            unblockedCount = guidListFromGuidXml.Count();
             foreach (Guid item in guidListFromGuidXml)
             {
                 if (IsBlockedBySendCaseEngel(parentWnd, ElsterDataServer, item, TaxTypeFlag))
@@ -227,14 +227,14 @@ public partial class AdaptorTools : IElsterContext
                     // Blocked send cases are deleted from the data server before transmission, so
                     // they will not be retried on a later send.
                     DataServerProvider.DeleteTaxCase(ElsterDataServer, item);
-                    num--;
+                    unblockedCount--;
                 }
             }
         }
         // Returns true only when every listed send case was blocked and deleted, or when the list
         // was empty or unreadable (count stays 0); a partially blocked list still goes out with
         // the remaining cases.
-        return num == 0;
+        return unblockedCount == 0;
     }
 
     protected static bool IsBlockedBySendCaseEngel(IntPtr? parentWnd, IDataServer dataServer, Guid guid, ElsterDbDeclarations.TaxType taxType)
@@ -261,7 +261,7 @@ public partial class AdaptorTools : IElsterContext
 
     public string GetHerstellerId(string pgmName, ElsterDbDeclarations.TaxType taxType)
     {
-        string empty = string.Empty;
+        string herstellerId = string.Empty;
         // Vendor IDs depend on both the calling program and the tax type; any tax type not listed,
         // and payroll types from other programs, yield an empty string.
         switch (taxType)
@@ -274,11 +274,11 @@ public partial class AdaptorTools : IElsterContext
             case ElsterDbDeclarations.TaxType.ElstamMessage:
                 if (pgmName == "logepro")
                 {
-                    empty = "00217";
+                    herstellerId = "00217";
                 }
                 if (pgmName == "loge32")
                 {
-                    empty = "00216";
+                    herstellerId = "00216";
                 }
                 break;
             case ElsterDbDeclarations.TaxType.Ustva:
@@ -289,15 +289,15 @@ public partial class AdaptorTools : IElsterContext
             case ElsterDbDeclarations.TaxType.Ust:
                 if (pgmName == "qbw32" || pgmName == "qw")
                 {
-                    empty = "00263";
+                    herstellerId = "00263";
                 }
                 else
                 {
-                    empty = "00215";
+                    herstellerId = "00215";
                 }
                 break;
         }
-        return empty;
+        return herstellerId;
     }
 
     public void SetApplicationFlags(XmlDocument metaDataXml, out ElsterDbDeclarations.ErrorCode errCode, out string errText)
@@ -307,7 +307,7 @@ public partial class AdaptorTools : IElsterContext
         // Both flags are reset first because the object can be reused for several calls.
         Options.IsUpdateDialogLocked = false;
         DbUpdateRefusedOrFailed = false;
-        string text = SafelySelectSingleNodeText(metaDataXml, "//PgmName").ToLower();
+        string programName = SafelySelectSingleNodeText(metaDataXml, "//PgmName").ToLower();
         AppId = SafelySelectSingleNodeText(metaDataXml, "//AppId").ToLower();
         DataPath = SafelySelectSingleNodeText(metaDataXml, "//DataPath").ToLower();
         if (string.IsNullOrEmpty(DataPath))
@@ -319,7 +319,7 @@ public partial class AdaptorTools : IElsterContext
         Helper.EnsureValidProtocolPath(DataPath);
         ElsterDbUpdateAssistant elsterDbUpdateAssistant = new ElsterDbUpdateAssistant
         {
-            ProgramId = text,
+            ProgramId = programName,
             DataPath = DataPath,
             AppId = AppId
         };
@@ -335,7 +335,7 @@ public partial class AdaptorTools : IElsterContext
         // The preview button is off by default and is only switched on again by SetTaxTypeFlags
         // for particular program and tax type pairs, so that method must run after this one.
         ShowVorschauButton = false;
-        switch (text)
+        switch (programName)
         {
             case "pcbhpro":
                 break;

@@ -421,13 +421,13 @@ namespace Lannetra.Components.ElsterAppAdaptor
                     var nodeRealdata = nodeSteuerdaten.SelectSingleNode(ElsdatRealdata);
                     if (nodeRealdata != null)
                     {
-                        var repared = PlausibilityRepairer.Create(nodeRealdata.InnerXml, DataTools.GetElsterTaxType(TaxTypeFlag));
+                        var repairer = PlausibilityRepairer.Create(nodeRealdata.InnerXml, DataTools.GetElsterTaxType(TaxTypeFlag));
                         // Fixed sample data is written as the transmitter for the preview; the
                         // provider below is the company's own data or the configured provider's
                         // data, depending on ProviderIsCompany.
-                        repared.RepairDataTransmitter(new ProviderInfo { Name  = "Name", City = "Stadt", Street ="Straße 1", ZipCode = "12345", Email ="kontakt@provider.example" });
-                        repared.RepairDataProvider(ProviderIsCompany ? new ProviderInfo { Name = MandantName, Street = MandantStreet, ZipCode = MandantPid, City = MandantTown, Email = MandantEmail } : new ProviderInfo { Name = ProviderName, Street = ProviderStreet, ZipCode = ProviderPid, City = ProviderTown, Email = ProviderEmail });
-                        return PreviewObject.Create(repared.ToString());
+                        repairer.RepairDataTransmitter(new ProviderInfo { Name  = "Name", City = "Stadt", Street ="Straße 1", ZipCode = "12345", Email ="kontakt@provider.example" });
+                        repairer.RepairDataProvider(ProviderIsCompany ? new ProviderInfo { Name = MandantName, Street = MandantStreet, ZipCode = MandantPid, City = MandantTown, Email = MandantEmail } : new ProviderInfo { Name = ProviderName, Street = ProviderStreet, ZipCode = ProviderPid, City = ProviderTown, Email = ProviderEmail });
+                        return PreviewObject.Create(repairer.ToString());
                     }
                 }
             }
@@ -641,8 +641,8 @@ namespace Lannetra.Components.ElsterAppAdaptor
             {
                 // The same order as the reader uses, but without the telephone part, so reading a
                 // value back leaves the telephone empty.
-                var datalif = ProviderIsCompany ? $"{MandantName};{MandantStreet};{MandantPid};{MandantTown};{MandantEmail}" : $"{ProviderName};{ProviderStreet};{ProviderPid};{ProviderTown};{ProviderEmail}";
-                datalif = StringUtil.GetValidEricString(datalif);
+                var dataProviderText = ProviderIsCompany ? $"{MandantName};{MandantStreet};{MandantPid};{MandantTown};{MandantEmail}" : $"{ProviderName};{ProviderStreet};{ProviderPid};{ProviderTown};{ProviderEmail}";
+                dataProviderText = StringUtil.GetValidEricString(dataProviderText);
 
                 if (doc == null)
                 {
@@ -694,7 +694,7 @@ namespace Lannetra.Components.ElsterAppAdaptor
                             if (nodeHeader == null) continue;
                             var nodeDaLi = nodeHeader.SelectSingleNode(scheme + ElsdatNdblckNdhDaLi, _nsmgr);
                             if (nodeDaLi == null) continue;
-                            nodeDaLi.InnerText = datalif;
+                            nodeDaLi.InnerText = dataProviderText;
                         }                        
                     }
                 }
