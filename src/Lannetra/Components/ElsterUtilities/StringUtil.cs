@@ -20,7 +20,7 @@ namespace Lannetra.Components.ElsterUtilities
 		/// <summary>
 		/// Used by IsLatin9String to test whether each character round-trips through ISO-8859-15.
 		/// </summary>
-		private static readonly Encoding Latin9 = Encoding.GetEncoding("ISO-8859-15"); // IR-45021
+		private static readonly Encoding Latin9 = Encoding.GetEncoding("ISO-8859-15");
         #endregion
         public static string Anonymize(string text)
         {
@@ -198,7 +198,6 @@ namespace Lannetra.Components.ElsterUtilities
 				return input;
 			}
 
-			// IR-59469:
 			// Replace some hard coded values which might not be valid in EricString but occur quiet often in tax documents
 			input = input.Replace("¯", "");
 			input = input.Replace("°", "");

@@ -565,12 +565,10 @@ namespace Lannetra.Components.ElsterUtilities
 		{
 			// Copies the node into a new document with ImportNode, so the caller's node and
 			// document are not changed. The node becomes the root of the copy.
-			TaxCaseIdentifier ident;
 			XmlDocument result = new XmlDocument();
 			XmlNode importedNode = result.ImportNode(node, true);
 			result.AppendChild(importedNode);
-			ident = GetTaxCaseIdentifierFieldsOfTaxData(result);
-			return ident;
+			return GetTaxCaseIdentifierFieldsOfTaxData(result);
 		}
 
 		/// <summary>
@@ -1299,7 +1297,7 @@ namespace Lannetra.Components.ElsterUtilities
 			GetBuLaKeyFromBuLaShortString(buLaShortString, out buLaKey, out bundesLandId);
 		}
 
-		private static TaxCaseIdentifier GetTaxCaseIdentifierFieldsOfLstbData(XmlNode taxData, XmlNameTable lstbTaxData, long bundesLandId, TaxCaseIdentifier ident)
+		private static TaxCaseIdentifier GetTaxCaseIdentifierFieldsOfLstbData(XmlNode taxData, XmlNameTable nameTable, long bundesLandId, TaxCaseIdentifier ident)
 		{
 			try
 			{
@@ -1312,7 +1310,7 @@ namespace Lannetra.Components.ElsterUtilities
 
 				string ns = "";
 				XmlNode nodeRealData = taxData.SelectSingleNode(@"//" + ns + ElsdatElstDatenteil);
-				XmlNamespaceManager nsmgr = new XmlNamespaceManager(lstbTaxData);
+				XmlNamespaceManager nsmgr = new XmlNamespaceManager(nameTable);
 				if (nodeRealData == null)
 				{
 					nsmgr.AddNamespace(ElsterSchemeNameV11, ElsterSchemeContentV11);
@@ -1895,14 +1893,14 @@ namespace Lannetra.Components.ElsterUtilities
 
 			if (result.ElsterTaxType == ElsterTaxType.ElstamAenListAbh)
 			{
-				XmlNode nodeElo2AnAnmelden = nodeElstam.SelectSingleNode(ElsterSchemeNameV11 + @":" + ElsdatNdblckNdAnfrage, nsmgr);
-				if (nodeElo2AnAnmelden == null)
+				XmlNode nodeAnfrage = nodeElstam.SelectSingleNode(ElsterSchemeNameV11 + @":" + ElsdatNdblckNdAnfrage, nsmgr);
+				if (nodeAnfrage == null)
 				{
-					nodeElo2AnAnmelden = nodeElstam.SelectSingleNode(DatenabholungSchemeNameV3 + @":" + ElsdatNdblckNdAnfrage, nsmgr);
+					nodeAnfrage = nodeElstam.SelectSingleNode(DatenabholungSchemeNameV3 + @":" + ElsdatNdblckNdAnfrage, nsmgr);
 				}
-				if (nodeElo2AnAnmelden != null)
+				if (nodeAnfrage != null)
 				{
-					XmlAttributeCollection attrCol = nodeElo2AnAnmelden.Attributes;
+					XmlAttributeCollection attrCol = nodeAnfrage.Attributes;
 					if (attrCol != null && attrCol.GetNamedItem("agstnr") != null)
 					{
 						result.TaxNr = attrCol.GetNamedItem("agstnr").InnerText;
@@ -1934,10 +1932,10 @@ namespace Lannetra.Components.ElsterUtilities
 					}
 					if (result.ElsterTaxType == ElsterTaxType.ElstamUm && attrCol.GetNamedItem("refDatumAG") != null)
 					{
-						int tjj = -1;
+						int year = -1;
 						int code = -1;
-						GetYearAndCodeFromYyyyMmDdString(attrCol.GetNamedItem("refDatumAG").InnerText, out tjj, out code);
-						result.Year = tjj;
+						GetYearAndCodeFromYyyyMmDdString(attrCol.GetNamedItem("refDatumAG").InnerText, out year, out code);
+						result.Year = year;
 						result.Code = code;
 					}
 				}
@@ -1964,10 +1962,10 @@ namespace Lannetra.Components.ElsterUtilities
 
 						if (attrNehm.GetNamedItem(attribName) != null)
 						{
-							int tjj = -1;
+							int year = -1;
 							int code = -1;
-							GetYearAndCodeFromYyyyMmDdString(attrNehm.GetNamedItem(attribName).InnerText, out tjj, out code);
-							result.Year = tjj;
+							GetYearAndCodeFromYyyyMmDdString(attrNehm.GetNamedItem(attribName).InnerText, out year, out code);
+							result.Year = year;
 							result.Code = code;
 						}
 					}
@@ -2463,12 +2461,12 @@ namespace Lannetra.Components.ElsterUtilities
 			}
 
 			// int.Parse throws on non-digits. The exception propagates to the caller's try block.
-			int tjj = int.Parse(datum.Substring(0, 4));
+			int parsedYear = int.Parse(datum.Substring(0, 4));
 			// Years outside 2000..2100 leave both outputs at -1. A month outside 1..12 gives code
 			// 19 with a valid year.
-			if (tjj >= 2000 && tjj <= 2100)
+			if (parsedYear >= 2000 && parsedYear <= 2100)
 			{
-				year = tjj;
+				year = parsedYear;
 
 				int monat = int.Parse(datum.Substring(4, 2));
 				if (monat >= 1 && monat <= 12)

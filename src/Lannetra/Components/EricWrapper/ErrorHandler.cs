@@ -225,15 +225,15 @@ namespace Lannetra.Components.EricWrapper
         {
             String internalErrorText;
 
-            var eriErrorMessage = eric.EricHoleFehlerText(errorCode, out internalErrorText);
-            if (eriErrorMessage == EricFehlerCode.Ok)
+            var holeFehlerTextReturnCode = eric.EricHoleFehlerText(errorCode, out internalErrorText);
+            if (holeFehlerTextReturnCode == EricFehlerCode.Ok)
             {
                 return internalErrorText;
             }
 
             // A failed lookup is logged and replaced by an empty text so the original error still
             // gets reported.
-            Log.Warn(CultureInfo.InvariantCulture, "EricHoleFehlerText returned {0}: could not retreive ERiC error message for {1}", eriErrorMessage, errorCode);
+            Log.Warn(CultureInfo.InvariantCulture, "EricHoleFehlerText returned {0}: could not retreive ERiC error message for {1}", holeFehlerTextReturnCode, errorCode);
             return String.Empty;
         }
 

@@ -99,8 +99,7 @@ namespace Lannetra.Components.EricWrapper
                     pinPtr = Marshal.StringToBSTR(string.Empty);
                 }
 
-                var pin = Marshal.PtrToStringBSTR(pinPtr);
-                return pin;
+                return Marshal.PtrToStringBSTR(pinPtr);
             }
             finally
             {

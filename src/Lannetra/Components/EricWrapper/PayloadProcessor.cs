@@ -1101,7 +1101,7 @@ namespace Lannetra.Components.EricWrapper
 
 				if (!_ottoFacadeIsDisposedExternally)
 				{
-					((IDisposable)this._ottoFacade).Dispose();
+					this._ottoFacade.Dispose();
 				}
 
 				// Set only when disposing is true, so a call with false does not mark the object

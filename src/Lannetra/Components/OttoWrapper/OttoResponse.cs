@@ -95,11 +95,11 @@ internal class OttoResponse : IResponse
             try
             {
                 var elsterInfoElements = new StringBuilder();
-                foreach (var nutzdaten in MessageDocument.Descendants(_namespaceV11 + "Zusatz").Elements(_namespaceV11 + "ElsterInfo"))
+                foreach (var elsterInfo in MessageDocument.Descendants(_namespaceV11 + "Zusatz").Elements(_namespaceV11 + "ElsterInfo"))
                 {
-                    if (nutzdaten != null && !string.IsNullOrEmpty(nutzdaten.Value))
+                    if (elsterInfo != null && !string.IsNullOrEmpty(elsterInfo.Value))
                     {
-                        elsterInfoElements.AppendLine(nutzdaten.Value);
+                        elsterInfoElements.AppendLine(elsterInfo.Value);
                     }
                 }
                 // A length of 0 means no non-empty ElsterInfo was found, and the property then

@@ -4,13 +4,13 @@ namespace Lannetra.Components.OttoWrapper.NativeBindings
 {
 	/// <summary>
 	/// Liegt basierend auf dem Statuscode von Otto, ein Erfolgreiches Mapping vor wird dieses zurückgegeben-<br/>
-	/// Die MessageHash Komponente unterstützt keine E/F-Laendertexte, daher wird an dieser Stelle bereits eine Übersetzung stattfinden. (TFS 3366) 
+	/// Die MessageHash Komponente unterstützt keine E/F-Laendertexte, daher wird an dieser Stelle bereits eine Übersetzung stattfinden. 
 	/// </summary>
 	public class OttoStatuscodeMapping
 	{
 		/// <summary>
 		/// Liegt basierend auf dem Antwort- bzw- Status-Code von Otto eine Mehrsprachige Fehlermeldung für Sachbearbeiter vor, so wird diese zurückgegeben.<br/>
-		/// Die MessageHash Komponente unterstützt keine E/F-Laendertexte, daher wird an dieser Stelle bereits eine Übersetzung stattfinden. (TFS 3331) 
+		/// Die MessageHash Komponente unterstützt keine E/F-Laendertexte, daher wird an dieser Stelle bereits eine Übersetzung stattfinden. 
 		/// </summary>
 		public static string GetOttoErrortextFromReturncode( OttoStatusCode statuscode )
 		{
