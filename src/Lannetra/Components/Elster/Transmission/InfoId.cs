@@ -461,7 +461,7 @@ namespace Lannetra.Components.Elster.Transmission
 			{
 				string sError =
 					string.Format(
-						"OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name.ToString());
+						"OutOfMem: {0}", MethodInfo.GetCurrentMethod().Name);
 				// The message is cut to its first 30 characters before it is traced.
 				Log.Trace(sError.Substring(0, 30));
 			}

@@ -106,7 +106,7 @@ namespace Lannetra.Components.Elster.Transmission
         // The info is yielded before its case is sent. This lets the caller attach
         // ProgressCallback and ResultCallback before Transmit reads them.
         yield return transmissionInfo;
-        ITransmissionResult retValue = Transmit(sendCase, certificate, transmissionInfo.ProgressCallback);
+        ITransmissionResult result = Transmit(sendCase, certificate, transmissionInfo.ProgressCallback);
         // In validation-only mode, only the case's current state is stored, with a timestamp. The
         // result is not written.
         if (Options.OnlyValidationNoTransmission)
@@ -115,12 +115,12 @@ namespace Lannetra.Components.Elster.Transmission
         }
         else
         {
-          sendCase.Update(_repository, certificate, retValue);
+          sendCase.Update(_repository, certificate, result);
         }
 
         if (sendCase.TransmissionInfo.ResultCallback != null)
         {
-          sendCase.TransmissionInfo.ResultCallback(retValue);
+          sendCase.TransmissionInfo.ResultCallback(result);
         }
         // Telemetry goes out after the result callback, so any delay from it does not hold back
         // reporting to the caller.

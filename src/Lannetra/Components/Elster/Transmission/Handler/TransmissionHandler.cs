@@ -179,8 +179,8 @@ namespace Lannetra.Components.Elster.Transmission.Handler
 						falconDataServer.Initialize();
 						// Exported without the private key; the PIN is passed along in plain text
 						// for storage.
-						var context = new X509Certificate(Certificate.KeyStore, Certificate.Pin);
-						byte[] rawData = context.Export(X509ContentType.Cert);
+						var x509Certificate = new X509Certificate(Certificate.KeyStore, Certificate.Pin);
+						byte[] rawData = x509Certificate.Export(X509ContentType.Cert);
 						falconDataServer.SetCertificate(sendCase.Guid, rawData, StringUtil.SecureStringToString(Certificate.Pin));
 					}
 					catch (ArgumentException argumentException)
@@ -211,7 +211,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
 			// Without this, pre-registrations sent without a submission mode would have no date.
 			if (sendCase.Type == SendCaseType.StolPreReg)
             {
-                // All tax cases must have a date (FA503). Vorregistrierung with no Abgabe modus otherwise have no date.
+                // All tax cases must have a date. Vorregistrierung with no Abgabe modus otherwise have no date.
                 DataServerTools.SetSingleFieldToElsterDatabase(sendCase.Guid, "DateSupplied", sendCase.DeliveryDate.ToString("yyyyMMddHHmmss"), sendCase.DataPath, sendCase.ApplicationId.ToString());
             }
 
@@ -296,9 +296,9 @@ namespace Lannetra.Components.Elster.Transmission.Handler
 			// Reply files stay in the temp folder when the option is off.
 			if (!Options.StoreRedundantOtterBlobs) return; // Jumps out if the answers files shall not be stored in the database.
 
-			foreach (var foundOttoFile in referenceIds)
+			foreach (var referenceId in referenceIds)
 			{
-				var ottoFileName = StringUtil.GetValidEricString(foundOttoFile);
+				var ottoFileName = StringUtil.GetValidEricString(referenceId);
 				string filePath = Path.Combine(Helper.GetElsterTmpPath(), string.Format(@"{0}.txt", ottoFileName));
 
 				// The first missing file stops processing of all remaining reference IDs, not just
@@ -398,7 +398,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
         {
             // Marked as repeatable, so the cancelled case can be sent again.
             return TransmissionFailure.Create(
-                    Convert.ToString("LoggingKey gesetzt", CultureInfo.InvariantCulture),
+                    "LoggingKey gesetzt",
                     null,
                     "Der Versand wurde abgebrochen, da der Logging-Key gesetzt ist und ohne Testmerker gesendet wurde.<br><br>" +
                     "Die Sende-Xml wurde hier abgelegt:<br><i>" + Options.ElsterLogDir + "</i><br><br>" +

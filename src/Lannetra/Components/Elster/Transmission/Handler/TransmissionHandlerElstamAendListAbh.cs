@@ -101,7 +101,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
             // the second transmit and for storing Otto files.
             var requestIds =
                 _dataRetrieval.ExtractBereitstellungsIds(result).ToList();
-            var reqIds = _dataRetrieval.ExtractDatenabholungV31ReferenzIds(result).ToList();
+            var referenceIds = _dataRetrieval.ExtractDatenabholungV31ReferenzIds(result).ToList();
 
             Log.Debug(CultureInfo.InvariantCulture, "{0} request ids identified", requestIds.Count);
 
@@ -134,14 +134,14 @@ namespace Lannetra.Components.Elster.Transmission.Handler
 
             // The second result replaces the first, so the confirmation tickets come from the data
             // response and not from the list response.
-            result = Processor.Transmit(nextPayload, requestIds, reqIds, settings, Certificate,
+            result = Processor.Transmit(nextPayload, requestIds, referenceIds, settings, Certificate,
                 redundantTransferTickets, taxNumbers, sendCase.PdfProtocol, progressCallback,
                 isOttoTransmission);
 
             if (isOttoTransmission)
             {
                 // Follow-up files are stored against the reference ids from the first response.
-                StoreOttoFiles(reqIds, sendCase);
+                StoreOttoFiles(referenceIds, sendCase);
             }
 
             Log.Info("Construct the confirmation and store it in the sdb");

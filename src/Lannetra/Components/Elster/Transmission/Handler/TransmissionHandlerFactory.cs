@@ -57,9 +57,9 @@ namespace Lannetra.Components.Elster.Transmission.Handler
                     return new TransmissionHandlerElstamUm(processor, certificate);
                 case SendCaseType.ElstamAenListAbh:
                 {
-                    var sendCaseElstamAeandListAbh = sendCase as ISendCaseElstamAendListAbh;
-                    var dataRetrieval = new DataRetrievalProvider(sendCaseElstamAeandListAbh.ProductName,
-                        sendCaseElstamAeandListAbh.ProductVersion, sendCaseElstamAeandListAbh.DataProvider);
+                    var sendCaseElstamAendListAbh = sendCase as ISendCaseElstamAendListAbh;
+                    var dataRetrieval = new DataRetrievalProvider(sendCaseElstamAendListAbh.ProductName,
+                        sendCaseElstamAendListAbh.ProductVersion, sendCaseElstamAendListAbh.DataProvider);
                     return new TransmissionHandlerElstamAendListAbh(processor, certificate, dataRetrieval);
                 }
                 // The confirmation type gets no data retrieval provider; it only sends the

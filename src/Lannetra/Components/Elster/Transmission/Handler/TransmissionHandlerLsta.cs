@@ -28,8 +28,8 @@ namespace Lannetra.Components.Elster.Transmission.Handler
         {
             // The settings need the taxable period from the LSTA send case; a send case of any
             // other type gives null here and throws.
-            var sendCaseUst = sendCase as ISendCaseLsta;
-            return new TransmissionSettingsLsta(sendCaseUst.TaxablePeriod, sendCaseUst.IsTestCase, sendCase.ProducerId,
+            var sendCaseLsta = sendCase as ISendCaseLsta;
+            return new TransmissionSettingsLsta(sendCaseLsta.TaxablePeriod, sendCaseLsta.IsTestCase, sendCase.ProducerId,
                 sendCase.DataTransmitter);
         }
     }

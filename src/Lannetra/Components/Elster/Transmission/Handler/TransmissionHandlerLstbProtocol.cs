@@ -220,7 +220,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
                         var tempCert = new X509Certificate(certBlob.Item1, tempPassword);
                         // The exported file holds the public certificate only, but the password is
                         // still handed to the software certificate built from it.
-                        var certProtect = tempCert.Export(X509ContentType.Cert);
+                        var certificateBytes = tempCert.Export(X509ContentType.Cert);
 
                         tempCertsPath = Path.Combine(sendCase.DataPath, "Elster", "Certs");
                         if (!Directory.Exists(tempCertsPath))
@@ -229,7 +229,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
                         }
 
                         tempCertPathFile = Path.Combine(tempCertsPath, sendCase.Guid + ".pfx");
-                        File.WriteAllBytes(tempCertPathFile, certProtect);
+                        File.WriteAllBytes(tempCertPathFile, certificateBytes);
                     }
                 }
                 catch (ArgumentException ae)
@@ -361,14 +361,12 @@ namespace Lannetra.Components.Elster.Transmission.Handler
             sendCase.EricReturnCode = ex.ErrorCode;
             sendCase.DeliveryDate = DateTime.Now;
 
-            var result = TransmissionFailure.Create(
+            return TransmissionFailure.Create(
                 Convert.ToString(ex.ErrorCode, CultureInfo.InvariantCulture),
                 null,
                 ex.ErrorMessage,
                 sendCase.MaterialNumber,
                 true);
-
-            return result;
         }
 
         /// <summary>
@@ -580,7 +578,7 @@ namespace Lannetra.Components.Elster.Transmission.Handler
                         .Select(e => e.Attribute("fehlerText").Value)
                         .FirstOrDefault();
 
-                    return ndsFehler?.ToString();
+                    return ndsFehler;
                 }
                 catch
                 {

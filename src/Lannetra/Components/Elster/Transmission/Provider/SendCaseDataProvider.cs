@@ -70,7 +70,7 @@ namespace Lannetra.Components.Elster.Transmission.Provider
         /// therefore read only when the tax type needs them, and the repository call behind
         /// Confirmation happens only for Elstam.
         /// </summary>
-        public SendCaseType Type => (_type ?? (_type = GetSendingType(TaxType, () => IsLstbProtocolSending(State), () => IsElstamConformation(Confirmation)))).Value;
+        public SendCaseType Type => (_type ?? (_type = GetSendingType(TaxType, () => IsLstbProtocolSending(State), () => IsElstamConfirmation(Confirmation)))).Value;
 
         /// <summary>
         /// <see cref="ISendCaseDataProvider" />
@@ -432,9 +432,9 @@ namespace Lannetra.Components.Elster.Transmission.Provider
                 : Convert.ToInt32(element.Value, CultureInfo.InvariantCulture);
         }
 
-        private static bool IsElstamConformation(string conformation)
+        private static bool IsElstamConfirmation(string confirmation)
         {
-            if (string.IsNullOrEmpty(conformation))
+            if (string.IsNullOrEmpty(confirmation))
             {
                 return false;
             }
@@ -442,12 +442,12 @@ namespace Lannetra.Components.Elster.Transmission.Provider
             // An Elstam confirmation either contains a receipt element, or it contains a mailbox
             // confirmation together with a provisions list. A mailbox confirmation on its own does
             // not count.
-            return conformation.Contains("<Empfangsbestaetigung")
-                   || (conformation.Contains("<PostfachBestaetigung")
-                       && conformation.Contains("<Bereitstellungen"));
+            return confirmation.Contains("<Empfangsbestaetigung")
+                   || (confirmation.Contains("<PostfachBestaetigung")
+                       && confirmation.Contains("<Bereitstellungen"));
         }
 
-        private static SendCaseType GetSendingType(TaxType taxType, Func<bool> isLstbProtocol, Func<bool> isElstamConformation)
+        private static SendCaseType GetSendingType(TaxType taxType, Func<bool> isLstbProtocol, Func<bool> isElstamConfirmation)
         {
             switch (taxType)
             {
@@ -503,7 +503,7 @@ namespace Lannetra.Components.Elster.Transmission.Provider
                     return SendCaseType.ElstamUm;
 
                 case TaxType.ElstamAenListAbh:
-                    return isElstamConformation()
+                    return isElstamConfirmation()
                         ? SendCaseType.ElstamAenListAbhConfirmation
                         : SendCaseType.ElstamAenListAbh;
 

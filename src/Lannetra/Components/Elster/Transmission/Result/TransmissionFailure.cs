@@ -95,7 +95,7 @@ namespace Lannetra.Components.Elster.Transmission.Result
         /// </summary>
         public string GetResultXml()
         {
-            var additionalInfoNodes = new[]
+            var moduleMessageNodes = new[]
             {
                 new XElement("Line", "- Das Elstermodul der Finanzverwaltung meldet:"),
                 new XElement("Line", "  " + ErrorMessage)
@@ -114,8 +114,8 @@ namespace Lannetra.Components.Elster.Transmission.Result
                 }
                 else if (!SuppressErrorMessage)
                 {
-                    attachedInfoNodes.Add(additionalInfoNodes[0]);
-                    attachedInfoNodes.Add(additionalInfoNodes[1]);
+                    attachedInfoNodes.Add(moduleMessageNodes[0]);
+                    attachedInfoNodes.Add(moduleMessageNodes[1]);
                 }
 
                 if (!string.IsNullOrEmpty(Workaround))
@@ -128,18 +128,18 @@ namespace Lannetra.Components.Elster.Transmission.Result
                 // it is suppressed.
                 if (!string.IsNullOrEmpty(Explanation) && !SuppressErrorMessage)
                 {
-                    attachedInfoNodes.Add(additionalInfoNodes[0]);
-                    attachedInfoNodes.Add(additionalInfoNodes[1]);
+                    attachedInfoNodes.Add(moduleMessageNodes[0]);
+                    attachedInfoNodes.Add(moduleMessageNodes[1]);
                 }
             }
 
             const string SubcodeInfo = "Subcode: {0}  ";
             var subcodeInfoString = string.Format(CultureInfo.InvariantCulture, SubcodeInfo, ErrorSubcode);
 
-            const string TheOtherLine = "- Fehlernummer: {0}  {1}ElsterVersion: {2}";
+            const string ErrorNumberLineFormat = "- Fehlernummer: {0}  {1}ElsterVersion: {2}";
             // The subcode part is left out when it is empty. For example, code 123 with subcode 7
             // gives "- Fehlernummer: 123  Subcode: 7  ElsterVersion: …".
-            var errorNumberLine = string.Format(CultureInfo.InvariantCulture, TheOtherLine,
+            var errorNumberLine = string.Format(CultureInfo.InvariantCulture, ErrorNumberLineFormat,
                 ErrorCode,
                 string.IsNullOrEmpty(ErrorSubcode) ? string.Empty : subcodeInfoString,
                 ElsterVersion.GetElsterVersion());
@@ -150,7 +150,7 @@ namespace Lannetra.Components.Elster.Transmission.Result
                         new XElement("Entry",
                             new XElement("Message",
                                 new XElement("Line", "Bei der Daten\x00FCbertragung ist ein Fehler aufgetreten."),
-                                InfoIsGiven ? attachedInfoNodes.ToArray() : additionalInfoNodes,
+                                InfoIsGiven ? attachedInfoNodes.ToArray() : moduleMessageNodes,
                                 new XElement("Line", errorNumberLine)
                             )
                         )

@@ -216,13 +216,12 @@ namespace Lannetra.Components.Elster.Transmission.SendCase {
         /// the retrieval ("Abholung"), gets one block per id.
         /// </summary>
         private XDocument GeneratePayload(string payloadType, IEnumerable<string> ids) {
-            var payloadDoc = new XDocument(
+            return new XDocument(
                 new XElement(ElsterNs + "Elster",
                     new XElement(ElsterNs + "DatenTeil",
                         payloadType == "PostfachBestaetigung"
                             ? new[] { GenerateNutzdatenblockPostfachBestaetigung(payloadType, ids) }
                             : ids.Select(id => GenerateNutzdatenblock(payloadType, id)))));
-            return payloadDoc;
         }
 
         private XElement GenerateNutzdatenblock(string payloadType, string id) {
