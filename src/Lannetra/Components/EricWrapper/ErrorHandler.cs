@@ -195,21 +195,17 @@ namespace Lannetra.Components.EricWrapper
             // The out parameters and the result XML come from ERiC; they are only parsed when its
             // return code is Ok.
             var getErrorMessagesReturnCode = eric.EricGetErrorMessagesFromXmlAnswer(serverAnswerXml, out transferTicket, out transferHeaderErrorCode, out transferHeaderErrorMessage, out getErrorMessagesFromXmlAnswerRes);
+            FehlerTyp[] fehlerList = null;
             if (getErrorMessagesReturnCode != EricFehlerCode.Ok || String.IsNullOrEmpty(getErrorMessagesFromXmlAnswerRes))
             {
                 Log.Warn(CultureInfo.InvariantCulture, "EricGetErrorMessagesFromXmlAnswer returned {0}: could not extract error messages from server answer", getErrorMessagesReturnCode);
-                return new XmlDataError()
-                {
-                    TransferTicket = transferTicket,
-                    TransferHeaderErrorCode = transferHeaderErrorCode,
-                    TransferHeaderErrorMessage = transferHeaderErrorMessage,
-                    NutzdatenHeaderErrors = Enumerable.Empty<INutzdatenHeaderError>()
-                };
             }
-
-            var answer = (EricGetErrormessagesFromXMLAnswer)SerializationService.Deserialize(getErrorMessagesFromXmlAnswerRes, typeof(EricGetErrormessagesFromXMLAnswer));
-            var fehlerList = answer.Fehler;
-            // A missing Fehler list yields an empty sequence rather than null.
+            else
+            {
+                var answer = (EricGetErrormessagesFromXMLAnswer)SerializationService.Deserialize(getErrorMessagesFromXmlAnswerRes, typeof(EricGetErrormessagesFromXMLAnswer));
+                fehlerList = answer.Fehler;
+            }
+            // A missing Fehler list, or none extracted, yields an empty sequence rather than null.
             var nutzdatenHeaderErrors = (fehlerList ?? Enumerable.Empty<FehlerTyp>()).Select(e => new XmlDataError.NutzdatenHeaderError() { ErrorCode = e.Code, ErrorMessage = e.Meldung } );
 
             return new XmlDataError()
