@@ -288,6 +288,9 @@ namespace Elster.Tests
             Assert.Equal(new[] { "Muster, Max|P-1|N1|False", "Stornierter Mitarbeiter|P-2|N2|True" },
                 employees.Select(e => e.Name + "|" + e.PersonnelNumber + "|" + e.NutzdatenTicket + "|" + e.IsCancellation));
             Assert.Throws<NotImplementedException>(() => LstbSendingFactory.Generate(LstbSending2024, 2008));
+            // The 2009 layout has no personnel number in the KmId.
+            var sending2009 = LstbSendingFactory.Generate(LstbSending2024.Replace("http://finkonsens.de/rms/elo/lstb/v202401", "http://www.elsterlohn.de/2009-01/XMLSchema"), 2009);
+            Assert.Equal("Muster, Max||N1", sending2009.Employees.Select(e => e.Name + "|" + e.PersonnelNumber + "|" + e.NutzdatenTicket).Single());
         }
 
         [Fact]

@@ -8,13 +8,13 @@ namespace Lannetra.Components.ElsterInternals.TaxDataAccess.Lstb
     /// </summary>
     internal class LstbSending2009 : ILstbSending
     {
-        private readonly LstbSendingDataProviderV2016 _dataProvider;
+        private readonly LstbSendingDataProviderV2009 _dataProvider;
 
         internal LstbSending2009(string lstbSending)
         {
             // The namespace selects which elements are read. If it differs from the document's
             // namespace, nothing matches.
-            this._dataProvider = new LstbSendingDataProviderV2016(lstbSending, "http://www.elsterlohn.de/2009-01/XMLSchema");
+            this._dataProvider = new LstbSendingDataProviderV2009(lstbSending, "http://www.elsterlohn.de/2009-01/XMLSchema");
         }
 
         public IEnumerable<LstbEmployee> Employees 
