@@ -198,6 +198,7 @@ namespace Elster.Tests
             var federalTaxNumber = _main.GetBundessteuerNrWithIndex(0, "9881508155");
             Assert.Equal("2898081508155", federalTaxNumber);
             Assert.Equal(federalTaxNumber, _main.GetBundessteuerNr(28, "9881508155"));
+            Assert.Equal("3101012345678", _main.GetBundessteuerNr(31, "10112345678"));
 
             var office = (Finanzamtsdaten)_main.GetFinanzamtsdaten(federalTaxNumber.Substring(0, 4));
             Assert.Equal("Testfinanzamt Baden-Württemberg", office.Finanzamtsname);

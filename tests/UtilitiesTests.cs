@@ -16,6 +16,8 @@ namespace Elster.Tests
             Assert.Equal("9181081508155", federal);
             Assert.Equal(FederalState.BY, TaxNumber.GetFederalState(federal));
             Assert.Equal("18181508155", TaxNumber.GetClassicTaxNumber(federal, FederalState.BY));
+            // Saxony-Anhalt office 3101 is not taken for Saarland.
+            Assert.Equal(FederalState.ST, TaxNumber.GetFederalState(TaxNumber.GetFederalTaxNumber("10112345678", FederalState.ST)));
         }
 
         [Fact]

@@ -653,8 +653,7 @@ namespace Lannetra.Components.ElsterUtilities
         /// <summary>
         /// Detects the state from the leading digits of a nationwide number. The order of the
         /// checks matters: the one-digit prefixes "9" and "5" are tested before the two-digit
-        /// prefixes, and Saarland also matches when the second and third characters are "10". A
-        /// non-empty input shorter than 3 characters can throw from Substring.
+        /// prefixes. A non-empty input shorter than 2 characters throws from Substring.
         /// </summary>
         public static FederalState GetFederalState(string federalTaxNumber)
         {
@@ -716,11 +715,8 @@ namespace Lannetra.Components.ElsterUtilities
                 return FederalState.RP;
             }
 
-            // The check on positions 1 to 2 matches any first digit not caught above, so for
-            // example "8103..." is read as Saarland.
             if (federalTaxNumber.Substring(0, 2) == "01" ||
-                federalTaxNumber.Substring(0, 2) == "10" ||
-                federalTaxNumber.Substring(1, 2) == "10")
+                federalTaxNumber.Substring(0, 2) == "10")
             {
                 return FederalState.SL;
             }
