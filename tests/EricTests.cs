@@ -295,7 +295,7 @@ namespace Elster.Tests
         /// A self-signed test certificate ("Testzertifikat Lohnbuero", RSA 1024, valid until
         /// 2100), PKCS#12 with PIN 123456.
         /// </summary>
-        private const string TestPfx = "MIIGcQIBAzCCBjcGCSqGSIb3DQEHAaCCBigEggYkMIIGIDCCAx8GCSqGSIb3DQEHBqCCAxAwggMMAgEAMIIDBQYJKoZIhvcNAQcB"
+        internal const string TestPfx = "MIIGcQIBAzCCBjcGCSqGSIb3DQEHAaCCBigEggYkMIIGIDCCAx8GCSqGSIb3DQEHBqCCAxAwggMMAgEAMIIDBQYJKoZIhvcNAQcB"
             + "MBwGCiqGSIb3DQEMAQMwDgQIYXYVNcYemeoCAggAgIIC2OYIt4u2yvL/d0oEimE9yCN+utTzP2BQYSAFJhBqL7zT696BKWHlBmi2"
             + "bdOgNSEkwP1qXXIhgDTUreoVLsBr/ftAKSN+Li43Lm2f59HuT9D3ocBxc3Xbi6vcIBj784lj+guqW9GRrlo8WMAnnUV23+8XdjLs"
             + "17Tlzr8Qyqht5rt/T304+ffcW7jlCDkXHY/BQM0Jf5BgDomKM3HZphIY/u7l4B7ou0E2MxNLf/NEP2uMF6o/7E6wFMxVH+dZJ4IX"

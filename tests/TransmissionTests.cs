@@ -3,9 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using Lannetra.Components.Elster.DataProvider;
 using Lannetra.Components.Elster.DbDeclarations;
+using Lannetra.Components.Elster.Transmission.Provider;
 using Lannetra.Components.ElsterController;
 using Microsoft.Win32;
 using Xunit;
@@ -38,6 +40,10 @@ namespace Elster.Tests
             var ticket = Field(dataPath, guid, "TransferTicket");
             Assert.Matches("^[0-9a-f]{32}$", ticket);
             Assert.Contains(ticket, Field(dataPath, guid, "Protocol"));
+            using (var dataServer = DataServerProvider.GetInitializedDataServer(dataPath))
+            {
+                Assert.Equal(Field(dataPath, guid, "Protocol"), new SendCaseDataProvider(new SendCaseRepository(dataServer), guid).SendingProtocol);
+            }
             Assert.Equal("0", Field(dataPath, guid, "EricReturnCode"));
         }
 
@@ -84,6 +90,7 @@ namespace Elster.Tests
         public void UsageDataOfASentCaseGoOnlyToTheConfiguredAddress()
         {
             var dataPath = NewDataPath(Pin);
+            File.WriteAllBytes(Path.Combine(dataPath, "firma.pfx"), Convert.FromBase64String(EricTests.TestPfx));
             var guid = Store(dataPath, Case("pcbhpro", "2024", "3", Ustva("9198081508155")));
             var port = FreePort();
             using (var listener = new HttpListener())
@@ -116,6 +123,9 @@ namespace Elster.Tests
                 Assert.Contains("tid=UStVA", body);
                 Assert.Contains("send_guid=" + guid, body);
                 Assert.Contains("tticket=" + Field(dataPath, guid, "TransferTicket"), body);
+                // The key of this certificate has a '+' in its first 40 Base64 characters.
+                var key = Convert.ToBase64String(new X509Certificate2(Convert.FromBase64String(EricTests.TestPfx), Pin).RawData);
+                Assert.EndsWith(key.Substring(0, 40), WebUtility.UrlDecode(body.Split('&').Single(p => p.StartsWith("pkey=")).Substring(5)));
             }
         }
 

@@ -444,9 +444,9 @@ namespace Lannetra.Components.Elster.Transmission
 				StringBuilder stringBuilder = new StringBuilder();
 				foreach (Tuple<string, string> entry in infoIdEntries)
 				{
-					// Only '&' and '?' are escaped, so a value cannot split into extra pairs;
-					// other characters, including '=' and '+', go unchanged.
-					string encodedValue = entry.Item2.Replace("&", "%26").Replace("?", "%3f");
+					// Form-urlencoded, so the server reads back each value as it was, '+' and '%'
+					// included.
+					string encodedValue = WebUtility.UrlEncode(entry.Item2);
 
 					stringBuilder.Append(separator);
 					stringBuilder.Append(entry.Item1);

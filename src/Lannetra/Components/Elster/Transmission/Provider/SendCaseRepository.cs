@@ -77,9 +77,8 @@ namespace Lannetra.Components.Elster.Transmission.Provider
         public string GetSendingProtocolFromDataServer(Guid guid)
         {
             string protocol;
-            // Reads the same field that SetPdfProtocol writes, so it yields the stored PDF
-            // protocol file path, not the text protocol kept under "Protocol".
-            _dataServer.GetField(guid.ToString(), "PdfProtocol", out protocol);
+            // Reads the field that SetTransmissionProtocol writes.
+            _dataServer.GetField(guid.ToString(), "Protocol", out protocol);
             return protocol;
         }
 
