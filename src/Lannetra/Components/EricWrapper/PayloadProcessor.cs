@@ -741,14 +741,9 @@ namespace Lannetra.Components.EricWrapper
 							var tmpContent = new byte[contentLength];
 							Marshal.Copy(ottoFacade.OttoRueckgabepufferInhalt(rueckgabepufferHandle),
 								tmpContent, 0, (int) contentLength);
-							// Each block is cut at the closing tag of its first element and
-							// reformatted when it parses; a block that does not parse is written
-							// unchanged.
-							var payloadContent = CheckAndAssureValidContent(tmpContent, contentLength);
-							compressedStream.Write(
-								payloadContent.Item1,
-								0,
-								(int) payloadContent.Item2);
+							// Each block is written as it came, since a block may start or end inside
+							// an element; GetOttoAnswer checks the whole file when it reads it back.
+							compressedStream.Write(tmpContent, 0, (int) contentLength);
 						}
 					}
 
@@ -833,10 +828,10 @@ namespace Lannetra.Components.EricWrapper
 		}
 
 		/// <summary>
-		/// Returns the bytes and their count to write. Example: a block "&lt;a&gt;x&lt;/a&gt;junk"
+		/// Returns the bytes and their count to use. Example: a content "&lt;a&gt;x&lt;/a&gt;junk"
 		/// is cut to "&lt;a&gt;x&lt;/a&gt;", parsed and re-serialised, giving 8 bytes. When no
 		/// closing tag is found the root length is 0, Substring yields an empty string, parsing
-		/// fails and the original block and length are returned.
+		/// fails and the original content and length are returned.
 		/// </summary>
 		private static Tuple<byte[], ulong> CheckAndAssureValidContent(
 			byte[] contentBlock,
