@@ -89,7 +89,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator {
 
                     // <EmployeeId>
                     elem = _docMa.CreateElement("EmployeeId");
-                    // elemTmp still holds the node looked up for Vorname.
+                    elemTmp = node.SelectSingleNode(string.Format("{0}Allgemein/{0}IdNr", _scheme), _nsmgr);
                     if ( elemTmp != null )
                         elem.InnerText = elemTmp.InnerText;
                     employeeNode.AppendChild(elem);

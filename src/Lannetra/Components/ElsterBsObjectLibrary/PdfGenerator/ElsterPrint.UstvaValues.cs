@@ -141,10 +141,7 @@ namespace Lannetra.Components.ElsterBsObjectLibrary.PdfGenerator
 							{
 								if (searchTag == "AusgezKinderGeld")
 								{
-									// Unlike the LStA branch, no dot-to-comma replacement happens
-									// here, so the conversion follows the current culture's
-									// separator.
-									decimal convKiGeld = Convert.ToDecimal(nodeCurrent.InnerText);
+									decimal convKiGeld = Convert.ToDecimal(nodeCurrent.InnerText.Replace('.', ','));
 									result = string.Format(_exactGerman, "{0:0}", convKiGeld) + ".";
 								}
 								else
